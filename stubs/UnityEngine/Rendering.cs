@@ -269,6 +269,13 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
         public void Compress(bool highQuality) => format = pixels.Any(p => p.a < 255) ? TextureFormat.DXT5 : TextureFormat.DXT1;
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    if (from != null && x + destX < width && y + destY < height) pixels[(y + destY) * width + x + destX] = from.pixels[(y + (int)source.y) * from.width + x + (int)source.x];
+        }
 
         static Texture2D white;
         public static Texture2D whiteTexture
@@ -278,6 +285,28 @@ namespace UnityEngine
                 if (white == null) { white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" }; white.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); }
                 return white;
             }
+        }
+    }
+
+    public enum RenderTextureFormat { ARGB32, Default }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public sealed class RenderTexture : Texture
+    {
+        internal Color32[] pixels;
+        public static RenderTexture active;
+        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture { width = width, height = height, pixels = new Color32[width * height] };
+        public static void ReleaseTemporary(RenderTexture texture) { }
+    }
+    public static class Graphics
+    {
+        // Copies the source's base level (nearest sample) into the target; only CPU-side pixels exist here.
+        public static void Blit(Texture source, RenderTexture target)
+        {
+            var from = source is Texture2D t ? t.GetPixels32() : source is RenderTexture r ? r.pixels : null;
+            if (from == null) return;
+            for (int y = 0; y < target.height; y++)
+                for (int x = 0; x < target.width; x++)
+                    target.pixels[y * target.width + x] = from[y * source.height / target.height * source.width + x * source.width / target.width];
         }
     }
 
