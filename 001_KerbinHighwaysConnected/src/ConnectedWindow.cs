@@ -189,7 +189,7 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
         // onto the surface tangent plane, so Side is horizontal. Without a transform it starts
         // from zero.
         var forward = orientation == null ? Vector3d.zero
-            : kerbin.transform.InverseTransformDirection(orientation.right);
+            : (Vector3d)kerbin.transform.InverseTransformDirection(orientation.right);
         forward -= radial * Vector3d.Dot(forward, radial);
         sites.Add(new() { Name = name, Position = radial, Side = forward.normalized, Clearance = clearance, Shore = shore });
     }

@@ -185,7 +185,7 @@ sealed partial class ConnectedWindow {
             yield return Routes.LegWithDiagnostics(waypoints[first], waypoints[last], kerbin.Radius,
                 Terrain, buffer, p => route = p, clearance, 155,
                 highways.Bridges.Length > 0, reason => rejection = reason,
-                survey: 0.0725);
+                surveyGrade: 0.0725);
             if (route != null) { result(route); yield break; }
         }
         RecordRejection(detour + " repair", rejection);
@@ -204,7 +204,7 @@ sealed partial class ConnectedWindow {
             yield return Routes.LegWithDiagnostics(starts[0], ends[0], kerbin.Radius, Terrain, 34,
                 p => groundRoute = p, clearance, 60, highways.Bridges.Length > 0,
                 reason => lastRejection = reason,
-                survey: 0.0725);
+                surveyGrade: 0.0725);
         if (groundRoute != null) { result(groundRoute); yield break; }
         status = "Finding a clear ground route between entrances for " + description + ".";
         yield return LocalApproachSearch.Find(starts, ends, kerbin.Radius, Terrain, clearance,
@@ -223,7 +223,7 @@ sealed partial class ConnectedWindow {
                     yield return Routes.LegWithDiagnostics(starts[startIndex], ends[endIndex],
                         kerbin.Radius, Terrain, buffer, p => leg = p, clearance, reach,
                         highways.Bridges.Length > 0, reason => lastRejection = reason,
-                        survey: 0.0725);
+                        surveyGrade: 0.0725);
                 if (leg != null) { result(leg); yield break; }
             }
             RecordRejection($"Approach {startIndex + 1} to {endIndex + 1}", lastRejection);
@@ -242,7 +242,7 @@ sealed partial class ConnectedWindow {
         List<Vector3d> groundRoute = null;
         if (!skipDirect) {
             if (!close) yield return Routes.LegWithDiagnostics(start, end, kerbin.Radius, Terrain, 34,
-                p => groundRoute = p, clearance, survey: 0.0725);
+                p => groundRoute = p, clearance, 60, highways.Bridges.Length > 0, reason => lastRejection = reason, surveyGrade: 0.0725);
             if (groundRoute != null) { result(groundRoute); yield break; }
         }
         status = "Finding a clear ground route around danger ranges for " + description + ".";
@@ -255,7 +255,7 @@ sealed partial class ConnectedWindow {
             if (!skipDirect || buffer != 34) yield return Routes.LegWithDiagnostics(start, end,
                 kerbin.Radius, Terrain, buffer, p => leg = p, clearance, reach,
                 highways.Bridges.Length > 0, reason => lastRejection = reason,
-                survey: 0.0725);
+                surveyGrade: 0.0725);
             if (leg != null) { result(leg); yield break; }
         }
         result(null);

@@ -32,6 +32,11 @@ namespace KerbinHighwaysConnected
             (1, 0), (1, 1), (0, 1), (-1, 1), (-1, 0), (-1, -1), (0, -1), (1, -1)
         };
 
+        /// <summary>The same search from a single start to a single end.</summary>
+        internal static IEnumerator FindDirect(Vector3d start, Vector3d end, double radius, Func<Vector3d, double> height,
+            StaticClearance clearance, Action<List<Vector3d>> result) =>
+            Find(new List<Vector3d> { start }, new List<Vector3d> { end }, radius, height, clearance, result);
+
         internal static IEnumerator Find(List<Vector3d> starts, List<Vector3d> ends, double radius, Func<Vector3d, double> height,
             StaticClearance clearance, Action<List<Vector3d>> result)
         {

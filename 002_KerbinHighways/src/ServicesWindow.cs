@@ -416,7 +416,7 @@ namespace KerbinHighways
             var settings = game == null ? null : game.Parameters.CustomParams<ServiceSettings>();
             if (game == null || game.Mode != Game.Modes.CAREER || !settings.ChargeCareerFunds)
                 return new double[refuel ? 2 : 1];
-            if (!refuel) return new[] { settings.ElectricChargePrice };
+            if (!refuel) return new double[] { settings.ElectricChargePrice };
             return new[] { UnitCost("LiquidFuel") * settings.LiquidFuelMultiplier,
                 UnitCost("Oxidizer") * settings.OxidizerMultiplier };
         }

@@ -298,7 +298,7 @@ namespace KerbinHighways
                         var tip = centre + new Vector2((float)Math.Cos(to), (float)Math.Sin(to)) * circleRadius;
                         // normal here is perpendicular to the radius, so the head's apex points
                         // along the circle and its base, built from tangent, spans the ring.
-                        var normal = new Vector2(-(float)Math.Sin(to), (float)Math.Cos(to)), tangent = new Vector2((float)Math.Cos(to), (float)Math.Sin(to));
+                        Vector2 normal = new Vector2(-(float)Math.Sin(to), (float)Math.Cos(to)), tangent = new Vector2((float)Math.Cos(to), (float)Math.Sin(to));
                         Poly(new[] { tip + normal * 65 * k, tip - normal * 25 * k + tangent * 65 * k, tip - normal * 25 * k - tangent * 65 * k }, symbolColour);
                     }
                     break;

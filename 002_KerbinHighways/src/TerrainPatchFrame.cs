@@ -65,7 +65,7 @@ internal static class TerrainPatchFrame {
         // code throws.
         double determinant = Vector3d.Dot(q.X, cross0);
         if (Math.Abs(determinant) < 1e-20) throw new InvalidOperationException("Terrain patch has a singular transform.");
-        Func<Vector3d, Vector3d> solve = p => new(Vector3d.Dot(p, cross0), Vector3d.Dot(p, cross1), Vector3d.Dot(p, cross2)) / determinant;
+        Func<Vector3d, Vector3d> solve = p => new Vector3d(Vector3d.Dot(p, cross0), Vector3d.Dot(p, cross1), Vector3d.Dot(p, cross2)) / determinant;
         return new() { Origin = solve(mapped.Origin - outer.Origin), Basis = new() { X = solve(mapped.Basis.X), Y = solve(mapped.Basis.Y), Z = solve(mapped.Basis.Z) } };
     }
 }
