@@ -152,7 +152,9 @@ public class GameDatabase
         var head = new byte[24];
         using (var f = File.OpenRead(path)) f.Read(head, 0, 24);
         int Int(int at) => head[at] << 24 | head[at + 1] << 16 | head[at + 2] << 8 | head[at + 3];
-        return new Texture2D(Math.Max(1, Int(16)), Math.Max(1, Int(20))) { name = url };
+        var texture = new Texture2D(Math.Max(1, Int(16)), Math.Max(1, Int(20)), TextureFormat.RGBA32, false) { name = url };
+        texture.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), texture.width * texture.height).ToArray());
+        return texture;
     }
 
     static GameObject Model(ConfigNode model, string name)
@@ -174,7 +176,7 @@ public class GameDatabase
             var mesh = Box(Vec(n.GetValue("box")));
             mesh.name = go.name;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = n.GetValue("material") ?? go.name };
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find(n.GetValue("shader") ?? "KSP/Diffuse")) { name = n.GetValue("material") ?? go.name };
             go.AddComponent<MeshCollider>().sharedMesh = mesh;
         }
         foreach (var child in n.GetNodes("PART")) Part(child, go.transform);

@@ -128,7 +128,7 @@ public class PSystemSetup : MonoBehaviour
 // at the world origin. Places are given in metres east and north of the launch pad.
 public static class Universe
 {
-    static CelestialBody kerbin;
+    static CelestialBody kerbin, sun;
 
     public static void Boot()
     {
@@ -149,6 +149,11 @@ public static class Universe
         kerbin.scaledBody = new GameObject("Kerbin") { layer = 10 };
         kerbin.scaledBody.transform.SetParent(scaled.transform, false);
         FlightGlobals.Bodies.Add(kerbin);
+        var sunObject = new GameObject("Sun");
+        UnityEngine.Object.DontDestroyOnLoad(sunObject);
+        sun = sunObject.AddComponent<CelestialBody>();
+        sun.bodyName = "Sun"; sun.Radius = 261600000;
+        FlightGlobals.Bodies.Add(sun);
         FlightGlobals.currentMainBody = kerbin;
         var setup = new GameObject("PSystemSetup");
         UnityEngine.Object.DontDestroyOnLoad(setup);
@@ -189,6 +194,8 @@ public static class Universe
     static void Focus(Vector3d local)
     {
         kerbin.transform.position = -local;
+        // The sun stands high over the launch pad: its region has day.
+        sun.transform.position = kerbin.transform.position + (Vector3)(local.normalized * 1.36e10);
         kerbin.scaledBody.transform.position = ScaledSpace.LocalToScaledSpace(kerbin.position);
     }
 
