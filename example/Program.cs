@@ -14,7 +14,7 @@ namespace KerbinHighwaysExample
         public static int Main(string[] args)
         {
             var input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
-            Session.Start(Path.Combine(Path.GetTempPath(), "KerbinHighwaysGame"));
+            Session.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game"));
             string line;
             while ((line = input.ReadLine()) != null)
             {

@@ -18,9 +18,16 @@ namespace KerbinHighways.Tests
         Game()
         {
             Debug.Sink = line => { lock (Log) Log.Add(line); };
-            Session.Start(Path.Combine(Path.GetTempPath(), "KerbinHighwaysTests"));
+            Session.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game"));
         }
         public static Game Shared => instance ?? (instance = new Game());
+
+        /// <summary>Starts a new career save of its own (KK drops the statics kept by the last one) and loads the scene.</summary>
+        public void NewCareer(string scene = "flight")
+        {
+            GameLoop.StartCareer("test-" + Guid.NewGuid().ToString("N"));
+            Run("scene " + scene, "frames 5");
+        }
 
         /// <summary>Runs typed commands as the example does and returns the log lines they printed.</summary>
         public List<string> Run(params string[] commands)
