@@ -240,6 +240,7 @@ public static class Universe
         var vessel = go.AddComponent<Vessel>();
         vessel.vesselName = "Highway Rover"; vessel.id = new Guid("6b68726f-7665-7200-0000-000000000001"); vessel.mainBody = kerbin;
         vessel.rootPart = AddPart(vessel, "roverBody", 1.2f, ("ElectricCharge", 60, 200, 0));
+        var hull = vessel.rootPart.gameObject.AddComponent<BoxCollider>(); hull.center = new Vector3(0, .75f, 0); hull.size = new Vector3(2.4f, 1.5f, 4f);
         AddPart(vessel, "fuelTank", .25f, ("LiquidFuel", 45, 180, .005), ("Oxidizer", 55, 220, .005));
         return vessel;
     }
@@ -255,7 +256,7 @@ public static class Universe
     }
 
     // Moves the active vessel by metres along its local east, up and north and keeps its height above
-    // the ground; the ground is the terrain, the sea surface or a collider (a road deck) found by a ray
+    // the ground; the ground is the terrain, the sea surface or another object's collider (a road deck) found by a ray
     // down from 2 m above the vessel's new place.
     public static void MoveVessel(double east, double up, double north)
     {
@@ -267,7 +268,7 @@ public static class Universe
         {
             double g = Terrain(d);
             foreach (var hit in Physics.RaycastAll(new Ray(kerbin.position + d * from, -(Vector3)d), (float)(from - g + 1), -1, QueryTriggerInteraction.Ignore))
-                if (hit.collider != null) g = Math.Max(g, from - hit.distance);
+                if (hit.collider != null && hit.collider.GetComponentInParent<Vessel>() != vessel) g = Math.Max(g, from - hit.distance);
             return g;
         }
         var rel = kerbin.GetRelSurfacePosition(vessel.GetWorldPos3D());
