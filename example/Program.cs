@@ -90,6 +90,14 @@ namespace KerbinHighwaysExample
                     Universe.MoveVessel(d[0], d[1], d[2]);
                     GameLoop.Frames(1);
                     break;
+                case "param":
+                    var set = rest.Split(new[] { ' ' }, 2); var key = set[0].Split('.');
+                    var pageType = typeof(KerbinHighways.HighwaysSave).Assembly.GetType("KerbinHighways." + key[0], true);
+                    var page = typeof(GameParameters).GetMethod("CustomParams").MakeGenericMethod(pageType).Invoke(HighLogic.CurrentGame.Parameters, null);
+                    var setting = pageType.GetField(key[1]);
+                    if (set.Length > 1) setting.SetValue(page, Convert.ChangeType(set[1], setting.FieldType, CultureInfo.InvariantCulture));
+                    Console.WriteLine(set[0] + " = " + Convert.ToString(setting.GetValue(page), CultureInfo.InvariantCulture));
+                    break;
                 case "save": GameLoop.QuickSave(); break;
                 case "load": GameLoop.QuickLoad(); break;
                 case "quit": return false;
