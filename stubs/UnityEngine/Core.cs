@@ -330,7 +330,10 @@ namespace UnityEngine
         public static float unscaledDeltaTime => 0.02f;
         public static float fixedDeltaTime => 0.02f;
         public static float timeScale = 1;
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        // Real seconds, with each frame taking at least deltaTime, as in a game capped at 50 frames a second.
+        public static float realtimeSinceStartup => (float)(clock.Elapsed.TotalSeconds + idle);
+        static double idle, frameStart;
+        internal static void Pace() { double now = clock.Elapsed.TotalSeconds + idle; if (now < frameStart + deltaTime) idle += frameStart + deltaTime - now; frameStart = clock.Elapsed.TotalSeconds + idle; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -410,7 +413,7 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.frameCount++;
-            Time.time += Time.deltaTime;
+            Time.time += Time.deltaTime; Time.Pace();
             var list = behaviours.ToArray();
             foreach (var b in list) if (Live(b) && !b.started) { b.started = true; Call(b, "Start"); }
             foreach (var b in list) if (Live(b) && b.started) Call(b, "FixedUpdate");
