@@ -162,9 +162,12 @@ public class GameDatabase
         var root = new GameObject(name);
         root.SetActive(false);
         Object.DontDestroyOnLoad(root);
+        materials = new Dictionary<string, Material>();
         foreach (var part in model.GetNodes("PART")) Part(part, root.transform);
         return root;
     }
+    // Parts of one model naming the same material share it, as an imported model's renderers do.
+    static Dictionary<string, Material> materials;
     static void Part(ConfigNode n, Transform parent)
     {
         var go = new GameObject(n.GetValue("name") ?? "Part");
@@ -176,7 +179,9 @@ public class GameDatabase
             var mesh = Box(Vec(n.GetValue("box")));
             mesh.name = go.name;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find(n.GetValue("shader") ?? "KSP/Diffuse")) { name = n.GetValue("material") ?? go.name };
+            string shader = n.GetValue("shader") ?? "KSP/Diffuse", name = n.GetValue("material") ?? go.name;
+            if (!materials.TryGetValue(shader + "/" + name, out var material)) materials[shader + "/" + name] = material = new Material(Shader.Find(shader)) { name = name };
+            go.AddComponent<MeshRenderer>().sharedMaterial = material;
             go.AddComponent<MeshCollider>().sharedMesh = mesh;
         }
         foreach (var child in n.GetNodes("PART")) Part(child, go.transform);
