@@ -224,7 +224,8 @@ namespace KerbinHighways
                 if (part.Filter == null) continue;
                 // Vertices always come from the original, so repeated calls never compound
                 // deformations.
-                part.Owned.vertices = part.Original.vertices.Select(profile.Deform).ToArray();
+                var toRoot = CollisionFrame.Between(part.Filter.transform, transform); var toChild = CollisionFrame.Between(transform, part.Filter.transform);
+                part.Owned.vertices = part.Original.vertices.Select(v => (Vector3)toChild.Point(profile.Deform((Vector3)toRoot.Point(v)))).ToArray();
                 part.Owned.RecalculateNormals(); part.Owned.RecalculateTangents(); part.Owned.RecalculateBounds();
                 part.Filter.sharedMesh = part.Owned;
                 // Clearing the collider first makes it rebuild from the deformed copy; convex
