@@ -90,6 +90,10 @@ namespace KerbinHighwaysExample
                     Universe.MoveVessel(d[0], d[1], d[2]);
                     GameLoop.Frames(1);
                     break;
+                case "find":
+                    foreach (var f in UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.sharedMesh != null && (f.name + " " + f.sharedMesh.name).Contains(rest)))
+                        Console.WriteLine("  " + f.name + " · " + f.sharedMesh.name + " · " + f.sharedMesh.vertexCount + " vertices · " + f.sharedMesh.bounds + (f.GetComponent<MeshRenderer>()?.enabled == false ? " · hidden" : ""));
+                    break;
                 case "save": GameLoop.QuickSave(); break;
                 case "load": GameLoop.QuickLoad(); break;
                 case "quit": return false;
