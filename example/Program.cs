@@ -98,6 +98,10 @@ namespace KerbinHighwaysExample
                     if (set.Length > 1) setting.SetValue(page, Convert.ChangeType(set[1], setting.FieldType, CultureInfo.InvariantCulture));
                     Console.WriteLine(set[0] + " = " + Convert.ToString(setting.GetValue(page), CultureInfo.InvariantCulture));
                     break;
+                case "find":
+                    foreach (var f in UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.sharedMesh != null && (f.name + " " + f.sharedMesh.name).Contains(rest)))
+                        Console.WriteLine("  " + f.name + " · " + f.sharedMesh.name + " · " + f.sharedMesh.vertexCount + " vertices · " + f.sharedMesh.bounds + (f.GetComponent<MeshRenderer>()?.enabled == false ? " · hidden" : ""));
+                    break;
                 case "save": GameLoop.QuickSave(); break;
                 case "load": GameLoop.QuickLoad(); break;
                 case "quit": return false;
