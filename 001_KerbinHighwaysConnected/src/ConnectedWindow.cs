@@ -133,8 +133,7 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
                     : kerbin.GetRelSurfaceNVector(site.refLat, site.refLon);
                 // Terrain height above the body radius. Below 0.1 m the site is treated as a shore
                 // site, as are sites whose category is Waterlaunch.
-                var height = kerbin.pqsController.GetSurfaceHeight(
-                    kerbin.transform.TransformPoint(direction * kerbin.Radius)) - kerbin.Radius;
+                var height = kerbin.pqsController.GetSurfaceHeight(direction) - kerbin.Radius;
                 // Clearance is half the site width plus 45 m, but at least 120 m. For example, a
                 // width of 300 gives 195 m, and a width of 100 gives 95, raised to 120.
                 AddSite(site.LaunchSiteName + " (KK)", direction, orientation,
@@ -269,18 +268,21 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
         StartCoroutine(RunPlan(Plan()));
     }
     /// <summary>
-    /// Steps the plan by hand so that every MoveNext runs inside Safe. An exception leaves more
-    /// false and ends the loop. Yielded values, including nested survey enumerators, are passed to
-    /// Unity unchanged, and cancellation is checked only between steps.
+    /// Steps the plan by hand so that every MoveNext runs inside Safe. Nested survey enumerators
+    /// are stepped the same way, so their exceptions also end the loop. Other yielded values are
+    /// passed to Unity unchanged, and cancellation is checked only between steps.
     /// </summary>
     IEnumerator RunPlan(IEnumerator plan) {
         var clock = Stopwatch.StartNew();
-        while (!cancelSurvey) {
+        var steps = new Stack<IEnumerator>(new[] { plan });
+        while (!cancelSurvey && steps.Count > 0) {
             object next = null;
-            bool more = false;
-            Safe(() => { more = plan.MoveNext(); if (more) next = plan.Current; });
-            if (!more) break;
-            yield return next;
+            bool more = false, failed = true;
+            Safe(() => { more = steps.Peek().MoveNext(); if (more) next = steps.Peek().Current; failed = false; });
+            if (failed) break;
+            if (!more) steps.Pop();
+            else if (next is IEnumerator nested) steps.Push(nested);
+            else yield return next;
         }
         (plan as IDisposable)?.Dispose();
         if (cancelSurvey) status = "Survey cancelled.";
