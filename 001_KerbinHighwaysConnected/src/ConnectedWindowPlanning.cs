@@ -109,19 +109,21 @@ sealed partial class ConnectedWindow {
         for (int leg = 0; leg < stops.Count; leg++) {
             int stop = stops[leg];
             Alignment.FittedLeg fit = null;
-            int added = 0;
+            int added = 0, before = waypoints.Count;
             int legNumber = leg + 1;
             // Each fitted leg continues the running survey. Tangents at a junction index and at
             // the index after it are forced to the roundabout's entry and exit headings, so the
-            // road joins it in line. The final callback reports the fitted pieces and how many
+            // road joins it in line; a junction at or after this stop moves by the waypoints
+            // inserted so far. The final callback reports the fitted pieces and how many
             // waypoints were inserted.
             yield return LegRepair.Fit(alignment, waypoints, firstRoadWaypoint, stop, survey,
                 kerbin.Radius, Terrain, clearance, highways.Bridges.Length > 0,
                 path => {
                     var tangents = Profile.Tangents(path, kerbin.Radius);
                     foreach (var joint in junctions) {
-                        tangents[joint.Key] = joint.Value.Forward;
-                        tangents[joint.Key + 1] = joint.Value.EndForward;
+                        int key = joint.Key < stop ? joint.Key : joint.Key + path.Count - before;
+                        tangents[key] = joint.Value.Forward;
+                        tangents[key + 1] = joint.Value.EndForward;
                     }
                     return tangents;
                 },
