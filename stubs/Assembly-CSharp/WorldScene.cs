@@ -158,8 +158,9 @@ public static class Universe
         var setup = new GameObject("PSystemSetup");
         UnityEngine.Object.DontDestroyOnLoad(setup);
         PSystemSetup.Instance = setup.AddComponent<PSystemSetup>();
+        // Runway spawn points face east, down their runways.
         PSystemSetup.Instance.StockLaunchSites = new[] {
-            Site("LaunchPad", 0, 0), Site("Runway", -2100, 480), Site("Desert_Airfield", -12500, -3500), Site("Island_Airfield", 7900, -900) };
+            Site("LaunchPad", 0, 0), Site("Runway", -2100, 480, 90), Site("Desert_Airfield", -12500, -3500, 90), Site("Island_Airfield", 7900, -900, 90) };
         PSystemSetup.Instance.SpaceCenterFacilityLaunchSites.Add(Facility("VehicleAssemblyBuilding", "Vehicle Assembly Building", -450, 230));
         PSystemSetup.Instance.SpaceCenterFacilityLaunchSites.Add(Facility("SpaceplaneHangar", "Spaceplane Hangar", -1950, 700));
         Focus(Place(0, 0, out _, out _));
@@ -173,18 +174,18 @@ public static class Universe
         return n * kerbin.pqsController.GetSurfaceHeight(n);
     }
     internal static Vector3 North(Vector3d up) => (Vector3d.up - up * up.y).normalized;
-    static Transform Marker(string name, Vector3d local)
+    static Transform Marker(string name, Vector3d local, double heading = 0)
     {
         var marker = new GameObject(name).transform;
         marker.SetParent(kerbin.transform, false);
         Vector3 up = local.normalized;
-        marker.localPosition = local; marker.localRotation = Quaternion.LookRotation(North(up), up);
+        marker.localPosition = local; marker.localRotation = Quaternion.AngleAxis((float)heading, up) * Quaternion.LookRotation(North(up), up);
         return marker;
     }
-    static LaunchSite Site(string name, double east, double north)
+    static LaunchSite Site(string name, double east, double north, double heading = 0)
     {
         var local = Place(east, north, out double lat, out double lon);
-        var spawn = new LaunchSite.SpawnPoint { name = name, latitude = lat, longitude = lon, altitude = local.magnitude - kerbin.Radius, latlonaltSet = true, spawnPointTransform = Marker(name + "_spawn", local) };
+        var spawn = new LaunchSite.SpawnPoint { name = name, latitude = lat, longitude = lon, altitude = local.magnitude - kerbin.Radius, latlonaltSet = true, spawnPointTransform = Marker(name + "_spawn", local, heading) };
         return new LaunchSite { name = name, Body = kerbin, spawnPoints = new[] { spawn } };
     }
     static PSystemSetup.SpaceCenterFacility Facility(string name, string display, double east, double north) =>
