@@ -44,6 +44,7 @@ namespace KerbinHighwaysExample
             Plugin(bin, "0Harmony.dll", gameData, "000_Harmony");
             GameLoop.Boot(root);
             GameLoop.StartCareer("example");
+            GameLoop.Frames(1);
         }
 
         static void Plugin(string bin, string file, string gameData, string folder)
