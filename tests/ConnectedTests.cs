@@ -141,6 +141,9 @@ namespace KerbinHighways.Tests
             var roundabout = roads.Single(r => r.Definition == "S2Roundabout__Standard");
             Assert.Contains(roundabout.Connections.Keys, k => k == "East" || k == "West");
             Assert.Equal(2 * (count - 1), roads.Sum(r => r.Connections.Count));
+            // Collision joins every end to its neighbour in one smooth surface, the roundabout's too.
+            Assert.DoesNotContain(log, l => l.StartsWith("[ERR]"));
+            Assert.Equal($"{count - 1} smooth road joins", RoadCollision.Status);
             // The window follows the terrain rebuild that the build started: its polled status replaces the first note.
             var controls = GUIRecord.Windows.Single(w => w.Title == "Kerbin Highways Connected").Controls;
             var terrain = controls[controls.FindIndex(c => c.Text.StartsWith("Built ")) + 1].Text;
