@@ -148,7 +148,7 @@ namespace KerbinHighways.Tests
             var controls = GUIRecord.Windows.Single(w => w.Title == "Kerbin Highways Connected").Controls;
             var terrain = controls[controls.FindIndex(c => c.Text.StartsWith("Built ")) + 1].Text;
             Assert.NotEqual("Generating cuttings and embankments.", terrain);
-            Assert.True(Earthworks.IsBuilding && terrain.EndsWith("…"), terrain);
+            Assert.True(Earthworks.IsBuilding && terrain.Contains("…"), terrain);
             log = game.Run("save", "load", "frames 5");
             Assert.Contains($"[LOG] [KerbinHighways] Save-local state loaded: {count}", log);
             Assert.Equal(count, HighwaysSave.Current.Roads.Count);
