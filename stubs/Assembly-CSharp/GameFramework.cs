@@ -27,13 +27,10 @@ public class ConfigNode
         return true;
     }
     public string GetValue(string name) => values.Find(v => v.name == name)?.value;
-    public string[] GetValues(string name) => values.Where(v => v.name == name).Select(v => v.value).ToArray();
     public bool HasValue(string name) => values.Exists(v => v.name == name);
-    public void RemoveValue(string name) { int i = values.FindIndex(v => v.name == name); if (i >= 0) values.RemoveAt(i); }
     public ConfigNode GetNode(string name) => nodes.Find(n => n.name == name);
     public ConfigNode[] GetNodes() => nodes.ToArray();
     public ConfigNode[] GetNodes(string name) => nodes.FindAll(n => n.name == name).ToArray();
-    public bool HasNode(string name) => nodes.Exists(n => n.name == name);
     public ConfigNode AddNode(string name) => AddNode(new ConfigNode(name));
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
     public void RemoveNodes(string name) => nodes.RemoveAll(n => n.name == name);
@@ -228,5 +225,4 @@ public class PartResourceLibrary
         new PartResourceDefinition { name = "ElectricCharge", id = "ElectricCharge".GetHashCode(), unitCost = 0f },
     };
     public PartResourceDefinition GetDefinition(string name) => definitions.Find(d => d.name == name);
-    public PartResourceDefinition GetDefinition(int id) => definitions.Find(d => d.id == id);
 }

@@ -87,7 +87,6 @@ public class CelestialBody : MonoBehaviour
     public Vector3d GetRelSurfacePosition(Vector3d worldPos) => worldPos - position;
     public double GetLatitude(Vector3d worldPos, bool normalize = false) => Math.Asin(Math.Max(-1, Math.Min(1, GetRelSurfacePosition(worldPos).normalized.y))) * 180 / Math.PI;
     public double GetLongitude(Vector3d worldPos, bool normalize = false) { var r = GetRelSurfacePosition(worldPos); return Math.Atan2(r.z, r.x) * 180 / Math.PI; }
-    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt) => position + GetRelSurfaceNVector(lat, lon) * (Radius + alt);
 }
 
 // The terrain sphere. Builds a lat/lon grid of quads (0.1 degree, about 1 km, 16 x 16 cells) within

@@ -30,7 +30,7 @@ public class Part : MonoBehaviour
 
 public class VesselRanges
 {
-    public class Situation { public float load = 2250, unload = 22500, pack = 25000, unpack = 2000; }
+    public class Situation { public float pack = 25000; }
     public Situation flying = new Situation();
 }
 

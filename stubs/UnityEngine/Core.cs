@@ -22,11 +22,8 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => GetInstanceID();
-        public static implicit operator bool(Object o) => !Dead(o);
 
         public static void Destroy(Object o) { if (!Dead(o) && !o.destroyQueued) { o.destroyQueued = true; EngineLoop.destroyQueue.Add(o); } }
-        public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) { if (!Dead(o)) o.DestroyNow(); }
         internal virtual void DestroyNow() { destroyed = true; }
         public static void DontDestroyOnLoad(Object o)
         {
@@ -47,7 +44,6 @@ namespace UnityEngine
             clone.name = original.name + "(Clone)";
             return (T)clone;
         }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { var o = Instantiate(original); (o as GameObject ?? (o as Component)?.gameObject)?.transform.SetParent(parent, false); return o; }
         internal object MemberwiseCopy()
         {
             var copy = MemberwiseClone();
@@ -71,10 +67,7 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; transform = new Transform(); transform.gameObject = this; components.Add(transform); all.Add(this); }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
@@ -84,7 +77,6 @@ namespace UnityEngine
             active = value;
             if (was != activeInHierarchy) transform.ActivationChanged(!was);
         }
-        public static GameObject Find(string name) => all.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
 
         public Component AddComponent(Type type)
         {
@@ -95,7 +87,6 @@ namespace UnityEngine
             return c;
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
@@ -168,10 +159,8 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -202,9 +191,7 @@ namespace UnityEngine
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             bool was = gameObject.activeInHierarchy;
@@ -240,7 +227,6 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
         public Vector3 lossyScale { get { var s = localScale; for (var t = parentTransform; t != null; t = t.parentTransform) s = Vector3.Scale(s, t.localScale); return s; } }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value, Vector3.up); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -249,15 +235,12 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Rotate(Vector3 axis, float angle, Space space)
         {
             var q = Quaternion.AngleAxis(angle, axis);
             if (space == Space.Self) localRotation = localRotation * q; else rotation = q * rotation;
         }
-        public void Translate(Vector3 d) => position += rotation * d;
 
         internal void ActivationChanged(bool nowActive)
         {
@@ -267,8 +250,6 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -282,7 +263,6 @@ namespace UnityEngine
     {
         internal bool awoken, started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        public bool useGUILayout = true;
         internal void Activated()
         {
             if (!awoken) { awoken = true; EngineLoop.Call(this, "Awake"); }
@@ -306,10 +286,7 @@ namespace UnityEngine
             EngineLoop.Step(co);
             return co;
         }
-        public void StopCoroutine(Coroutine co) { if (co == null) return; co.done = true; coroutines.Remove(co); }
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
-        public void Invoke(string method, float delay) => EngineLoop.Call(this, method);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -318,7 +295,7 @@ namespace UnityEngine
     }
 
     public sealed class Animation : Behaviour { }
-    public sealed class Light : Behaviour { public float intensity = 1, range = 10; public Color color = Color.white; }
+    public sealed class Light : Behaviour { }
 
     public static class Time
     {
@@ -329,14 +306,11 @@ namespace UnityEngine
         public static float deltaTime => 0.02f;
         public static float unscaledDeltaTime => 0.02f;
         public static float fixedDeltaTime => 0.02f;
-        public static float timeScale = 1;
         // Real seconds, with each frame taking at least deltaTime, as in a game capped at 50 frames a second.
         public static float realtimeSinceStartup => (float)(clock.Elapsed.TotalSeconds + idle);
         static double idle, frameStart;
         internal static void Pace() { double now = clock.Elapsed.TotalSeconds + idle; if (now < frameStart + deltaTime) idle += frameStart + deltaTime - now; frameStart = clock.Elapsed.TotalSeconds + idle; }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -346,16 +320,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Sink("[WRN] " + message);
         public static void LogError(object message) { ErrorCount++; Sink("[ERR] " + message); }
         public static void LogException(Exception e) { ExceptionCount++; Sink("[EXC] " + e); }
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string dataPath = ".";
-        public static string persistentDataPath = ".";
-        public static bool isBatchMode => true;
     }
 
     /// <summary>Stand-in for the engine's player loop: the example and the tests run frames through it.</summary>
@@ -399,7 +363,6 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case IEnumerator nested: co.stack.Push(nested); continue;
-                    case WaitForSeconds wait: co.resumeAt = Time.time + wait.seconds; return;
                     case Coroutine other: co.waitFor = other; return;
                     default: co.resumeAt = Time.time; return;
                 }

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, ScrollWheel = 6, Repaint = 7, Used = 12 }
     public enum KeyCode { H = 104, J = 106, RightAlt = 307, LeftAlt = 308 }
-    public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3 }
+    public enum TextAnchor { MiddleLeft = 3 }
 
     public static class Screen
     {
@@ -46,7 +46,6 @@ namespace UnityEngine
     public class RectOffset
     {
         public int left, right, top, bottom;
-        public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 
@@ -77,7 +76,6 @@ namespace UnityEngine
     {
         public static GUIContent none => new GUIContent("");
         public string text;
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
     }
 

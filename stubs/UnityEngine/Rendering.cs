@@ -15,10 +15,10 @@ namespace UnityEngine.Rendering
 namespace UnityEngine
 {
     public enum PrimitiveType { Cube = 3 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum FilterMode { Bilinear = 1, Trilinear }
+    public enum TextureFormat { RGBA32 = 4, DXT1 = 10, DXT5 = 12 }
+    [Flags] public enum MeshColliderCookingOptions { CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
     public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; }
 
@@ -184,16 +184,6 @@ namespace UnityEngine
             get => materials.Length > 0 ? materials[0] : null;
             set { if (materials.Length == 0) materials = new Material[1]; materials[0] = value; }
         }
-        Material instance;
-        public Material material
-        {
-            get
-            {
-                var m = sharedMaterial;
-                return m == null || m == instance ? m : (sharedMaterial = instance = new Material(m) { name = m.name + " (Instance)" });
-            }
-            set => sharedMaterial = instance = value;
-        }
         public Bounds bounds
         {
             get
@@ -256,7 +246,6 @@ namespace UnityEngine
         Color32[] pixels;
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) => Resize(width, height, format, mipChain);
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
         {
@@ -288,8 +277,8 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderTextureFormat { ARGB32, Default }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { Linear = 1 }
     public sealed class RenderTexture : Texture
     {
         internal Color32[] pixels;
