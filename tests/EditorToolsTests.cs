@@ -267,10 +267,11 @@ namespace KerbinHighways.Tests
             var failed = new System.Threading.Tasks.TaskCompletionSource<int>();
             failed.SetException(new IOException("The cache disk is full."));
             reset.SetValue(null, failed.Task);
-            game.Run("click Apply / recalculate", "click Terrain", "frames 1");
+            var failedRun = game.Run("click Apply / recalculate", "click Terrain", "frames 1");
             Assert.Equal("The cache disk is full.", Earthworks.Error);
             Assert.Contains("Earthworks failed: The cache disk is full.", Shown);
-            reset.SetValue(null, null);
+            Assert.DoesNotContain(failedRun, line => line.Contains("Hard terrain reset"));
+            // The failed reset was reported once; Retry builds without awaiting it again.
             game.Run("click Retry applied earthworks", "frames 1");
             Assert.Equal("", Earthworks.Error);
             Assert.DoesNotContain("Retry applied earthworks", Shown);

@@ -170,14 +170,15 @@ namespace KerbinHighways
             if (reset == null) yield break;
             Status = "Removing all generated terrain and clearing fill/cutting caches…";
             while (!reset.IsCompleted) yield return int.MinValue;
-            // GetResult rethrows a failed reset, and Advance then reports it as the build error.
-            int removed = reset.GetAwaiter().GetResult();
             // If another hard reset replaced cacheResetWork while this one was awaited, the cache
             // is not recreated yet. That newer task chains on this one and will be awaited by its
-            // own build.
-            if (ReferenceEquals(cacheResetWork, reset))
+            // own build. A failed reset is dropped too, so the next build does not await it again.
+            bool current = ReferenceEquals(cacheResetWork, reset);
+            if (current) { fillCache = new FillGeometryCache(CacheDirectory("FillCache")); cacheResetWork = null; }
+            // GetResult rethrows a failed reset, and Advance then reports it once as the build error.
+            int removed = reset.GetAwaiter().GetResult();
+            if (current)
             {
-                fillCache = new FillGeometryCache(CacheDirectory("FillCache")); cacheResetWork = null;
                 Debug.Log("[KerbinHighways] Hard terrain reset: removed generated meshes/controller; cleared " + removed + " disk cache entries; rebuilding from fresh sources.");
             }
         }
