@@ -270,7 +270,8 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
     /// <summary>
     /// Steps the plan by hand so that every MoveNext runs inside Safe. Nested survey enumerators
     /// are stepped the same way, so their exceptions also end the loop. Other yielded values are
-    /// passed to Unity unchanged, and cancellation is checked only between steps.
+    /// passed to Unity unchanged, and cancellation is checked only between steps. When the loop
+    /// ends, the enumerators still stepped are disposed, innermost first, so their finally blocks run.
     /// </summary>
     IEnumerator RunPlan(IEnumerator plan) {
         var clock = Stopwatch.StartNew();
@@ -284,7 +285,7 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
             else if (next is IEnumerator nested) steps.Push(nested);
             else yield return next;
         }
-        (plan as IDisposable)?.Dispose();
+        while (steps.Count > 0) (steps.Pop() as IDisposable)?.Dispose();
         if (cancelSurvey) status = "Survey cancelled.";
         if (terrainCache is { } cache) {
             long lookups = cache.Hits + cache.Misses;
