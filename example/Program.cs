@@ -29,8 +29,8 @@ namespace KerbinHighwaysExample
 
     public static class Session
     {
-        /// <summary>Copies both parts, their GameData and the hosts' add-ons into a fresh game folder and boots it.</summary>
-        public static void Start(string root)
+        /// <summary>Copies both parts, their GameData, the hosts' add-ons and any extra GameData into a fresh game folder and boots it.</summary>
+        public static void Start(string root, string extraGameData = null)
         {
             if (Directory.Exists(root)) Directory.Delete(root, true);
             string repo = AppDomain.CurrentDomain.BaseDirectory;
@@ -42,7 +42,10 @@ namespace KerbinHighwaysExample
             Plugin(bin, "KerbinHighwaysConnected.dll", gameData, "KerbinHighwaysConnected");
             Plugin(bin, "KerbalKonstructs.dll", gameData, "KerbalKonstructs");
             Plugin(bin, "0Harmony.dll", gameData, "000_Harmony");
+            if (extraGameData != null) Copy(extraGameData, gameData);
             GameLoop.Boot(root);
+            // The game shows its main menu for a frame before a save starts, so its add-ons start.
+            GameLoop.Frames(1);
             GameLoop.StartCareer("example");
             GameLoop.Frames(1);
         }

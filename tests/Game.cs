@@ -15,10 +15,14 @@ namespace KerbinHighways.Tests
     {
         static Game instance;
         public readonly List<string> Log = new List<string>();
+        /// <summary>The log lines printed by the start, before any typed command.</summary>
+        public readonly List<string> Started;
         Game()
         {
             Debug.Sink = line => { lock (Log) Log.Add(line); };
-            Session.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game"));
+            // The tests' own GameData (tests/GameData) is laid beside the shipped one.
+            Session.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameData"));
+            Started = new List<string>(Log);
         }
         public static Game Shared => instance ?? (instance = new Game());
 

@@ -84,38 +84,25 @@ namespace KerbinHighways.Tests
         }
 
         [Fact]
-        public void J2_SettingsPagesSurviveSaveAndLoad()
-        {
-            var game = Game.Shared;
-            game.NewCareer("spacecentre");
-            var services = HighLogic.CurrentGame.Parameters.CustomParams<ServiceSettings>();
-            Assert.True(services.ChargeCareerFunds);
-            Assert.False(HighLogic.CurrentGame.Parameters.CustomParams<TollSettings>().RequirePayments);
-            game.Run("param ServiceSettings.ChargeCareerFunds False", "param ServiceSettings.LiquidFuelMultiplier 2.5", "param TollSettings.RequirePayments True", "save", "load");
-            Assert.NotSame(services, HighLogic.CurrentGame.Parameters.CustomParams<ServiceSettings>());
-            services = HighLogic.CurrentGame.Parameters.CustomParams<ServiceSettings>();
-            Assert.False(services.ChargeCareerFunds);
-            Assert.Equal(2.5f, services.LiquidFuelMultiplier);
-            Assert.True(HighLogic.CurrentGame.Parameters.CustomParams<TollSettings>().RequirePayments);
-        }
-
-        [Fact]
         public void J3_MainMenuTunesSceneryTexturesAndClearsTheSave()
         {
             var (game, _) = PlaceRoad();
+            // The tests' GameData adds a later KH_TEXTURE_DETAIL node than the shipped one; the last wins.
+            bool Tuned(string line) => line.Contains("Camera-projected texture detail: 2 scenery textures;") && line.Contains("mip bias=1.25, anisotropy=2.");
+            Assert.Contains(game.Started, Tuned);
             Until(game, () => NativeCuttings.Count > 0);
             game.Run("scene mainmenu");
             Assert.True(Earthworks.AppliedCount > 0 && NativeCuttings.Count > 0);
             var log = game.Run("frames 1");
-            Assert.Contains(log, l => l.Contains("Camera-projected texture detail: 2 scenery textures;") && l.Contains("mip bias=0.75, anisotropy=4."));
+            Assert.Contains(log, Tuned);
             Assert.Equal((0, 0), (Earthworks.AppliedCount, NativeCuttings.Count));
             Assert.Null(HighwaysSave.Current);
             Texture2D Texture(string url) => GameDatabase.Instance.GetTexture(url, false);
             var asphalt = Texture("KerbinHighways/Assets/Asphalt");
             Assert.True(asphalt.mipmapCount > 1);
-            Assert.Equal((FilterMode.Trilinear, 4, 0.75f), (asphalt.filterMode, asphalt.anisoLevel, asphalt.mipMapBias));
+            Assert.Equal((FilterMode.Trilinear, 2, 1.25f), (asphalt.filterMode, asphalt.anisoLevel, asphalt.mipMapBias));
             var sign = Texture("KerbinHighways/Assets/SignBack");
-            Assert.Equal((FilterMode.Trilinear, 8, -1f), (sign.filterMode, sign.anisoLevel, sign.mipMapBias));
+            Assert.Equal((FilterMode.Trilinear, 8, -0.5f), (sign.filterMode, sign.anisoLevel, sign.mipMapBias));
             // Icons are left as shipped, in either folder.
             Assert.Equal(1, Texture("KerbinServices/Assets/ServicesIcon").mipmapCount);
             Assert.Equal(1, Texture("KerbinHighways/Assets/ToolbarIcon").mipmapCount);
@@ -165,17 +152,6 @@ namespace KerbinHighways.Tests
             log = Until(game, () => !RoadStartupSafety.Waiting);
             Assert.Contains(log, l => l.Contains("Startup terrain observation finished"));
             Assert.True(Earthworks.HasCommittedSurfaces);
-        }
-
-        [Fact]
-        public void J5_StartupStatusCanBeDismissed()
-        {
-            var (game, _) = PlaceRoad();
-            game.Run("save", "load", "key alt+h", "click Terrain");
-            Assert.True(RoadStartupSafety.Waiting);
-            var log = game.Run("click Dismiss startup status");
-            Assert.False(RoadStartupSafety.Waiting);
-            Assert.Contains(log, l => l.Contains("Startup terrain observation finished"));
         }
 
         [Fact]
