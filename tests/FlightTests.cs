@@ -151,13 +151,18 @@ namespace KerbinHighways.Tests
         [Fact]
         public void R6_ShapedPiecesGetTheirBentMeshesAndEffectiveDefinitions()
         {
-            Place("D3KinkFixer", "RailwayRailKinkFixer", "D3MStraight");
+            Place("RailwayRailKinkFixer", "D3MStraight", "D3Grade", "D3KinkFixer");
             var kink = Placed("D3KinkFixer__250m");
+            // Snapped onto the 3% grade's end, the kink fixer eases that grade out: its far end
+            // sits half of 3% of 250 m below the line the undeformed piece would follow.
+            game.Run("click Second target", "click Snap this end to another piece…", "pick " + Placed("D3Grade__3pct_up_transition").UUID, "frames 2");
             var carriageway = kink.gameObject.GetComponentsInChildren<MeshFilter>().Single(f => f.name == "Carriageway");
             Assert.Equal("Carriageway_KinkFixer", carriageway.sharedMesh.name);
             var span = Span(kink, carriageway);
             Assert.InRange(span.min, -.01f, .01f);
-            Assert.InRange(span.max, 249.99f, 250.01f);
+            Assert.InRange(span.max, 249.9f, 250.01f);
+            var far = carriageway.sharedMesh.vertices.Select(v => kink.gameObject.transform.InverseTransformPoint(carriageway.transform.TransformPoint(v))).Where(v => v.z > span.max - 0.1f);
+            Assert.All(far, v => Assert.InRange(v.y, -3.85f, -3.75f));
             var effective = Catalogue.Find(kink);
             Assert.Equal(125, effective.EarthGuides.Count);
             Assert.Equal(250, (double)effective.Connectors[1].Position.z, 2);
@@ -171,7 +176,7 @@ namespace KerbinHighways.Tests
             Assert.Equal(50, (double)rails.Max(f => Span(rail, f).max), 1);
 
             // A generated connector between two roads 50 m apart is bent along its joint curve.
-            game.Run("vessel 300 0 0", "frames 5", "type 1 D3MStraight", "click Place selected piece", "frames 5",
+            game.Run("click Library", "vessel 300 0 0", "frames 5", "type 1 D3MStraight", "click Place selected piece", "frames 5",
                 "click Choose another road to connect…", "click D3M Straight · 250 m", "frames 2", "click Preview to End", "frames 2", "click Place connecting road", "frames 5");
             var connector = KerbalKonstructs.API.getStaticInstanceByUUID(HighwaysSave.Current.Roads.Values.Single(JointConnector.Is).Uuid);
             Assert.Equal("Connector", Catalogue.Find(connector).Shape);
