@@ -91,6 +91,8 @@ namespace KerbinHighways.Tests
         public void E3_PlaceSelectedPutsAPieceNearTheVesselInItsOwnGroup()
         {
             Open();
+            // Here the ground falls away ahead of the vessel, under where the piece is placed.
+            game.Run("vessel 4200 0 1800", "frames 5");
             var vessel = FlightGlobals.ActiveVessel;
             var bridge = Place("D3 bridge");
             Assert.Same(bridge, KerbalKonstructs.API.getStaticInstanceByUUID(bridge.UUID));
@@ -104,8 +106,10 @@ namespace KerbinHighways.Tests
             Assert.InRange(offset.magnitude, 19.5f, 21f);
             Assert.InRange(Vector3.Dot(offset, up), -1f, 1f);
             Assert.True(Vector3.Dot(offset.normalized, (Vector3.up - up * up.y).normalized) > .99f);
-            // An elevated piece gets its concrete piers batched under the piece.
-            Assert.NotNull(bridge.gameObject.transform.Find("KHConcretePiers").GetComponent<PierBatch>());
+            // An elevated piece gets concrete columns down to the ground, batched under the piece.
+            var piers = bridge.gameObject.transform.Find("KHConcretePiers");
+            Assert.NotNull(piers.GetComponent<PierBatch>());
+            Assert.InRange(piers.GetComponentsInChildren<MeshFilter>().Where(f => f.name == "KH_PierBatch").Sum(f => f.sharedMesh.vertexCount) / 24, 1, 128);
             Assert.True(Shows("Selected piece") && Shows("D3 Bridge · 60 m"));
             Assert.Equal("Placed D3 Bridge · 60 m. It belongs only to this save.", Status);
         }
