@@ -256,6 +256,12 @@ namespace KerbinHighways.Tests
             game.Run("click Highlight fill meshes (diagnostic)", "frames 1");
             Assert.True(Earthworks.HighlightFill);
             Assert.Equal("on", Control("Highlight fill meshes (diagnostic)").State);
+            // While on, every fill mesh draws with the green diagnostic material; off, with its own.
+            var fills = UnityEngine.Object.FindObjectsOfType<EmbankmentMesh>();
+            Assert.NotEmpty(fills);
+            Assert.All(fills, f => Assert.Equal(new Color(0.35f, 0.85f, 0.10f, 1), f.GetComponent<MeshRenderer>().sharedMaterial.color));
+            game.Run("click Highlight fill meshes (diagnostic)", "frames 1");
+            Assert.All(fills, f => Assert.Same(f.Material, f.GetComponent<MeshRenderer>().sharedMaterial));
         }
 
         [Fact]
