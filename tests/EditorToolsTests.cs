@@ -162,6 +162,9 @@ namespace KerbinHighways.Tests
             game.Run("click Kerbin", "frames 1");
             Assert.Equal("KerbinHighways/Flags/Kerbin", Draft.Flag);
             Assert.Equal("", Get<string>(Editor, "overflow"));
+            // The shipped flag's blue fills the middle of the preview, where the flag is drawn.
+            var preview = Get<Texture2D>(Editor, "preview");
+            Assert.Equal(new Color32(40, 90, 200, 255), preview.GetPixels32()[preview.height / 2 * preview.width + preview.width / 2]);
             // Nothing reached the record before Apply; Reset brings the applied sign back.
             Assert.False(state.FlagMode);
             Assert.Empty(state.SignElements);

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using UnityEngine;
@@ -144,13 +145,39 @@ public class GameDatabase
         return prefab;
     }
 
+    // Decodes the 8-bit, non-interlaced greyscale, RGB and RGBA forms that GameData ships; other forms
+    // (palette, grey with alpha, other depths, interlaced) are not read. Rows are kept bottom first.
     static Texture2D Png(string path, string url)
     {
-        var head = new byte[24];
-        using (var f = File.OpenRead(path)) f.Read(head, 0, 24);
-        int Int(int at) => head[at] << 24 | head[at + 1] << 16 | head[at + 2] << 8 | head[at + 3];
-        var texture = new Texture2D(Math.Max(1, Int(16)), Math.Max(1, Int(20)), TextureFormat.RGBA32, false) { name = url };
-        texture.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), texture.width * texture.height).ToArray());
+        var file = File.ReadAllBytes(path);
+        int Int(int at) => file[at] << 24 | file[at + 1] << 16 | file[at + 2] << 8 | file[at + 3];
+        int width = Int(16), height = Int(20), channels = file[25] == 0 ? 1 : file[25] == 2 ? 3 : file[25] == 6 ? 4 : 0, stride = width * channels;
+        if (file[24] != 8 || channels == 0 || file[28] != 0) throw new NotSupportedException(path + ": only 8-bit non-interlaced grey, RGB and RGBA PNGs are read.");
+        var zlib = new MemoryStream();
+        for (int at = 8; at + 8 <= file.Length; at += Int(at) + 12)
+            if (Encoding.ASCII.GetString(file, at + 4, 4) == "IDAT") zlib.Write(file, at + 8, Int(at));
+        zlib.Position = 2; // past the zlib header; the adler32 after the deflate data is not checked
+        var data = new byte[height * (stride + 1)];
+        using (var inflate = new DeflateStream(zlib, CompressionMode.Decompress))
+            for (int read = 0, n = 1; read < data.Length && n > 0; read += n) n = inflate.Read(data, read, data.Length - read);
+        var pixels = new Color32[width * height];
+        byte[] prior = new byte[stride], row = new byte[stride];
+        for (int y = 0; y < height; y++)
+        {
+            int filter = data[y * (stride + 1)];
+            for (int x = 0; x < stride; x++)
+            {
+                int a = x < channels ? 0 : row[x - channels], b = prior[x], c = x < channels ? 0 : prior[x - channels], p = a + b - c;
+                int pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
+                int predicted = filter == 1 ? a : filter == 2 ? b : filter == 3 ? (a + b) / 2 : filter == 4 ? (pa <= pb && pa <= pc ? a : pb <= pc ? b : c) : 0;
+                row[x] = (byte)(data[y * (stride + 1) + 1 + x] + predicted);
+            }
+            for (int x = 0, s = 0; x < width; x++, s += channels)
+                pixels[(height - 1 - y) * width + x] = channels == 1 ? new Color32(row[s], row[s], row[s], 255) : new Color32(row[s], row[s + 1], row[s + 2], channels == 4 ? row[s + 3] : (byte)255);
+            (prior, row) = (row, prior);
+        }
+        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false) { name = url };
+        texture.SetPixels32(pixels);
         return texture;
     }
 
