@@ -222,7 +222,7 @@ public class PopupDialog
     }
 }
 
-public static class MapView { public static bool MapIsEnabled { get; set; } }
+public static class MapView { public static bool MapIsEnabled { get; } }
 
 namespace KSP.UI
 {
@@ -270,7 +270,7 @@ namespace KSP.UI.Screens
 /// <summary>Stand-in hook: plays the game's part (boot, scenes, saves, toolbar) for the example and the tests.</summary>
 public static class GameLoop
 {
-    public static event Action SceneUnloading, GameLoading;
+    public static event Action GameLoading;
     static readonly List<Assembly> plugins = new List<Assembly>();
     static List<Type> types = new List<Type>();
     static readonly HashSet<Type> createdOnce = new HashSet<Type>();
@@ -324,7 +324,6 @@ public static class GameLoop
     static void Switch(GameScenes scene, Game next)
     {
         if (next == null) StoreScenarios();
-        SceneUnloading?.Invoke();
         if (ApplicationLauncher.Ready) { GameEvents.onGUIApplicationLauncherDestroyed.Fire(); ApplicationLauncher.Ready = false; }
         ApplicationLauncher.Instance.buttons.Clear();
         EngineLoop.UnloadScene();

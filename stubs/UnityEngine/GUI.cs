@@ -21,17 +21,16 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
-        static readonly HashSet<int> buttons = new HashSet<int>();
-        public static Vector3 mousePosition { get; private set; }
+        // No mouse is simulated (the example picks statics through KK's click events): it rests at the origin, no button down.
+        public static Vector3 mousePosition { get; }
         public static bool GetKey(KeyCode key) => keys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => keys.Contains(key);
-        public static bool GetMouseButton(int button) => buttons.Contains(button);
-        public static bool GetMouseButtonDown(int button) => buttons.Contains(button);
-        public static bool GetMouseButtonUp(int button) => buttons.Contains(button);
-        // Stand-in hooks: a key held, or a click (down, held and up) at a screen point, for the next frame.
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
+        // Stand-in hook: keys held for the next frame.
         public static void HoldForOneFrame(params KeyCode[] held) { keys.UnionWith(held); }
-        public static void ClickForOneFrame(Vector3 position, int button) { mousePosition = position; buttons.Add(button); }
-        internal static void EndFrame() { keys.Clear(); buttons.Clear(); }
+        internal static void EndFrame() => keys.Clear();
     }
 
     public class Event

@@ -245,7 +245,6 @@ namespace UnityEngine
     {
         Color32[] pixels;
         public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) => Resize(width, height, format, mipChain);
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
         {
@@ -256,7 +255,7 @@ namespace UnityEngine
         }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public void Compress(bool highQuality) => format = pixels.Any(p => p.a < 255) ? TextureFormat.DXT5 : TextureFormat.DXT1;
         public void ReadPixels(Rect source, int destX, int destY)
         {
