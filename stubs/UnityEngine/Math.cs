@@ -78,7 +78,7 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException("Invalid Vector4 index!"); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
+        public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException("A Vector4 has components 0 to 3."); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException("A Vector4 has components 0 to 3."); } }
         public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0);
@@ -175,7 +175,7 @@ namespace UnityEngine
         {
             0 => new Vector4(m00, m10, m20, m30), 1 => new Vector4(m01, m11, m21, m31),
             2 => new Vector4(m02, m12, m22, m32), 3 => new Vector4(m03, m13, m23, m33),
-            _ => throw new IndexOutOfRangeException("Invalid column index!")
+            _ => throw new IndexOutOfRangeException("A Matrix4x4 has columns 0 to 3.")
         };
         public void SetColumn(int i, Vector4 c)
         {
@@ -185,7 +185,7 @@ namespace UnityEngine
                 case 1: m01 = c.x; m11 = c.y; m21 = c.z; m31 = c.w; break;
                 case 2: m02 = c.x; m12 = c.y; m22 = c.z; m32 = c.w; break;
                 case 3: m03 = c.x; m13 = c.y; m23 = c.z; m33 = c.w; break;
-                default: throw new IndexOutOfRangeException("Invalid column index!");
+                default: throw new IndexOutOfRangeException("A Matrix4x4 has columns 0 to 3.");
             }
         }
         Vector4 GetRowDirect(int i) => i switch
@@ -235,24 +235,24 @@ namespace UnityEngine
 
     public struct Bounds : IEquatable<Bounds>
     {
-        Vector3 m_Center, m_Extents;
-        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
-        public Vector3 center => m_Center;
-        public Vector3 extents => m_Extents;
-        public Vector3 min => m_Center - m_Extents;
-        public Vector3 max => m_Center + m_Extents;
-        public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
+        Vector3 middle, half;
+        public Bounds(Vector3 center, Vector3 size) { middle = center; half = size * 0.5f; }
+        public Vector3 center => middle;
+        public Vector3 extents => half;
+        public Vector3 min => middle - half;
+        public Vector3 max => middle + half;
+        public void SetMinMax(Vector3 min, Vector3 max) { half = (max - min) * 0.5f; middle = min + half; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Expand(float amount) { amount *= 0.5f; m_Extents += new Vector3(amount, amount, amount); }
+        public void Expand(float amount) { amount *= 0.5f; half += new Vector3(amount, amount, amount); }
         public bool Intersects(Bounds b) { Vector3 a0 = min, a1 = max, b0 = b.min, b1 = b.max; return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
+        public bool Equals(Bounds o) => middle.Equals(o.middle) && half.Equals(o.half);
         public override bool Equals(object o) => o is Bounds b && Equals(b);
-        public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
-        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
+        public override int GetHashCode() => middle.GetHashCode() ^ (half.GetHashCode() << 2);
+        public override string ToString() => $"box from {min} to {max}";
     }
 
     public struct Rect : IEquatable<Rect>
@@ -301,11 +301,11 @@ namespace UnityEngine
 
     public struct Ray
     {
-        Vector3 m_Origin, m_Direction;
-        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        public Vector3 origin => m_Origin;
-        public Vector3 direction => m_Direction;
-        public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
+        Vector3 start, heading;
+        public Ray(Vector3 origin, Vector3 direction) { start = origin; heading = direction.normalized; }
+        public Vector3 origin => start;
+        public Vector3 direction => heading;
+        public override string ToString() => $"ray from {start} towards {heading}";
     }
 
     public struct RaycastHit
