@@ -270,7 +270,7 @@ namespace UnityEngine
         public bool Equals(Rect o) => this == o;
         public override bool Equals(object o) => o is Rect r && this == r;
         public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{2:F2} by {3:F2} at ({0:F2}, {1:F2})", x, y, width, height);
     }
 
     public struct Color : IEquatable<Color>
@@ -289,14 +289,14 @@ namespace UnityEngine
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => ((Vector4)this).GetHashCode();
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "colour {0:F3} {1:F3} {2:F3} alpha {3:F3}", r, g, b, a);
     }
 
     public struct Color32
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
+        public override string ToString() => $"colour {r} {g} {b} alpha {a}";
     }
 
     public struct Ray
