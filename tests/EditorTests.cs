@@ -303,6 +303,7 @@ namespace KerbinHighways.Tests
             Open();
             var straight = Place("S2 straight");
             var bridge = Place("S2 bridge");
+            int exceptions = Debug.ExceptionCount;
             game.Run("click Placed", "frames 1");
             Assert.True(Shows("2 loaded pieces") && Shows("S2 Straight · 250 m"));
             game.Run("type 1 bridge", "frames 1");
@@ -311,6 +312,8 @@ namespace KerbinHighways.Tests
             Assert.Single(rows);
             game.Run("type 1 ", "click S2 Straight · 250 m", "frames 1");
             Assert.Same(straight, Selected);
+            // Each repaint drew only the rows that its layout pass had laid out.
+            Assert.Equal(exceptions, Debug.ExceptionCount);
             game.Run("click Choose another road to connect…", "click S2 Bridge · 20 m", "frames 1");
             Assert.Same(bridge, Get<StaticInstance>("jointTarget"));
             Assert.True(Shows("Target: S2 Bridge · 20 m") && Shows("Preview to Start"));

@@ -163,7 +163,9 @@ internal static class EditorList
         GUILayout.EndHorizontal();
         if (waiting && GUILayout.Button("Cancel snapping"))
             waitingForTarget.SetValue(editor, false);
-        if (Event.current.type == EventType.Repaint)
+        // The rows and their visible range change only in the layout pass, so the events after it
+        // draw the same controls that it laid out.
+        if (Event.current.type == EventType.Layout)
         {
             // The road count catches adding or removing roads without waiting for the refresh interval.
             var roads = (IDictionary)roadsField.GetValue(Current());
@@ -186,7 +188,7 @@ internal static class EditorList
         scroll.SetValue(editor, sidebarScroll);
         // The rows outside the view are replaced by two spacers of the right height, which keeps both the
         // scrollbar and the clicks on the visible rows right. At a fixed pitch this is two divisions.
-        if (Event.current.type == EventType.Repaint)
+        if (Event.current.type == EventType.Layout)
         {
             var viewHeight = Math.Max(200, (float)contentHeight.GetValue(editor));
             // With a pitch of 44, a scroll of 440 and a view of 400: first = 440/44 - 2 = 8 and

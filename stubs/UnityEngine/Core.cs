@@ -385,8 +385,13 @@ namespace UnityEngine
                     if (!co.done && !b.destroyed && (co.waitFor != null ? co.waitFor.done : co.resumeAt < Time.time - 1e-4f)) { co.waitFor = null; Step(co); }
             foreach (var b in list) if (Live(b) && b.started) Call(b, "LateUpdate");
             Camera.PreCullAll();
-            GUIFrame.Begin();
-            foreach (var b in behaviours.ToArray()) if (Live(b)) Call(b, "OnGUI");
+            // Like the engine, every GUI event is preceded by a layout pass; queued input comes as its own event before the repaint.
+            var passes = GUIFrame.InputQueued ? new[] { EventType.Layout, EventType.KeyDown, EventType.Layout, EventType.Repaint } : new[] { EventType.Layout, EventType.Repaint };
+            foreach (var pass in passes)
+            {
+                GUIFrame.Begin(pass);
+                foreach (var b in behaviours.ToArray()) if (Live(b)) Call(b, "OnGUI");
+            }
             GUIFrame.End();
             Input.EndFrame();
             FlushDestroyed();

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: immediate-mode GUI (GUI, GUILayout, styles, events), Input and Screen.
-// Nothing is drawn: each GUI frame records what every window drew, and the example's queued presses
-// and typed text are handed back to the matching controls in the next frame.
+// Nothing is drawn: each frame runs every OnGUI in passes as the engine does (a layout before each event, the
+// queued presses and typed text as one key event), records what every window drew in the repaint, and refuses a
+// repaint that draws more controls than its layout pass.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +9,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, ScrollWheel = 6, Repaint = 7, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
     public enum KeyCode { H = 104, J = 106, RightAlt = 307, LeftAlt = 308 }
     public enum TextAnchor { MiddleLeft = 3 }
 
@@ -191,15 +192,24 @@ namespace UnityEngine
         static readonly List<string> presses = new List<string>();
         static readonly Dictionary<int, string> typed = new Dictionary<int, string>();
         static int fields;
+        // The control count of each window in the layout pass before a repaint.
+        static List<int> laidOut = new List<int>();
         internal static float y;
+        internal static bool InputQueued => GUIRecord.presses.Count > 0 || GUIRecord.typed.Count > 0;
 
-        internal static void Begin()
+        // One pass over every OnGUI: a layout, the queued input as one key event, or the repaint that is recorded.
+        internal static void Begin(EventType type)
         {
+            laidOut = type == EventType.Repaint ? windows.Select(w => w.Controls.Count).ToList() : new List<int>();
             windows = new List<GUIRecord.Window>(); current = null; fields = 0; y = 0;
-            presses.Clear(); presses.AddRange(GUIRecord.presses); GUIRecord.presses.Clear();
-            typed.Clear(); foreach (var t in GUIRecord.typed) typed[t.Key] = t.Value; GUIRecord.typed.Clear();
+            presses.Clear(); typed.Clear();
+            if (type == EventType.KeyDown)
+            {
+                presses.AddRange(GUIRecord.presses); GUIRecord.presses.Clear();
+                foreach (var t in GUIRecord.typed) typed[t.Key] = t.Value; GUIRecord.typed.Clear();
+            }
             var m = Input.mousePosition;
-            Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(m.x, Screen.height - m.y) };
+            Event.current = new Event { type = type, mousePosition = new Vector2(m.x, Screen.height - m.y) };
         }
 
         internal static void End() { GUIRecord.Windows = windows; presses.Clear(); typed.Clear(); }
@@ -215,6 +225,10 @@ namespace UnityEngine
         {
             if (current == null && (current = windows.FirstOrDefault(w => w.Title == "(no window)")) == null)
                 windows.Add(current = new GUIRecord.Window { Title = "(no window)" });
+            // As in the engine, a repaint may not draw more controls than its layout pass made room for.
+            int window = windows.IndexOf(current);
+            if (Event.current.type == EventType.Repaint && window < laidOut.Count && current.Controls.Count >= laidOut[window])
+                throw new ArgumentException("Control " + (current.Controls.Count + 1) + " of window '" + current.Title + "' was drawn in the repaint but not in its layout pass, which had " + laidOut[window] + ".");
             current.Controls.Add(new GUIRecord.Control { Kind = kind, Text = text ?? "", State = state });
             if (current.Title == "(no window)") current = null;
             y += 24;
