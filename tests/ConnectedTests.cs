@@ -2,6 +2,7 @@
 // example's commands and the space-centre window's toolbar button.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -124,6 +125,10 @@ namespace KerbinHighways.Tests
             Assert.Contains(log, l => l.StartsWith("[ERR] [KerbinHighwaysConnected] KerbinHighwaysConnected.FitFailure"));
             Assert.Contains("The road would loop back on itself near", Window);
             Assert.Equal("", Control("Survey route").State);
+            // A road passing over itself 40 m higher still counts as crossing itself.
+            const double R = 600000;
+            var overpass = new List<Vector3d> { new Vector3d(-200, R, 0), new Vector3d(200, R, 0), new Vector3d(200, R + 40, 400), new Vector3d(0, R + 40, 400), new Vector3d(0, R + 40, -200) };
+            Assert.NotNull(SelfCrossing.Find(overpass, 14));
         }
 
         [Fact]

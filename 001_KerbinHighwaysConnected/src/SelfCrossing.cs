@@ -53,12 +53,15 @@ namespace KerbinHighwaysConnected
                 total += length;
             }
 
-            // Samples are kept in cells twice the clearance wide.
+            // Samples are kept in cells twice the clearance wide, by their direction from the
+            // centre taken at the first sample's radius, so a height difference alone never puts
+            // two samples in cells that are not neighbours.
             double cell = System.Math.Max(clearance, Step) * 2.0;
+            double radius = pts[0].magnitude;
             (long, long, long) Key(Vector3d v)
-                => ((long)System.Math.Floor(v.x / cell),
-                    (long)System.Math.Floor(v.y / cell),
-                    (long)System.Math.Floor(v.z / cell));
+                => ((long)System.Math.Floor(v.normalized.x * radius / cell),
+                    (long)System.Math.Floor(v.normalized.y * radius / cell),
+                    (long)System.Math.Floor(v.normalized.z * radius / cell));
 
             var grid = new Dictionary<(long, long, long), List<int>>();
 
