@@ -39,6 +39,8 @@ internal static class EmbankmentCollider
     /// </summary>
     private static readonly Queue<Component> queue = new();
     private static readonly List<Component> fills = new();
+    /// <summary>The components already counted in Kept, so a re-scan does not count them again.</summary>
+    private static readonly HashSet<Component> kept = new();
     internal static int Trimmed, Kept, Hidden;
     /// <summary>
     /// The value of Trimmed at the last log line. A drained queue logs only when something new has
@@ -223,8 +225,8 @@ internal static class EmbankmentCollider
             reported = true;
         }
         // Reached when the layout is not recognised, when the top faces are not an int array, or
-        // when Trim threw.
-        Kept++;
+        // when Trim threw. Each component is counted once.
+        if (kept.Add(owner)) Kept++;
     }
 }
 
