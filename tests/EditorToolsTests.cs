@@ -140,6 +140,9 @@ namespace KerbinHighways.Tests
             var repainted = (Texture2D)face.sharedMaterial.mainTexture;
             Assert.NotSame(painted, repainted);
             Assert.Contains(green, repainted.GetPixels32());
+            // A full-height board draws the symbol that its layout stands for.
+            SignExpansion.Elements(new RoadState { SignKind = "Facility", Layout = "Combined services" }, new List<string>(), out var drawn);
+            Assert.Contains(drawn, e => e.Kind == "Symbol" && e.Text == "Information");
         }
 
         [Fact]

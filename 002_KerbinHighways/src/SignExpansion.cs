@@ -175,10 +175,13 @@ namespace KerbinHighways
             }
             else
             {
-                // Full-height boards stack the destination text, a large symbol named after the
-                // layout, the distance and the supplement from top to bottom.
+                // Full-height boards stack the destination text, a large symbol, the distance and
+                // the supplement from top to bottom. A lane layout's symbol is named after it; the
+                // other layouts take the symbol a wide board gives them.
+                string symbol = s.SignKind == "LaneInfo" ? s.Layout : s.SignKind == "Facility" ? (s.Layout == "Combined services" ? "Information" : s.Layout) :
+                    s.Layout == "Emergency telephone" ? "Telephone" : s.Layout == "Emergency refuge" ? "Refuge" : s.Layout == "Exit chevron board" ? "Exit chevrons" : "Motorway";
                 list.Add(SignDesign.Text(s.Destinations, 65, 60, 890, 0.62f));
-                list.Add(SignDesign.Symbol(s.Layout, 130, 300, 764, 650));
+                list.Add(SignDesign.Symbol(symbol, 130, 300, 764, 650));
                 list.Add(SignDesign.Text(s.Distance, 65, 1030, 890, 0.8f, "Text", "Centre"));
                 list.Add(SignDesign.Text(s.Supplement, 65, 1160, 890, 0.4f, "Text", "Centre"));
             }
