@@ -153,6 +153,9 @@ namespace KerbinHighways
             // With nothing changed and no hard reset, Begin only reports the reuse count and
             // returns. No coroutine starts and IsBuilding stays false.
             if (update.Empty && !hardReset) { Status = "Earthworks unchanged; reused " + update.Reused + " road pieces."; return; }
+            // With every road removed there is nothing to build, so the removed roads' surfaces,
+            // colliders and cuttings go now, as a hard reset drops them.
+            if (update.Sources.Count == 0 && !hardReset) { Clear(); NativeCuttings.Clear(); }
             IsBuilding = true;
             Status = "Updating " + update.Changed.Count + " road pieces; reusing " + update.Reused + " unchanged pieces…";
             // ResetOnly is chosen when there are no sources, because Build reads the first source
