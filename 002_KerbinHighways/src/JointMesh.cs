@@ -46,6 +46,7 @@ namespace KerbinHighways
             internal MeshFilter Filter;
             internal MeshCollider Collider;
             internal Mesh Original;
+            internal Mesh OriginalCollision;
             internal Mesh Owned;
         }
 
@@ -77,7 +78,7 @@ namespace KerbinHighways
                     bent.RecalculateNormals(); bent.RecalculateTangents(); bent.RecalculateBounds();
                     var collider = filter.GetComponent<MeshCollider>();
                     var part = new Part { Filter = filter, Collider = collider,
-                                          Original = original, Owned = bent };
+                                          Original = original, OriginalCollision = collider != null ? collider.sharedMesh : null, Owned = bent };
                     parts.Add(part);
                     filter.sharedMesh = bent;
                     if (collider != null)
@@ -269,7 +270,7 @@ namespace KerbinHighways
                 if (part.Filter != null && part.Filter.sharedMesh == part.Owned)
                     part.Filter.sharedMesh = part.Original;
                 if (part.Collider != null && part.Collider.sharedMesh == part.Owned)
-                    part.Collider.sharedMesh = part.Original;
+                    part.Collider.sharedMesh = part.OriginalCollision;
                 // The bent meshes were created here and are referenced nowhere else once restored,
                 // so they are destroyed.
                 if (part.Owned != null) Destroy(part.Owned);
