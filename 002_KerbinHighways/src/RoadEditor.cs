@@ -1389,7 +1389,7 @@ namespace KerbinHighways
             {
                 changed |= TextField("Text (fixed size)", ref current.Text, true);
                 string key = "LetterSize" + signElement;
-                GUILayout.Label("Letter size (0.25–3)");
+                GUILayout.Label("Letter size (0.25–4)");
                 // The cache is refreshed from the element unless this field is focused, so typing
                 // "0." is not reset to the stored number mid-edit.
                 if (!signInputs.ContainsKey(key) || GUI.GetNameOfFocusedControl() != key) signInputs[key] = Numbers.S(current.Size);
