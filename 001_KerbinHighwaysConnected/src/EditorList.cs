@@ -1,9 +1,9 @@
 /*
  * Replaces the road editor's sidebar. Bind resolves, by reflection, the editor's fields and
  * methods and the save, catalogue and filter members in the Highways assembly, and it must run
- * before Draw. Draw is handed the editor object. On Repaint events it rebuilds the static row
+ * before Draw. Draw is handed the editor object. On Layout events it rebuilds the static row
  * cache through Refresh when the query, the road count or the timer changes, and it works out
- * which rows are in view. Other events reuse the rows and range from the last repaint, so a click
+ * which rows are in view. Other events reuse the rows and range from the last layout, so a click
  * is matched against the rows that were drawn. Clicking a row joins, snaps or selects through the
  * editor's own methods.
  */
@@ -42,15 +42,15 @@ internal static class EditorList
     private static readonly List<Row> rows = new();
     private static string cachedSearch;
     /// <summary>
-    /// Starts at -1, which no road count can equal, so the first repaint always refreshes.
+    /// Starts at -1, which no road count can equal, so the first layout always refreshes.
     /// </summary>
     private static int cachedRoads = -1;
     private static float nextRefresh;
     private static GUIStyle style;
     private static GUISkin styleSkin;
     /// <summary>
-    /// Index range of the rows that are laid out. It is set only on Repaint and reused by the
-    /// events in between.
+    /// Index range of the rows that are laid out. It is set only on Layout and reused by the
+    /// events that follow.
     /// </summary>
     private static int first, last;
 
