@@ -114,6 +114,12 @@ namespace KerbinHighways
 
             int height = SignDesign.Height(s);
 
+            // Facility signs use their own layout's symbol, with Combined services drawn as
+            // Information. Emergency layouts use Telephone or Refuge, and all other highway
+            // and lane layouts use Motorway on a wide board.
+            string symbol = s.SignKind == "Facility" ? (s.Layout == "Combined services" ? "Information" : s.Layout) :
+                s.Layout == "Emergency telephone" ? "Telephone" : s.Layout == "Emergency refuge" ? "Refuge" : "Motorway";
+
             // Wide boards put a symbol square on the left, destination and distance to its right,
             // facility symbols in a row, and the supplement at the foot.
             if (height == 640)
@@ -124,12 +130,6 @@ namespace KerbinHighways
                     list.Add(SignDesign.Text(s.Supplement, 65, 515, 890, .5f, "Text", "Centre"));
                     return true;
                 }
-
-                // Facility signs use their own layout's symbol, with Combined services drawn as
-                // Information. Emergency layouts use Telephone or Refuge, and all other highway
-                // and lane layouts use Motorway.
-                string symbol = s.SignKind == "Facility" ? (s.Layout == "Combined services" ? "Information" : s.Layout) :
-                    s.Layout == "Emergency telephone" ? "Telephone" : s.Layout == "Emergency refuge" ? "Refuge" : "Motorway";
 
                 list.Add(SignDesign.Symbol(symbol, 65, 65, 235, 235));
 
@@ -176,12 +176,10 @@ namespace KerbinHighways
             else
             {
                 // Full-height boards stack the destination text, a large symbol, the distance and
-                // the supplement from top to bottom. A lane layout's symbol is named after it; the
-                // other layouts take the symbol a wide board gives them.
-                string symbol = s.SignKind == "LaneInfo" ? s.Layout : s.SignKind == "Facility" ? (s.Layout == "Combined services" ? "Information" : s.Layout) :
-                    s.Layout == "Emergency telephone" ? "Telephone" : s.Layout == "Emergency refuge" ? "Refuge" : s.Layout == "Exit chevron board" ? "Exit chevrons" : "Motorway";
+                // the supplement from top to bottom. A lane layout's symbol is named after it, the
+                // chevron board draws its chevrons, and the other layouts take the symbol above.
                 list.Add(SignDesign.Text(s.Destinations, 65, 60, 890, 0.62f));
-                list.Add(SignDesign.Symbol(symbol, 130, 300, 764, 650));
+                list.Add(SignDesign.Symbol(s.SignKind == "LaneInfo" ? s.Layout : s.Layout == "Exit chevron board" ? "Exit chevrons" : symbol, 130, 300, 764, 650));
                 list.Add(SignDesign.Text(s.Distance, 65, 1030, 890, 0.8f, "Text", "Centre"));
                 list.Add(SignDesign.Text(s.Supplement, 65, 1160, 890, 0.4f, "Text", "Centre"));
             }
