@@ -59,9 +59,12 @@ namespace KerbinHighwaysConnected
             double cell = System.Math.Max(clearance, Step) * 2.0;
             double radius = pts[0].magnitude;
             (long, long, long) Key(Vector3d v)
-                => ((long)System.Math.Floor(v.normalized.x * radius / cell),
-                    (long)System.Math.Floor(v.normalized.y * radius / cell),
-                    (long)System.Math.Floor(v.normalized.z * radius / cell));
+            {
+                var onSphere = v.normalized * (radius / cell);
+                return ((long)System.Math.Floor(onSphere.x),
+                    (long)System.Math.Floor(onSphere.y),
+                    (long)System.Math.Floor(onSphere.z));
+            }
 
             var grid = new Dictionary<(long, long, long), List<int>>();
 
