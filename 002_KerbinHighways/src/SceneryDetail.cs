@@ -200,8 +200,7 @@ namespace KerbinHighways
             // A one-source group has reached its floor. Material-only detail is
             // less valuable than avoiding an unnecessary display-mesh duplicate.
             if (!reducedMesh && combine.Count < 2) { group.Unavailable = true; Release(group); return; }
-            Mesh mergedMesh = new Mesh { name = "KH distant scenery batch" };
-            Mesh merged = mergedMesh;
+            Mesh merged = new Mesh { name = "KH distant scenery batch" };
             // Set before CombineMeshes so a failure still lets Release destroy the new mesh.
             group.Owned = merged;
             merged.CombineMeshes(combine.ToArray(), true, true);

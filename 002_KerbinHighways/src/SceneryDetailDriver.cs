@@ -56,8 +56,7 @@ namespace KerbinHighways
             // exceeded, sources are cached as unreduced.
             long bytes = result.Vertices.Length * 64L + result.Triangles.Length * 4L;
             if (reducedBytes + bytes > 32L << 20) { meshes.Add(source, source); return source; }
-            Mesh sourceReduced = new Mesh { name = "KH reduced " + source.name };
-            Mesh destination = sourceReduced;
+            Mesh destination = new Mesh { name = "KH reduced " + source.name };
             destination.vertices = result.Vertices; destination.normals = result.Normals; destination.uv = result.UV;
             destination.tangents = result.Tangents; destination.colors = result.Colours; destination.triangles = result.Triangles;
             destination.RecalculateBounds();
