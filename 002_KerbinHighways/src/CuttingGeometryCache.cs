@@ -112,7 +112,7 @@ namespace KerbinHighways
         // Includes vertices and the exact terrain dependencies that can affect
         // output.
         internal static string Key(CuttingRefinement.Input input, EarthworkField field)
-        { EarthworkRegion unused; return Key(input, field, out unused); }
+        { return Key(input, field, out _); }
         /// <summary>
         /// Hashes the mesh input together with the earthwork segments overlapping the mesh's
         /// bounds, so a change to either yields a different key; region receives those bounds
