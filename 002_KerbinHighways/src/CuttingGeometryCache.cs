@@ -368,18 +368,18 @@ namespace KerbinHighways
         private static Vector3[] V3(BinaryReader r) { var v = new Vector3[Count(r, 2000000)]; for (int i = 0; i < v.Length; i++) v[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); return v; }
         private static Vector4[] V4(BinaryReader r) { var v = new Vector4[Count(r, 2000000)]; for (int i = 0; i < v.Length; i++) v[i] = new Vector4(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); return v; }
         private static Vector2[] V2(BinaryReader r) { var v = new Vector2[Count(r, 2000000)]; for (int i = 0; i < v.Length; i++) v[i] = new Vector2(r.ReadSingle(), r.ReadSingle()); return v; }
-        private static Color[] C(BinaryReader r) { var v = new Color[Count(r, 2000000)]; for (int i = 0; i < v.Length; i++) v[i] = new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); return v; }
+        private static Color[] Colours(BinaryReader r) { var v = new Color[Count(r, 2000000)]; for (int i = 0; i < v.Length; i++) v[i] = new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); return v; }
         /// <summary>
         /// Index arrays allow up to 12,000,000 entries, vertex arrays 2,000,000.
         /// </summary>
-        private static int[] I(BinaryReader r) { var v = new int[Count(r, 12000000)]; for (int i = 0; i < v.Length; i++) v[i] = r.ReadInt32(); return v; }
+        private static int[] Ints(BinaryReader r) { var v = new int[Count(r, 12000000)]; for (int i = 0; i < v.Length; i++) v[i] = r.ReadInt32(); return v; }
         private static CuttingRefinement.Output Read(BinaryReader r)
         {
             // Exactly four UV arrays are read, in stored order.
-            if (!r.ReadBoolean()) return null; var value = new CuttingRefinement.Output { Lowered = r.ReadInt32(), Vertices = V3(r), Normals = V3(r), Tangents = V4(r), Colours = C(r), UV = new[] { V2(r), V2(r), V2(r), V2(r) }, Triangles = I(r) };
+            if (!r.ReadBoolean()) return null; var value = new CuttingRefinement.Output { Lowered = r.ReadInt32(), Vertices = V3(r), Normals = V3(r), Tangents = V4(r), Colours = Colours(r), UV = new[] { V2(r), V2(r), V2(r), V2(r) }, Triangles = Ints(r) };
             // The flag marks natural triangles shared with the full triangle list.
-            if (r.ReadBoolean()) value.NaturalTriangles = value.Triangles; else value.NaturalTriangles = I(r);
-            value.ConcreteTriangles = I(r); var vertexCount = value.Vertices.Length;
+            if (r.ReadBoolean()) value.NaturalTriangles = value.Triangles; else value.NaturalTriangles = Ints(r);
+            value.ConcreteTriangles = Ints(r); var vertexCount = value.Vertices.Length;
             // Per-vertex arrays must match the vertex count, indices must be in range, triangles
             // must be a multiple of 3, and natural plus concrete must equal all triangles, so a
             // shared natural list requires an empty concrete list.
