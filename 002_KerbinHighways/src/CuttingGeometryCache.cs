@@ -308,7 +308,7 @@ namespace KerbinHighways
                 Write w; lock (gate) { if (writes.Count == 0) { if (--activeWriters == 0) writing = false; return; } w = writes.Dequeue(); }
                 // A private sibling temp file keeps readers from seeing a
                 // partially written file.
-                string publicationTemporary = null;
+                string temporaryPath = null;
                 try {
                     Directory.CreateDirectory(directory);
                     var path = Path.Combine(directory, w.Key + ".khc");
@@ -323,8 +323,8 @@ namespace KerbinHighways
                         if (m.Length > EntryLimit) continue;
                         // A unique name per attempt also keeps two writers of the same key from
                         // sharing a temp file.
-                        publicationTemporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-                        using (var f = File.Create(publicationTemporary)) using (var h = new BinaryWriter(f)) {
+                        temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                        using (var f = File.Create(temporaryPath)) using (var h = new BinaryWriter(f)) {
                             // Header order matches what TryGet reads: magic, key, uncompressed
                             // length, digest.
                             h.Write(Magic); h.Write(w.Key); h.Write((int)m.Length);
@@ -335,15 +335,15 @@ namespace KerbinHighways
                         }
                         // Without replacement, a file published first by
                         // another writer is kept.
-                        if (w.Replace && File.Exists(path)) { File.Replace(publicationTemporary, path, null); publicationTemporary = null; }
-                        else { try { File.Move(publicationTemporary, path); publicationTemporary = null; } catch (IOException) { if (!File.Exists(path)) throw; } }
+                        if (w.Replace && File.Exists(path)) { File.Replace(temporaryPath, path, null); temporaryPath = null; }
+                        else { try { File.Move(temporaryPath, path); temporaryPath = null; } catch (IOException) { if (!File.Exists(path)) throw; } }
                     }
                     // Trim deletes files oldest by write time until the total is within DiskLimit
                     // and at most 2048 files remain; 2050 small files lose their two oldest.
                     if (Interlocked.Increment(ref written) % 32 == 1) { var files = new DirectoryInfo(directory).GetFiles("*.khc").OrderBy(f => f.LastWriteTimeUtc).ToArray(); var total = files.Sum(f => f.Length); var count = files.Length; foreach (var f in files) { if (total <= DiskLimit && count <= 2048) break; total -= f.Length; count--; f.Delete(); } }
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Interlocked.Increment(ref Invalid); }
-                finally { if (publicationTemporary != null) try { File.Delete(publicationTemporary); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                finally { if (temporaryPath != null) try { File.Delete(temporaryPath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                     // Runs for every dequeued write, so blocked Stores are woken whether the write
                     // succeeded, was skipped or failed.
                     lock (gate) { pendingBytes -= w.Bytes; Monitor.PulseAll(gate); } }
