@@ -398,7 +398,7 @@ namespace KerbinHighways
             };
             // Each vertex's clearance is the longest edge of any triangle using it, capped at
             // EdgeLength (4), and is passed to field.Height.
-            var lowered = new bool[count]; var clamped = new bool[count]; var clearance = new double[count];
+            var lowered = new bool[count]; var onConcrete = new bool[count]; var clearance = new double[count];
             progress?.Invoke("measuring triangle clearance (" + (indices.Count / 3) + " triangles)");
             for (int i = 0; i < indices.Count; i += 3)
             {
@@ -424,7 +424,7 @@ namespace KerbinHighways
                 // Taking the minimum with the original height means the field can only lower
                 // terrain, never raise it.
                 double height = Math.Min(original,
-                    field.Height(direction * input.Radius, original, out clamped[i], clearance[i]));
+                    field.Height(direction * input.Radius, original, out onConcrete[i], clearance[i]));
                 lowered[i] = original - height > 0.001;
                 if (lowered[i]) result.Lowered++;
                 var surface = direction * height - input.Origin;
@@ -452,17 +452,17 @@ namespace KerbinHighways
                     (Vector3d)result.Vertices[c] - result.Vertices[a]);
                 normals[a] += normal; normals[b] += normal; normals[c] += normal;
                 if (lowered[a] || lowered[b] || lowered[c]) edited[a] = edited[b] = edited[c] = true;
-                bool smooth = false;
-                // For triangles touching a clamped vertex, the field is sampled at the centroid,
+                bool concreteFace = false;
+                // For triangles touching a concrete vertex, the field is sampled at the centroid,
                 // and its flag sends the triangle to the concrete list. All other triangles go to
                 // the natural list.
-                if (clamped[a] || clamped[b] || clamped[c])
+                if (onConcrete[a] || onConcrete[b] || onConcrete[c])
                 {
                     var centroid = (vertices[a].Point + vertices[b].Point + vertices[c].Point) / 3d;
                     field.Height(centroid.normalized * input.Radius, centroid.magnitude,
-                        out smooth, Math.Max(clearance[a], Math.Max(clearance[b], clearance[c])));
+                        out concreteFace, Math.Max(clearance[a], Math.Max(clearance[b], clearance[c])));
                 }
-                if (splitConcrete) (smooth ? concrete : natural).AddRange(new[] { a, b, c });
+                if (splitConcrete) (concreteFace ? concrete : natural).AddRange(new[] { a, b, c });
             }
             // Normals are recomputed only for vertices of triangles that touch a lowered vertex.
             // Every tangent is re-orthogonalised against the final normal, keeping its w
