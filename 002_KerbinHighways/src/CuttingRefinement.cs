@@ -234,7 +234,7 @@ namespace KerbinHighways
                     axis) / Math.Max(0.01, candidate.LengthSquared)));
                 // The pad grows with height separation, capped at 500. A road 10 wide with
                 // separation 20 gives a pad of 10 + 40 + 4 + 2 = 56.
-                double pad = candidate.Width + 2d * Math.Min(500d, separation) + 4d + 2d;
+                double pad = candidate.Width + EarthProfile.CutSpread * Math.Min(EarthProfile.MaximumCut, separation) + EdgeLength + 2d;
                 if ((center - road.A - axis * t).sqrMagnitude > (pad + radius) * (pad + radius))
                     continue;
                 if (result == null) result = new List<Candidate>();
@@ -371,7 +371,7 @@ namespace KerbinHighways
             {
                 // A per-axis box test on the segment endpoints, padded by road width plus a fixed
                 // margin, drops field results that lie clear of the patch bounds.
-                double pad = Math.Max(road.Width, road.EndWidth) + 1002d + 4d;
+                double pad = Math.Max(road.Width, road.EndWidth) + EarthProfile.MaximumInfluence + EdgeLength;
                 if (Math.Min(road.A.x, road.B.x) - pad > max.x || Math.Max(road.A.x, road.B.x) + pad < min.x ||
                     Math.Min(road.A.y, road.B.y) - pad > max.y || Math.Max(road.A.y, road.B.y) + pad < min.y ||
                     Math.Min(road.A.z, road.B.z) - pad > max.z || Math.Max(road.A.z, road.B.z) + pad < min.z)
