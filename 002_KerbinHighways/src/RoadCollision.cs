@@ -346,16 +346,16 @@ namespace KerbinHighways {
         void AddGroundStrip(CollisionSurface surface,End end,int kind){
             var body=instance.CelestialBody;
             if(body==null||body.pqsController==null)return;
-            Vector3 lr,rr;if(!Section(end.Connector,0,out lr,out rr,kind))return;
-            var lo=transform.TransformPoint(lr)+end.Forward*3;var ro=transform.TransformPoint(rr)+end.Forward*3;
-            Vector3 l,r;if(!Ground(lo,out l)||!Ground(ro,out r))return;
-            var leftRise=Vector3.Dot(lo-l,end.Up);var rightRise=Vector3.Dot(ro-r,end.Up);
+            Vector3 leftEdge,rightEdge;if(!Section(end.Connector,0,out leftEdge,out rightEdge,kind))return;
+            var leftOut=transform.TransformPoint(leftEdge)+end.Forward*3;var rightOut=transform.TransformPoint(rightEdge)+end.Forward*3;
+            Vector3 leftGround,rightGround;if(!Ground(leftOut,out leftGround)||!Ground(rightOut,out rightGround))return;
+            var leftRise=Vector3.Dot(leftOut-leftGround,end.Up);var rightRise=Vector3.Dot(rightOut-rightGround,end.Up);
             // Do not replace uncertain terrain support with clipped geometry.
             if(!GroundRampAllowed(leftRise,rightRise))return;
-            var c=(l+r)*0.5f;Vector3 p,q;
-            if(!Ground(c+end.Forward*0.1f,out p)||!Ground(c-end.Forward*0.1f,out q))return;
-            var tangent=transform.InverseTransformDirection((p-q).normalized);
-            surface.Transition((Vector3d)lr,(Vector3d)rr,(Vector3d)transform.InverseTransformPoint(l),(Vector3d)transform.InverseTransformPoint(r),(Vector3d)end.Connector.Direction.normalized,(Vector3d)tangent,24,1);
+            var middle=(leftGround+rightGround)*0.5f;Vector3 ahead,behind;
+            if(!Ground(middle+end.Forward*0.1f,out ahead)||!Ground(middle-end.Forward*0.1f,out behind))return;
+            var tangent=transform.InverseTransformDirection((ahead-behind).normalized);
+            surface.Transition((Vector3d)leftEdge,(Vector3d)rightEdge,(Vector3d)transform.InverseTransformPoint(leftGround),(Vector3d)transform.InverseTransformPoint(rightGround),(Vector3d)end.Connector.Direction.normalized,(Vector3d)tangent,24,1);
             // The ray starts 0.5 above the point and is 2 long, so ground from 0.5 above to 1.5
             // below can be found. Only terrain and embankment colliders count.
             bool Ground(Vector3 world,out Vector3 point) {
