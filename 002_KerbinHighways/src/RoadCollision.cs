@@ -201,18 +201,18 @@ namespace KerbinHighways {
                 var verge=renderer==null?null:renderer.sharedMaterials.FirstOrDefault(m=>m!=null&&m.name.StartsWith("Verge",StringComparison.Ordinal));
                 var collider=filter.GetComponent<MeshCollider>();
                 var pavement=renderer==null?null:renderer.sharedMaterials.FirstOrDefault(m=>m!=null&&m.name.StartsWith("Asphalt",StringComparison.Ordinal));
-                bool pavementOnly=pavement!=null||verge!=null;
+                bool surfaced=pavement!=null||verge!=null;
                 bool deckSurface=filter.name.StartsWith("Deck")||filter.name.StartsWith("RampDeck");
                 // A piece is kept if it has a collider or a verge material, and it is pavement,
                 // verge, or a mesh named as a deck or ramp deck.
                 if(collider==null&&verge==null) continue;
-                if(!pavementOnly&&!deckSurface) continue;
+                if(!surfaced&&!deckSurface) continue;
                 bool created=false;
                 // The collider's mesh is preferred to the rendered mesh.
                 var source=collider!=null?collider.sharedMesh:filter.sharedMesh; if(source==null) continue;
                 var points=source.vertices.Select(v=>ToRoot(filter.transform,v)).ToArray();
                 bool enabled=collider!=null&&(enabledState.TryGetValue(collider,out var wasEnabled)?wasEnabled:collider.enabled);
-                parts.Add(new Part{Collider=collider,Original=source,Enabled=enabled,Created=created,Points=points,Indices=source.triangles,Verge=verge,SurfaceMaterial=verge??pavement,Pavement=pavementOnly});
+                parts.Add(new Part{Collider=collider,Original=source,Enabled=enabled,Created=created,Points=points,Indices=source.triangles,Verge=verge,SurfaceMaterial=verge??pavement,Pavement=surfaced});
             }
         }
         /// <summary>
@@ -399,7 +399,7 @@ namespace KerbinHighways {
         /// </summary>
         public void OnDestroy() {
             if(released)return;released=true;
-            RoadCollision os;if(instance!=null&&owners.TryGetValue(instance.UUID,out os)&&os==this)owners.Remove(instance.UUID);
+            RoadCollision owner;if(instance!=null&&owners.TryGetValue(instance.UUID,out owner)&&owner==this)owners.Remove(instance.UUID);
             ClearGenerated();
             foreach(var p in parts)if(p.Collider!=null){p.Collider.enabled=p.Enabled; if(p.Created)Object.Destroy(p.Collider);}
             RequestRefresh();
