@@ -747,7 +747,7 @@ namespace KerbinHighways
                     var field = Field;
                     bool force = state.Force;
                     var region = state.Region;
-                    string keyInput = detail ? state.InputKey : null;
+                    string knownKey = detail ? state.InputKey : null;
                     state.Input = input;
                     // Recorded before the worker runs so its result can be checked against the
                     // patch's edge state on return.
@@ -763,7 +763,7 @@ namespace KerbinHighways
                         var regionForKey = region;
                         // Hashing runs on the worker; the key call can also yield the region used
                         // for the upload.
-                        var key = keyInput ?? CuttingGeometryCache.Key(input, field,
+                        var key = knownKey ?? CuttingGeometryCache.Key(input, field,
                             out regionForKey);
                         Action<string> stage = phase => progress.Stage = phase;
                         // A detail pass builds the full mesh and is always final; an initial pass
@@ -905,7 +905,7 @@ namespace KerbinHighways
         }
         private float Distance(State s, Vector3d focus)
         {
-            var r = s.Region;
+            var region = s.Region;
             // Before a worker returns a region, the footprint is estimated once from the original
             // mesh bounds and cached until Invalidate.
             if (!s.HasRegion)
@@ -918,12 +918,12 @@ namespace KerbinHighways
                         Body.Radius);
                     s.HasFootprint = true;
                 }
-                r = s.FootprintRegion;
+                region = s.FootprintRegion;
             }
             // Side effect: Footprint is refreshed on every call, so sort keys stay in step with
             // Priority.
-            s.Footprint = (r.Max - r.Min).sqrMagnitude;
-            return (float)TerrainPriority.Distance(r, focus);
+            s.Footprint = (region.Max - region.Min).sqrMagnitude;
+            return (float)TerrainPriority.Distance(region, focus);
         }
 
         public void OnDestroy()
