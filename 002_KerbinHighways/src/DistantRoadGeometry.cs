@@ -73,14 +73,14 @@ namespace KerbinHighways
                     // Cut-only guides are narrowed by 2, floored at 0.5 and capped at width.
                     // Example: width 3 and WidthA 6 give min(3, 4) = 3, while WidthA 1.5 gives
                     // 0.5.
-                    double a = cutOnly ? Math.Min(width, Math.Max(0.5, g.WidthA - 2.0)) : g.WidthA;
-                    double b = cutOnly ? Math.Min(width, Math.Max(0.5, g.WidthB - 2.0)) : g.WidthB;
+                    double widthA = cutOnly ? Math.Min(width, Math.Max(0.5, g.WidthA - 2.0)) : g.WidthA;
+                    double widthB = cutOnly ? Math.Min(width, Math.Max(0.5, g.WidthB - 2.0)) : g.WidthB;
                     result.Add(new EarthGuide
                     {
                         A = g.A,
                         B = g.B,
-                        WidthA = a,
-                        WidthB = b,
+                        WidthA = widthA,
+                        WidthB = widthB,
                         BankA = g.BankA,
                         BankB = g.BankB
                     });
