@@ -141,13 +141,13 @@ namespace KerbinHighways
                 Part first = group.Parts[0];
                 // Only the first part is checked: if it was destroyed, its mesh was swapped or it
                 // is inactive, the group is treated as near.
-                bool source = first.Filter != null && first.Renderer != null && first.Filter.sharedMesh == first.Source && first.Renderer.gameObject.activeInHierarchy;
+                bool intact = first.Filter != null && first.Renderer != null && first.Filter.sharedMesh == first.Source && first.Renderer.gameObject.activeInHierarchy;
                 Vector3 localCamera = transform.InverseTransformPoint(camera);
                 // Squared world distance from the camera to the nearest point of the group's box,
                 // found in local space and mapped back; DetailPolicy.Far also receives the current
                 // state.
                 float distance = (camera - transform.TransformPoint(group.Bounds.ClosestPoint(localCamera))).sqrMagnitude;
-                bool far = source && !forceNear && DetailPolicy.Far(group.Far, distance);
+                bool far = intact && !forceNear && DetailPolicy.Far(group.Far, distance);
                 if (!far)
                 {
                     group.Near();
