@@ -334,8 +334,8 @@ namespace KerbinHighways
         {
             // Main-thread snapshot of the patch mesh and its pose relative to the body, handed to
             // the worker as plain arrays.
-            var quad = s.Quad; var tr = quad.quadTransform;
-            var pose = TerrainPatchFrame.Between(tr, Body.transform);
+            var quad = s.Quad;
+            var pose = TerrainPatchFrame.Between(quad.quadTransform, Body.transform);
             var frame = pose.Basis;
             s.NativePose = pose;
             s.HasNativePose = true;
