@@ -207,12 +207,11 @@ namespace KerbinHighways {
                 // verge, or a mesh named as a deck or ramp deck.
                 if(collider==null&&verge==null) continue;
                 if(!surfaced&&!deckSurface) continue;
-                bool created=false;
                 // The collider's mesh is preferred to the rendered mesh.
                 var source=collider!=null?collider.sharedMesh:filter.sharedMesh; if(source==null) continue;
                 var points=source.vertices.Select(v=>ToRoot(filter.transform,v)).ToArray();
                 bool enabled=collider!=null&&(enabledState.TryGetValue(collider,out var wasEnabled)?wasEnabled:collider.enabled);
-                parts.Add(new Part{Collider=collider,Original=source,Enabled=enabled,Created=created,Points=points,Indices=source.triangles,Verge=verge,SurfaceMaterial=verge??pavement,Pavement=surfaced});
+                parts.Add(new Part{Collider=collider,Original=source,Enabled=enabled,Created=false,Points=points,Indices=source.triangles,Verge=verge,SurfaceMaterial=verge??pavement,Pavement=surfaced});
             }
         }
         /// <summary>
