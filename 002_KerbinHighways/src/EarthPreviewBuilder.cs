@@ -293,8 +293,8 @@ namespace KerbinHighways
         private void AddStrip(Boundary left, Boundary right, bool end)
         {
             const double Tolerance = 0.02;
-            // Ceiling(501.0) is 501, so there are 502 sample rows, at 0 to 1002 m.
-            int steps = (int)System.Math.Ceiling(501.0);
+            // 1002 m in 2 m steps gives 501 steps, so there are 502 sample rows, at 0 to 1002 m.
+            int steps = (int)System.Math.Ceiling(EarthProfile.MaximumInfluence / 2.0);
             Vector3[] line0 = new Vector3[(steps + 1) * 2];
             double[] delta = new double[line0.Length];
             bool[] formed = new bool[steps + 1];

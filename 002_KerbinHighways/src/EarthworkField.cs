@@ -118,7 +118,7 @@ sealed class EarthworkField
  }
  void Evaluate(int id,ref Evaluation e)
  {
-  EarthSegment s=Segments[id];Derived d=derived[id];double area=Math.Max(s.Width,s.EndWidth)+1002+e.Padding;
+  EarthSegment s=Segments[id];Derived d=derived[id];double area=Math.Max(s.Width,s.EndWidth)+EarthProfile.MaximumInfluence+e.Padding;
   // A cheap box test runs before any vector work: the point must lie within the segment span plus
   // width, 1002 m and padding on every axis.
   if(Math.Abs(e.Point.x-s.A.x)>Math.Abs(s.B.x-s.A.x)+area||Math.Abs(e.Point.y-s.A.y)>Math.Abs(s.B.y-s.A.y)+area||Math.Abs(e.Point.z-s.A.z)>Math.Abs(s.B.z-s.A.z)+area)return;

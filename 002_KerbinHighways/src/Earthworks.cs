@@ -348,7 +348,7 @@ namespace KerbinHighways
         internal static EarthworkRegion Road(EarthSegment[] road)
         {
             // Longitudinal ends plus the widest lateral radius.
-            return Points(road.SelectMany(s => new[] { s.A, s.B }), road.Max(s => Math.Max(s.Width, s.EndWidth)) + 1002 + 4);
+            return Points(road.SelectMany(s => new[] { s.A, s.B }), road.Max(s => Math.Max(s.Width, s.EndWidth)) + EarthProfile.MaximumInfluence + 4);
         }
         /// <summary>
         /// Bounds of a mesh input: each vertex is placed using the input's origin and axes,

@@ -152,7 +152,7 @@ internal sealed class CuttingGrid
             // Each segment's bounding box grows by its wider width plus 1002 m; for endpoints at
             // x=0 and x=100 with width 10, the margin is 1012 and x cells run from
             // floor(-1012/256)=-4 to floor(1112/256)=4.
-            double margin = Math.Max(segment.Width, segment.EndWidth) + 1002;
+            double margin = Math.Max(segment.Width, segment.EndWidth) + EarthProfile.MaximumInfluence;
             for (int x = (int)Math.Floor((Math.Min(ax, bx) - margin) / 256.0); x <= (int)Math.Floor((Math.Max(ax, bx) + margin) / 256.0); x++)
                 for (int z = (int)Math.Floor((Math.Min(az, bz) - margin) / 256.0); z <= (int)Math.Floor((Math.Max(az, bz) + margin) / 256.0); z++) Cells.Add(Tuple.Create(x, z));
             // Yields once per segment, so a caller can spread the work across frames.
