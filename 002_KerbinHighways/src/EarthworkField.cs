@@ -72,10 +72,10 @@ sealed class EarthworkField
   double low=node.MinHeight-e.Padding*node.MaxSlope,high=node.MaxHeight;
   // Nodes whose whole height band lies more than 100 m above or 500 m below the natural ground are
   // skipped.
-  if(low>e.Natural+100+.01||high<e.Natural-500-.01)return;
+  if(low>e.Natural+EarthProfile.MaximumFill+.01||high<e.Natural-EarthProfile.MaximumCut-.01)return;
   // The search radius grows with how far the band reaches below or above the ground. Example:
   // width 10, natural 50, band 40 to 60 and no padding give heightPadding 10 and relevance 32.5.
-  double heightPadding=Math.Max(Math.Min(500,Math.Max(0,e.Natural-low)),Math.Min(100,Math.Max(0,high-e.Natural))),relevance=node.Width+2*heightPadding+e.Padding+2.5;
+  double heightPadding=Math.Max(Math.Min(EarthProfile.MaximumCut,Math.Max(0,e.Natural-low)),Math.Min(EarthProfile.MaximumFill,Math.Max(0,high-e.Natural))),relevance=node.Width+2*heightPadding+e.Padding+2.5;
   if(DistanceSquared(e.Point,node)>relevance*relevance)return;
   if(node.Count>0)for(int i=node.Start;i<node.Start+node.Count;i++)Evaluate(order[i],ref e);
   else{Visit(node.Left,ref e);Visit(node.Right,ref e);}
@@ -143,7 +143,7 @@ sealed class EarthworkField
   }
   realBank=formation;
   if(!EarthProfile.WithinLimits(e.Natural,formation))return;
-  if(e.Padding>0)formation=Math.Max(e.Natural-500,formation-(Math.Abs(slope)+Math.Abs(across))*e.Padding);
+  if(e.Padding>0)formation=Math.Max(e.Natural-EarthProfile.MaximumCut,formation-(Math.Abs(slope)+Math.Abs(across))*e.Padding);
   double plane=Math.Max(0,flatPlane-flat);
   // Points farther beyond the flat edge than twice the cut or fill depth plus 2 m are outside this
   // segment's reach. For example, a formation 10 m below ground reaches 22 m.
