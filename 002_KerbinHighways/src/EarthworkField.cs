@@ -26,15 +26,15 @@ sealed class EarthworkField
  {
   var raw=new List<EarthSegment>();foreach(EarthSegment s in segments)raw.Add(EarthworkUpdate.Copy(s));
   Segments=raw.ToArray();derived=new Derived[Segments.Length];order=new int[Segments.Length];
-  for(int i=0;i<Segments.Length;i++){EarthSegment s=Segments[i];Vector3d v=s.B-s.A;double L=v.magnitude;
+  for(int i=0;i<Segments.Length;i++){EarthSegment s=Segments[i];Vector3d v=s.B-s.A;double length=v.magnitude;
    // The height envelope is widened by the steepest bank tangent, scaled by the grade factor,
    // across the full width. Example: heights 10 and 14 over 40 m give slope 0.1, and a bank
    // tangent of 0.2 gives bank 0.201; with width 5 that makes MinHeight 8.995 and MaxHeight
    // 15.005.
-   double slope=Math.Abs(s.HeightB-s.HeightA)/Math.Max(.1,L),bank=Math.Max(Math.Abs(Math.Tan(s.BankA)),Math.Abs(Math.Tan(s.BankB)))*Math.Sqrt(1+slope*slope),w=Math.Max(s.Width,s.EndWidth);
+   double slope=Math.Abs(s.HeightB-s.HeightA)/Math.Max(.1,length),bank=Math.Max(Math.Abs(Math.Tan(s.BankA)),Math.Abs(Math.Tan(s.BankB)))*Math.Sqrt(1+slope*slope),w=Math.Max(s.Width,s.EndWidth);
    // Across is perpendicular to both the segment and the direction of its midpoint from the
    // origin, giving the sideways line along which banking tilts.
-   derived[i]=new Derived{Axis=v,Length=L,LengthSquared=v.sqrMagnitude,Across=Vector3d.Cross((s.A+s.B).normalized,v).normalized,
+   derived[i]=new Derived{Axis=v,Length=length,LengthSquared=v.sqrMagnitude,Across=Vector3d.Cross((s.A+s.B).normalized,v).normalized,
     Width=w,MinHeight=Math.Min(s.HeightA,s.HeightB)-w*bank,MaxHeight=Math.Max(s.HeightA,s.HeightB)+w*bank,MaxSlope=slope+bank};
    order[i]=i;}
   if(order.Length>0)root=Build(0,order.Length);
@@ -46,8 +46,8 @@ sealed class EarthworkField
  {
   var node=new Node{Min=new Vector3d(double.MaxValue,double.MaxValue,double.MaxValue),Max=new Vector3d(double.MinValue,double.MinValue,double.MinValue),
    MinHeight=double.PositiveInfinity,MaxHeight=double.NegativeInfinity,Start=start,Count=count};
-  for(int i=start;i<start+count;i++){int s=order[i];EarthSegment n=Segments[s];Derived d=derived[s];
-   node.Min=Min(node.Min,Min(n.A,n.B));node.Max=Max(node.Max,Max(n.A,n.B));
+  for(int i=start;i<start+count;i++){int id=order[i];EarthSegment s=Segments[id];Derived d=derived[id];
+   node.Min=Min(node.Min,Min(s.A,s.B));node.Max=Max(node.Max,Max(s.A,s.B));
    node.MinHeight=Math.Min(node.MinHeight,d.MinHeight);node.MaxHeight=Math.Max(node.MaxHeight,d.MaxHeight);
    node.MaxSlope=Math.Max(node.MaxSlope,d.MaxSlope);node.Width=Math.Max(node.Width,d.Width);}
   if(count<=12)return node;
@@ -122,8 +122,8 @@ sealed class EarthworkField
   // A cheap box test runs before any vector work: the point must lie within the segment span plus
   // width, 1002 m and padding on every axis.
   if(Math.Abs(e.Point.x-s.A.x)>Math.Abs(s.B.x-s.A.x)+area||Math.Abs(e.Point.y-s.A.y)>Math.Abs(s.B.y-s.A.y)+area||Math.Abs(e.Point.z-s.A.z)>Math.Abs(s.B.z-s.A.z)+area)return;
-  Vector3d v=d.Axis;double LL=d.LengthSquared;if(LL<.01)return;
-  double signedT=Vector3d.Dot(e.Point-s.A,v)/LL,t=Math.Max(0,Math.Min(1,signedT));
+  Vector3d v=d.Axis;double lengthSquared=d.LengthSquared;if(lengthSquared<.01)return;
+  double signedT=Vector3d.Dot(e.Point-s.A,v)/lengthSquared,t=Math.Max(0,Math.Min(1,signedT));
   double bank=s.BankAt(t),width=s.WidthAt(t),flat=bank==0?width:width*Math.Cos(bank);
   double centre=(e.Point-(s.A+v*t)).magnitude;
   double projected=EarthProfile.SectionDistance(signedT,centre,d.Length,flat,s.RoundStart,s.RoundEnd);
@@ -133,7 +133,7 @@ sealed class EarthworkField
   if((!s.RoundStart&&signedT<0&&signedT>=-cap)||(!s.RoundEnd&&signedT>1&&signedT<=1+cap))projected=centre;
   double flatPlane=Math.Max(0,projected-e.Padding);
   double slope=e.Padding>0||bank!=0?(s.HeightB-s.HeightA)/d.Length:0,across=0;
-  double formation=s.HeightA+(s.HeightB-s.HeightA)*t,realBank;
+  double formation=s.HeightA+(s.HeightB-s.HeightA)*t,unpaddedFormation;
   if(bank!=0)
   {
    across=Math.Tan(bank)*Math.Sqrt(1+slope*slope);
@@ -141,7 +141,7 @@ sealed class EarthworkField
    double along=Math.Max(-flat,Math.Min(flat,Vector3d.Dot(e.Point-(s.A+v*t),side)));
    formation+=along*across;
   }
-  realBank=formation;
+  unpaddedFormation=formation;
   if(!EarthProfile.WithinLimits(e.Natural,formation))return;
   if(e.Padding>0)formation=Math.Max(e.Natural-EarthProfile.MaximumCut,formation-(Math.Abs(slope)+Math.Abs(across))*e.Padding);
   double plane=Math.Max(0,flatPlane-flat);
@@ -155,8 +155,8 @@ sealed class EarthworkField
   else{double edge=Math.Max(0,projected-flat),rel=projected/Math.Max(.01,flat);
    // Road targets prefer the nearest edge, then the more central point, then the higher unpadded
    // formation, then the lower index.
-   if(edge<e.BestEdge||(edge==e.BestEdge&&(rel<e.BestRelative||(rel==e.BestRelative&&(realBank>e.BestFormation||(realBank==e.BestFormation&&id<e.TargetOwner))))))
-   {e.BestEdge=edge;e.BestRelative=rel;e.BestFormation=realBank;e.Target=EarthProfile.Height(e.Natural,formation,flatPlane,flat);e.TargetConcrete=s.Concrete;e.TargetOwner=id;}}
+   if(edge<e.BestEdge||(edge==e.BestEdge&&(rel<e.BestRelative||(rel==e.BestRelative&&(unpaddedFormation>e.BestFormation||(unpaddedFormation==e.BestFormation&&id<e.TargetOwner))))))
+   {e.BestEdge=edge;e.BestRelative=rel;e.BestFormation=unpaddedFormation;e.Target=EarthProfile.Height(e.Natural,formation,flatPlane,flat);e.TargetConcrete=s.Concrete;e.TargetOwner=id;}}
  }
  sealed class Node
  {
