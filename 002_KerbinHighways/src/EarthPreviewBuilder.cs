@@ -295,43 +295,43 @@ namespace KerbinHighways
             const double Tolerance = 0.02;
             // 1002 m in 2 m steps gives 501 steps, so there are 502 sample rows, at 0 to 1002 m.
             int steps = (int)System.Math.Ceiling(EarthProfile.MaximumInfluence / 2.0);
-            Vector3[] line0 = new Vector3[(steps + 1) * 2];
-            double[] delta = new double[line0.Length];
+            Vector3[] samples = new Vector3[(steps + 1) * 2];
+            double[] delta = new double[samples.Length];
             bool[] formed = new bool[steps + 1];
             // The start values mean that nothing is formed yet; lastFormed stays -1 if no sample
             // changes the ground.
             int firstFormed = steps + 1, lastFormed = -1;
             for (int i = 0; i <= steps; i++)
             {
-                line0[i * 2] = Point(left, i * 2.0, out delta[i * 2]);
-                line0[i * 2 + 1] = Point(right, i * 2.0, out delta[i * 2 + 1]);
+                samples[i * 2] = Point(left, i * 2.0, out delta[i * 2]);
+                samples[i * 2 + 1] = Point(right, i * 2.0, out delta[i * 2 + 1]);
                 formed[i] = System.Math.Max(System.Math.Abs(delta[i * 2]), System.Math.Abs(delta[i * 2 + 1])) > Tolerance;
                 if (formed[i]) { firstFormed = System.Math.Min(firstFormed, i); lastFormed = i; }
             }
             // The row at distance 0 is the formation edge, drawn even when the strip has no
             // earthworks.
-            Line(edges, edgeTriangles, line0[0], line0[1], left.Position.normalized);
+            Line(edges, edgeTriangles, samples[0], samples[1], left.Position.normalized);
             if (lastFormed < 0) return;
             for (int i = 1; i <= steps; i++)
             {
                 // Each change between formed and unformed rows is a toe; the bisection below
                 // narrows the 2 m gap to 2/256 m (about 8 mm).
                 if (formed[i] == formed[i - 1]) continue;
-                double low = (i - 1) * 2, high = i * 2; double h;
+                double low = (i - 1) * 2, high = i * 2;
                 // A midpoint in the same state as the earlier row moves low, otherwise high moves,
                 // so the interval always holds the crossing.
                 for (int pass = 0; pass < 8; pass++)
                 {
                     double middle = (low + high) * 0.5;
-                    double d;
-                    Point(left, middle, out d);
-                    double d2;
-                    Point(right, middle, out d2);
-                    if ((System.Math.Max(System.Math.Abs(d), System.Math.Abs(d2)) > Tolerance) == formed[i - 1])
+                    double leftDelta;
+                    Point(left, middle, out leftDelta);
+                    double rightDelta;
+                    Point(right, middle, out rightDelta);
+                    if ((System.Math.Max(System.Math.Abs(leftDelta), System.Math.Abs(rightDelta)) > Tolerance) == formed[i - 1])
                         low = middle;
                     else high = middle;
                 }
-                Line(toes, toeTriangles, Point(left, (low + high) * 0.5, out h), Point(right, (low + high) * 0.5, out h),
+                Line(toes, toeTriangles, Point(left, (low + high) * 0.5, out _), Point(right, (low + high) * 0.5, out _),
                     left.Position.normalized);
             }
             // Adds one unformed row on each side, so the faces reach untouched ground at the toes.
@@ -340,7 +340,7 @@ namespace KerbinHighways
             int first = vertices.Count;
             for (int i = firstFormed * 2; i <= lastFormed * 2 + 1; i++)
             {
-                vertices.Add(line0[i]);
+                vertices.Add(samples[i]);
                 vertexDeltas.Add(delta[i]);
             }
             // Builds two triangles per pair of rows; unformed gaps inside the span are added as
@@ -413,10 +413,10 @@ namespace KerbinHighways
             mesh.subMeshCount = triangles.Length;
             for (int i = 0; i < triangles.Length; i++) mesh.SetTriangles(triangles[i], i);
             Vector3[] normals = new Vector3[points.Count];
-            foreach (System.Collections.Generic.List<int> branch in triangles)
-                for (int i = 0; i < branch.Count; i += 3)
+            foreach (System.Collections.Generic.List<int> submesh in triangles)
+                for (int i = 0; i < submesh.Count; i += 3)
                 {
-                    int j = branch[i], k = branch[i + 1], l = branch[i + 2];
+                    int j = submesh[i], k = submesh[i + 1], l = submesh[i + 2];
                     Vector3 n = Vector3.Cross(points[k] - points[j], points[l] - points[j]);
                     // Flips each face normal to point away from the body centre. Each face appears
                     // in both windings, so without this flip the two copies would cancel out.
