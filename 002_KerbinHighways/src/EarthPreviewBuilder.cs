@@ -145,7 +145,7 @@ namespace KerbinHighways
             double natural = Natural(direction);
             double height = field.Height(direction * radius, natural, 0.0);
             delta = height - natural;
-            return (direction * (height + surfaceOffset) - origin);
+            return direction * (height + surfaceOffset) - origin;
         }
 
         /// <summary>
