@@ -60,8 +60,7 @@ internal static class TerrainColourSample {
         // Mesh vertices are in quad-local space, so the query point is moved there before
         // distances are measured.
         Vector3 point = quad.transform.InverseTransformPoint(world);
-        Color result = Interpolate(vertices, triangles, colors, point, out distance);
-        return result;
+        return Interpolate(vertices, triangles, colors, point, out distance);
     }
 
     internal static Color Interpolate(Vector3[] vertices, int[] triangles, Color[] colors, Vector3 point, out float distance) {
