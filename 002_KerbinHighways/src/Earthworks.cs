@@ -113,9 +113,9 @@ namespace KerbinHighways
         /// Builds the segments a piece would get without applying them. Rails, bridges, gantries,
         /// signs and furniture get an empty list, matching CanApply.
         /// </summary>
-        internal static System.Collections.Generic.List<EarthSegment> Preview(StaticInstance instance, RoadDefinition def)
+        internal static List<EarthSegment> Preview(StaticInstance instance, RoadDefinition def)
         {
-            var output = new System.Collections.Generic.List<EarthSegment>();
+            var output = new List<EarthSegment>();
             if (def.IsRail || def.Shape == "Bridge" || def.Shape == "Gantry" || def.Family == "Sign" || def.Family == "Furniture") return output;
             var body = instance.CelestialBody;
             Vector3d origin; RoadFrame frame;
