@@ -66,7 +66,7 @@ namespace KerbinHighways
         /// </summary>
         internal void Retire() { lock (gate) { retired = true; memory.Clear(); order.Clear(); bytes = 0; } }
 
-        private static void V(BinaryWriter w, Vector3d v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
+        private static void WriteVector(BinaryWriter w, Vector3d v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
         /// <summary>
         /// Serialises a format tag, the anchor, the segment count and every segment field, then
         /// returns the lowercase hex SHA-256 of those bytes (64 characters), so a change to any
@@ -77,11 +77,11 @@ namespace KerbinHighways
         {
             using (MemoryStream stream = new MemoryStream()) using (BinaryWriter w = new BinaryWriter(stream))
             {
-                w.Write("KH fill geometry v2 stable road frame"); V(w, anchor);
+                w.Write("KH fill geometry v2 stable road frame"); WriteVector(w, anchor);
                 w.Write(road.Length);
                 foreach (var s in road)
                 {
-                    V(w, s.A); V(w, s.B); w.Write(s.HeightA); w.Write(s.HeightB);
+                    WriteVector(w, s.A); WriteVector(w, s.B); w.Write(s.HeightA); w.Write(s.HeightB);
                     w.Write(s.Width); w.Write(s.EndWidth); w.Write(s.BankA); w.Write(s.BankB);
                     w.Write(s.RoundStart); w.Write(s.RoundEnd); w.Write(s.CutOnly); w.Write(s.Concrete);
                 }
@@ -179,7 +179,7 @@ namespace KerbinHighways
                 if (r.ReadString() != key) throw new InvalidDataException();
                 length = r.ReadInt32(); if (length < 1 || length > PayloadLimit) throw new InvalidDataException();
                 expected = r.ReadBytes(32); payload = new byte[length];
-                using (GZipStream g = new GZipStream(file, CompressionMode.Decompress, true))
+                using (GZipStream gzip = new GZipStream(file, CompressionMode.Decompress, true))
                 {
                     int n = 0;
                     while (n < length)
@@ -187,12 +187,12 @@ namespace KerbinHighways
                         cancel.ThrowIfCancellationRequested();
                         // Reads at most 64 KiB at a time so cancellation is checked between
                         // chunks.
-                        int read = g.Read(payload, n, Math.Min(65536, length - n));
+                        int read = gzip.Read(payload, n, Math.Min(65536, length - n));
                         if (read == 0) break; n += read;
                     }
                     // Requires exactly length bytes with nothing left in the gzip body; a short or
                     // overlong body is rejected.
-                    if (n != length || g.ReadByte() != -1) throw new InvalidDataException();
+                    if (n != length || gzip.ReadByte() != -1) throw new InvalidDataException();
                 }
             }
             cancel.ThrowIfCancellationRequested();
@@ -256,7 +256,7 @@ namespace KerbinHighways
                 using (MemoryStream content = new MemoryStream()) using (BinaryWriter w = new BinaryWriter(content, Encoding.UTF8, true))
                 {
                     w.Write(fills.Length); foreach (var f in fills)
-                    { var g = f.Geometry; V(w, g.Origin); w.Write(g.Concrete); w.Write(g.SectionCount); V3(w, g.Vertices); Ints(w, g.Triangles); Ints(w, g.TopFaces); V3(w, f.Vertices); V3(w, f.Normals); w.Write(f.Tangents.Length); foreach (var t in f.Tangents) { w.Write(t.x); w.Write(t.y); w.Write(t.z); w.Write(t.w); } w.Write(f.UV.Length); foreach (var u in f.UV) { w.Write(u.x); w.Write(u.y); } }
+                    { var g = f.Geometry; WriteVector(w, g.Origin); w.Write(g.Concrete); w.Write(g.SectionCount); V3(w, g.Vertices); Ints(w, g.Triangles); Ints(w, g.TopFaces); V3(w, f.Vertices); V3(w, f.Normals); w.Write(f.Tangents.Length); foreach (var t in f.Tangents) { w.Write(t.x); w.Write(t.y); w.Write(t.z); w.Write(t.w); } w.Write(f.UV.Length); foreach (var u in f.UV) { w.Write(u.x); w.Write(u.y); } }
                     // Matches the reader's limit, so no file is written that ReadPayload would
                     // reject for size.
                     if (content.Length > PayloadLimit) return;
@@ -266,7 +266,7 @@ namespace KerbinHighways
                     // The header is flushed before the gzip stream so it stays uncompressed and
                     // comes first; the gzip stream leaves the file open, and disposing it writes
                     // out the rest of the body.
-                    using (FileStream file = File.Create(temp)) using (BinaryWriter a = new BinaryWriter(file)) { a.Write(key); a.Write((int)content.Length); using (SHA256 sha = SHA256.Create()) a.Write(sha.ComputeHash(content.GetBuffer(), 0, (int)content.Length)); a.Flush(); using (GZipStream gz = new GZipStream(file, CompressionLevel.Fastest, true)) gz.Write(content.GetBuffer(), 0, (int)content.Length); }
+                    using (FileStream file = File.Create(temp)) using (BinaryWriter header = new BinaryWriter(file)) { header.Write(key); header.Write((int)content.Length); using (SHA256 sha = SHA256.Create()) header.Write(sha.ComputeHash(content.GetBuffer(), 0, (int)content.Length)); header.Flush(); using (GZipStream gz = new GZipStream(file, CompressionLevel.Fastest, true)) gz.Write(content.GetBuffer(), 0, (int)content.Length); }
                     lock (gate)
                     {
                         if (retired) return;
