@@ -81,9 +81,9 @@ sealed class EarthworkJobs
    if(cache!=null)result.Roads[i]=cache.Build(roads[i],anchor,cancel,force);
    else
    {
-    // c is the first segment's start direction scaled to its start height.
-    Vector3d c=roads[i][0].A.normalized*roads[i][0].HeightA;var prepared=new List<PreparedFill>();
-    foreach(EmbankmentGeometry g in EmbankmentGeometry.Build(roads[i],c))
+    // The local origin is the first segment's start direction scaled to its start height.
+    Vector3d localOrigin=roads[i][0].A.normalized*roads[i][0].HeightA;var prepared=new List<PreparedFill>();
+    foreach(EmbankmentGeometry g in EmbankmentGeometry.Build(roads[i],localOrigin))
     {
      cancel.ThrowIfCancellationRequested();prepared.Add(PreparedFill.Build(g,anchor,cancel));
     }
