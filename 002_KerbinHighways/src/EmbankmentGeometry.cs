@@ -103,7 +103,7 @@ namespace KerbinHighways
         /// segments; a 90 degree turn gives a length of about 1.41. Turns sharper than 120 degrees,
         /// where the cosine falls to .5 or below, fall back to a.
         /// </summary>
-        private static Vector3d Miter(Vector3d a, Vector3d b) { var s = (a + b).normalized; var d = Vector3d.Dot(s, a); return d > .5 ? s / d : a; }
+        private static Vector3d Miter(Vector3d a, Vector3d b) { var bisector = (a + b).normalized; var cosine = Vector3d.Dot(bisector, a); return cosine > .5 ? bisector / cosine : a; }
         private sealed class Ring
         { internal Vector3d Centre; internal Vector3d[] Points; }
     }
