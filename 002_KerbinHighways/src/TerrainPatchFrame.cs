@@ -22,11 +22,11 @@ internal static class TerrainPatchFrame {
     internal static Pose Between(Transform source, Transform body) {
         if (source == null || body == null) throw new InvalidOperationException("Terrain patch or body transform is unavailable.");
         return Between(source, body, static tr => tr.parent, static tr => {
-            RoadFrame q = RoadFrame.From(tr.localRotation);
+            RoadFrame rotation = RoadFrame.From(tr.localRotation);
             Vector3 scale = tr.localScale;
             // Scale is folded into the axes, so a basis need not be orthonormal. This is why
             // Inverse solves a general linear system.
-            return new Pose { Origin = tr.localPosition, Basis = new() { X = q.X * scale.x, Y = q.Y * scale.y, Z = q.Z * scale.z } };
+            return new Pose { Origin = tr.localPosition, Basis = new() { X = rotation.X * scale.x, Y = rotation.Y * scale.y, Z = rotation.Z * scale.z } };
         });
     }
 
@@ -58,12 +58,12 @@ internal static class TerrainPatchFrame {
     private static Pose Forward(Pose inner, Pose outer) => new() { Origin = outer.Point(inner.Origin), Basis = new() { X = outer.Basis.Rotate(inner.Basis.X), Y = outer.Basis.Rotate(inner.Basis.Y), Z = outer.Basis.Rotate(inner.Basis.Z) } };
 
     private static Pose Inverse(Pose mapped, Pose outer) {
-        RoadFrame q = outer.Basis;
+        RoadFrame basis = outer.Basis;
         // Solve V * local = mapped - origin via Cramer's rule.
-        Vector3d cross0 = Vector3d.Cross(q.Y, q.Z), cross1 = Vector3d.Cross(q.Z, q.X), cross2 = Vector3d.Cross(q.X, q.Y);
+        Vector3d cross0 = Vector3d.Cross(basis.Y, basis.Z), cross1 = Vector3d.Cross(basis.Z, basis.X), cross2 = Vector3d.Cross(basis.X, basis.Y);
         // The scalar triple product of the axes. A zero scale on any axis makes it zero, and the
         // code throws.
-        double determinant = Vector3d.Dot(q.X, cross0);
+        double determinant = Vector3d.Dot(basis.X, cross0);
         if (Math.Abs(determinant) < 1e-20) throw new InvalidOperationException("Terrain patch has a singular transform.");
         Func<Vector3d, Vector3d> solve = p => new Vector3d(Vector3d.Dot(p, cross0), Vector3d.Dot(p, cross1), Vector3d.Dot(p, cross2)) / determinant;
         return new() { Origin = solve(mapped.Origin - outer.Origin), Basis = new() { X = solve(mapped.Basis.X), Y = solve(mapped.Basis.Y), Z = solve(mapped.Basis.Z) } };
