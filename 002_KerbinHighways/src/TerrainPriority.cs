@@ -41,9 +41,9 @@ internal static class TerrainPriority {
         };
         // 27 samples cover the corners, edge midpoints, face centres and centre, since projection
         // onto the sphere curves the box and extremes may fall between corners.
-        for (int corner = 0; corner < 27; corner++) {
+        for (int sample = 0; sample < 27; sample++) {
             Vector3 local = bounds.center + Vector3.Scale(bounds.extents,
-                new(corner % 3 - 1, corner / 3 % 3 - 1, corner / 9 - 1));
+                new(sample % 3 - 1, sample / 3 % 3 - 1, sample / 9 - 1));
             Vector3d world = (origin + basis.Rotate(local)).normalized * radius;
             region.Min = new(Math.Min(region.Min.x, world.x), Math.Min(region.Min.y, world.y), Math.Min(region.Min.z, world.z));
             region.Max = new(Math.Max(region.Max.x, world.x), Math.Max(region.Max.y, world.y), Math.Max(region.Max.z, world.z));
