@@ -482,7 +482,7 @@ namespace KerbinHighways
                 int fillHits = 0, fillProbes = 0;
                 // Takes up to 16 evenly spaced owners. With 40 owners the stride is ceil(40/16) =
                 // 3, giving indices 0, 3 … 39, which is 14 owners.
-                foreach (EmbankmentMesh owner in updatedOwners.Where((owner, index) => index % Math.Max(1, (int)Math.Ceiling(updatedOwners.Count / 16.0)) == 0).Take(16))
+                foreach (EmbankmentMesh owner in updatedOwners.Where((owner, index) => index % Math.Max(1, (int)Math.Ceiling(updatedOwners.Count / (double)TerrainWorkBudget.ValidationMeshes)) == 0).Take(TerrainWorkBudget.ValidationMeshes))
                 {
                     MeshRenderer renderer = owner.GetComponent<MeshRenderer>();
                     MeshCollider collider = owner.GetComponent<MeshCollider>();
@@ -517,7 +517,7 @@ namespace KerbinHighways
                 // the focus. Comparing squared lengths avoids a square root.
                 EarthSegment[][] localRoads = roads.Select(r => r.Where(segment => ((segment.A + segment.B) * .5 - focus).sqrMagnitude < 2500.0 * 2500.0).ToArray()).Where(r => r.Length > 0).ToArray();
                 int validationSample = 0;
-                foreach (EarthSegment segment in TerrainWorkBudget.Samples(localRoads, 32))
+                foreach (EarthSegment segment in TerrainWorkBudget.Samples(localRoads, TerrainWorkBudget.ValidationSections))
                 {
                     validationSample++;
                     Vector3d centre = (segment.A + segment.B) * .5; Vector3d up = centre.normalized;
