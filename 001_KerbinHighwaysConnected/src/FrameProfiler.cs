@@ -30,7 +30,7 @@ internal static class FrameProfiler
     /// <summary>
     /// The first report falls at 60 seconds of the time passed to Frame.
     /// </summary>
-    private static float nextReport = 60f;
+    private static float nextReport = ReportSeconds;
     private static bool enabled = true;
     /// <summary>The Highways methods that are timed.</summary>
     private static readonly (string Type, string Method)[] Targets =
