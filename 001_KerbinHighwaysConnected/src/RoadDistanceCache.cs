@@ -137,7 +137,7 @@ namespace KerbinHighwaysConnected
             ParameterExpression parameter = Expression.Parameter(typeof(object));
             Expression segment = Expression.Convert(parameter, type);
             Expression value = member is FieldInfo
-                ? (Expression)Expression.Field(segment, (FieldInfo)member)
+                ? Expression.Field(segment, (FieldInfo)member)
                 : Expression.Property(segment, (PropertyInfo)member);
             return Expression.Lambda<Func<object, T>>(value, parameter).Compile();
         }
