@@ -70,10 +70,10 @@ internal static class EmbankmentCollider
         if (prefixLength != 0 && prefixLength != 12) return false;
         var start = prefixLength == 0 ? 0 : 6;
         List<Vector3> output;
-        // Emits triangles a-v-x and a-x-y, each with its own vertices, in the order given. No
+        // Emits triangles a-b-c and a-c-d, each with its own vertices, in the order given. No
         // vertex is shared, so the index list can simply count up.
-        void Quad(Vector3 a, Vector3 v, Vector3 x, Vector3 y)
-        { output.Add(a); output.Add(v); output.Add(x); output.Add(a); output.Add(x); output.Add(y); }
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
+        { output.Add(a); output.Add(b); output.Add(c); output.Add(a); output.Add(c); output.Add(d); }
         // Each section yields three quads of 6 vertices (18 in all) and each end group one quad,
         // hence at most 18n + 12.
         output = new List<Vector3>(18 * topCount + 12);
@@ -85,20 +85,20 @@ internal static class EmbankmentCollider
             // Sections must follow one another in order at 24-vertex steps from start. Any gap,
             // reordering or overlap rejects the mesh.
             if (block != start + 24 * section) return false;
-            var ob = source[block]; var it = source[block + 1];
-            var ot = source[block + 2]; var ib = source[block + 5];
-            var ote = source[block + 6]; var wb = source[block + 7];
-            var wt = source[block + 8]; var ite = source[block + 11];
+            var nearLeft = source[block]; var farLeft = source[block + 1];
+            var farRight = source[block + 2]; var nearRight = source[block + 5];
+            var nearLeftBase = source[block + 6]; var nearRightBase = source[block + 7];
+            var farRightBase = source[block + 8]; var farLeftBase = source[block + 11];
             // Vertices 12 to 23 must repeat the named corners from 0 to 11 at these positions.
             // This confirms the section has the expected shape before its vertices are used.
-            if (source[block + 12] != ob || source[block + 13] != ote || source[block + 14] != ite
-                || source[block + 17] != it || source[block + 18] != ib || source[block + 19] != ot
-                || source[block + 20] != wt || source[block + 23] != wb) return false;
+            if (source[block + 12] != nearLeft || source[block + 13] != nearLeftBase || source[block + 14] != farLeftBase
+                || source[block + 17] != farLeft || source[block + 18] != nearRight || source[block + 19] != farRight
+                || source[block + 20] != farRightBase || source[block + 23] != nearRightBase) return false;
             // The top quad is kept whole. The two side quads keep their top edge and shorten each
             // slope edge with Cut.
-            Quad(ob, it, ot, ib);
-            Quad(ob, Cut(ob, ote), Cut(it, ite), it);
-            Quad(ib, ot, Cut(ot, wt), Cut(ib, wb));
+            Quad(nearLeft, farLeft, farRight, nearRight);
+            Quad(nearLeft, Cut(nearLeft, nearLeftBase), Cut(farLeft, farLeftBase), farLeft);
+            Quad(nearRight, farRight, Cut(farRight, farRightBase), Cut(nearRight, nearRightBase));
         }
         if (prefixLength == 12)
         {
