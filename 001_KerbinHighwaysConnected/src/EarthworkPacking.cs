@@ -53,16 +53,16 @@ namespace KerbinHighwaysConnected
                 new (bool, bool, bool, bool)[count];
             for (int index = 0; index < count; index++)
             {
-                object fibre = guides[index];
-                double profileWidth = (double)width.GetValue(fibre);
-                double profileWidthB = (double)widthB.GetValue(fibre);
-                starts[index] = new Station((Vector3d)a.GetValue(fibre),
-                    (double)heightA.GetValue(fibre), (double)bankA.GetValue(fibre), profileWidth);
-                ends[index] = new Station((Vector3d)b.GetValue(fibre),
-                    (double)heightB.GetValue(fibre), (double)bankB.GetValue(fibre),
+                object guide = guides[index];
+                double profileWidth = (double)width.GetValue(guide);
+                double profileWidthB = (double)widthB.GetValue(guide);
+                starts[index] = new Station((Vector3d)a.GetValue(guide),
+                    (double)heightA.GetValue(guide), (double)bankA.GetValue(guide), profileWidth);
+                ends[index] = new Station((Vector3d)b.GetValue(guide),
+                    (double)heightB.GetValue(guide), (double)bankB.GetValue(guide),
                     double.IsNaN(profileWidthB) ? profileWidth : profileWidthB);
-                options[index] = ((bool)cutOnly.GetValue(fibre), (bool)concrete.GetValue(fibre),
-                    (bool)roundStart.GetValue(fibre), (bool)roundEnd.GetValue(fibre));
+                options[index] = ((bool)cutOnly.GetValue(guide), (bool)concrete.GetValue(guide),
+                    (bool)roundStart.GetValue(guide), (bool)roundEnd.GetValue(guide));
             }
 
             // True when guides first through last can become one guide from first's start to
@@ -73,8 +73,8 @@ namespace KerbinHighwaysConnected
             {
                 Station start = starts[first];
                 Station end = ends[last];
-                Vector3d lineBA = end.Point - start.Point;
-                double sqrLength = lineBA.sqrMagnitude;
+                Vector3d chord = end.Point - start.Point;
+                double sqrLength = chord.sqrMagnitude;
                 // A near-zero chord cannot parametrise the profile.
                 if (sqrLength < 1e-3)
                 {
@@ -103,7 +103,7 @@ namespace KerbinHighwaysConnected
                     Vector3d toKnot = knot.Point - start.Point;
                     // The fraction is where the knot projects along the chord; it must fall
                     // strictly inside, so a knot at or beyond an end fails.
-                    double fraction = Vector3d.Dot(toKnot, lineBA) / sqrLength;
+                    double fraction = Vector3d.Dot(toKnot, chord) / sqrLength;
                     if (fraction <= 0.0 || fraction >= 1.0)
                     {
                         return false;
@@ -111,7 +111,7 @@ namespace KerbinHighwaysConnected
                     // 0.0004 is 0.02 squared, so the knot may sit at most 0.02 off the chord.
                     // Example: a 100-long chord along x with a knot at (40, 0.01) gives fraction
                     // 0.4 and a squared offset of 0.0001, which passes.
-                    if ((toKnot - lineBA * fraction).sqrMagnitude > 0.0004)
+                    if ((toKnot - chord * fraction).sqrMagnitude > 0.0004)
                     {
                         return false;
                     }
