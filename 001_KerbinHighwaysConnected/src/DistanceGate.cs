@@ -102,14 +102,14 @@ namespace KerbinHighwaysConnected
         /// Only narrows the verdict: a false result, an unbound reader or a state without a quad
         /// leaves it as it is.
         /// </summary>
-        public static void Eligible(object s, ref bool result)
+        public static void Eligible(object state, ref bool result)
         {
             if (!result || quadOf == null)
             {
                 return;
             }
 
-            PQ quad = quadOf(s);
+            PQ quad = quadOf(state);
             if (quad == null)
             {
                 return;
