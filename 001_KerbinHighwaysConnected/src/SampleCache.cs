@@ -77,11 +77,11 @@ namespace KerbinHighwaysConnected
             // bind time rather than at call time. The lambda converts the object argument to
             // owner, which unboxes a struct, then reads the field; compiling throws unless the
             // field's type fits T.
-            var f = owner.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            var field = owner.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     ?? throw new MissingFieldException(owner.Name + "." + name);
-            var o = Expression.Parameter(typeof(object));
+            var instance = Expression.Parameter(typeof(object));
             return Expression.Lambda<Func<object, T>>(
-                Expression.Field(Expression.Convert(o, owner), f), o).Compile();
+                Expression.Field(Expression.Convert(instance, owner), field), instance).Compile();
         }
 
         /// <summary>
@@ -101,11 +101,11 @@ namespace KerbinHighwaysConnected
         internal static void Bind(Assembly highways)
         {
             var collision = highways.GetType("KerbinHighways.RoadCollision", true);
-            var connector = highways.GetType("KerbinHighways.Connector", true);
+            var connectorType = highways.GetType("KerbinHighways.Connector", true);
             revisionOf = FieldGetter<int>(collision, "revision");
-            nameOf = FieldGetter<string>(connector, "Name"); profileOf = FieldGetter<string>(connector, "Profile");
-            positionOf = FieldGetter<Vector3>(connector, "Position"); directionOf = FieldGetter<Vector3>(connector, "Direction");
-            upOf = FieldGetter<Vector3>(connector, "Up"); halfWidthOf = FieldGetter<double>(connector, "HalfWidth");
+            nameOf = FieldGetter<string>(connectorType, "Name"); profileOf = FieldGetter<string>(connectorType, "Profile");
+            positionOf = FieldGetter<Vector3>(connectorType, "Position"); directionOf = FieldGetter<Vector3>(connectorType, "Direction");
+            upOf = FieldGetter<Vector3>(connectorType, "Up"); halfWidthOf = FieldGetter<double>(connectorType, "HalfWidth");
 
             var sectionType = highways.GetType("KerbinHighways.RoadSection", true);
             sectionProfile = sectionType.GetField("Profile", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -116,18 +116,18 @@ namespace KerbinHighwaysConnected
                      ?? throw new MissingMethodException("RoadCollision.Sample");
             // The section is passed through a by-ref parameter, so the compiled call writes
             // straight into the caller's out variable.
-            var p = Target.GetParameters();
-            var o = Expression.Parameter(typeof(object));
-            var sf = Expression.Parameter(typeof(object));
-            var d = Expression.Parameter(typeof(double));
-            var @out = Expression.Parameter(sectionType.MakeByRefType());
+            var parameters = Target.GetParameters();
+            var owner = Expression.Parameter(typeof(object));
+            var connector = Expression.Parameter(typeof(object));
+            var inset = Expression.Parameter(typeof(double));
+            var section = Expression.Parameter(sectionType.MakeByRefType());
             var kind = Expression.Parameter(typeof(int));
-            var call = Expression.Call(Expression.Convert(o, collision), Target,
-                new Expression[] { Expression.Convert(sf, p[0].ParameterType), d, @out, kind });
+            var call = Expression.Call(Expression.Convert(owner, collision), Target,
+                new Expression[] { Expression.Convert(connector, parameters[0].ParameterType), inset, section, kind });
             // Typed as SampleFn of the section type; Sample<T> can cast it back only because
             // Replacement is closed over that same type.
             original = Expression.Lambda(typeof(SampleFn<>).MakeGenericType(sectionType),
-                call, o, sf, d, @out, kind).Compile();
+                call, owner, connector, inset, section, kind).Compile();
             Replacement = typeof(SampleCache).GetMethod("Sample", BindingFlags.Public | BindingFlags.Static)
                                              .MakeGenericMethod(sectionType);
         }
