@@ -144,15 +144,15 @@ namespace KerbinHighwaysConnected
             {
                 // leaveOpen keeps raw usable; disposing the deflate stream at the end of this
                 // inner block flushes its last compressed bytes, so raw is read only after that.
-                using (var z = new DeflateStream(raw, CompressionMode.Compress, true))
-                using (var w = new BinaryWriter(z))
+                using (var deflate = new DeflateStream(raw, CompressionMode.Compress, true))
+                using (var writer = new BinaryWriter(deflate))
                 {
                     // Header: one version byte, then the segment count as a four-byte integer,
                     // which Unpack uses to know how many segments follow.
-                    w.Write(Version);
-                    w.Write(segments.Count);
-                    foreach (var s in segments)
-                        write(s, w);
+                    writer.Write(Version);
+                    writer.Write(segments.Count);
+                    foreach (var segment in segments)
+                        write(segment, writer);
                 }
                 // GetBuffer may be longer than the data, so only raw.Length bytes are encoded.
                 // Example: 2 bytes encode to four characters ending in one '=', stored as three.
@@ -171,16 +171,16 @@ namespace KerbinHighwaysConnected
             // of four gets none.
             var body = text.Substring(Prefix.Length).Replace('-', '+').Replace('_', '/');
             body = body.PadRight(body.Length + (4 - body.Length % 4) % 4, '=');
-            using (var z = new DeflateStream(new MemoryStream(Convert.FromBase64String(body)), CompressionMode.Decompress))
-            using (var r = new BinaryReader(z))
+            using (var deflate = new DeflateStream(new MemoryStream(Convert.FromBase64String(body)), CompressionMode.Decompress))
+            using (var reader = new BinaryReader(deflate))
             {
-                if (r.ReadByte() != Version)
+                if (reader.ReadByte() != Version)
                     throw new FormatException("Unsupported earthwork pack version");
                 // The count comes from the pack itself; a stream that ends early makes the reader
                 // throw partway, after some segments were already appended.
-                int n = r.ReadInt32();
-                for (int i = 0; i < n; i++)
-                    into.Add(read(r));
+                int count = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
+                    into.Add(read(reader));
             }
         }
 
