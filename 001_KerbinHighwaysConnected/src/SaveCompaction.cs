@@ -75,8 +75,8 @@ namespace KerbinHighwaysConnected
                 var s = Expression.Parameter(typeof(object));
                 var writer = Expression.Parameter(typeof(BinaryWriter));
                 var seg = Expression.Variable(segmentType);
-                var dw = typeof(BinaryWriter).GetMethod("Write", new[] { typeof(double) });
-                var bytew = typeof(BinaryWriter).GetMethod("Write", new[] { typeof(byte) });
+                var writeDouble = typeof(BinaryWriter).GetMethod("Write", new[] { typeof(double) });
+                var writeByte = typeof(BinaryWriter).GetMethod("Write", new[] { typeof(byte) });
                 var body = new List<Expression>
                 {
                     Expression.Assign(seg, Expression.Convert(s, segmentType))
@@ -85,18 +85,18 @@ namespace KerbinHighwaysConnected
                 // EndWidth, which is twelve doubles or 96 bytes, then the flags byte.
                 foreach (var v in new[] { a, b })
                     foreach (var part in parts)
-                        body.Add(Expression.Call(writer, dw,
+                        body.Add(Expression.Call(writer, writeDouble,
                             Expression.Field(Expression.Field(seg, v), part)));
                 foreach (var f in bankHeight)
-                    body.Add(Expression.Call(writer, dw, Expression.Field(seg, f)));
-                body.Add(Expression.Call(writer, dw, Expression.Property(seg, endWidth)));
+                    body.Add(Expression.Call(writer, writeDouble, Expression.Field(seg, f)));
+                body.Add(Expression.Call(writer, writeDouble, Expression.Property(seg, endWidth)));
                 // Example: RoundStart and Concrete set give 1 | 8 = 9, written as one byte.
                 Expression bits = Expression.Constant(0);
                 for (int i = 0; i < flags.Length; i++)
                     bits = Expression.Or(bits, Expression.Condition(
                         Expression.Field(seg, flags[i]),
                         Expression.Constant(1 << i), Expression.Constant(0)));
-                body.Add(Expression.Call(writer, bytew, Expression.Convert(bits, typeof(byte))));
+                body.Add(Expression.Call(writer, writeByte, Expression.Convert(bits, typeof(byte))));
                 write = Expression.Lambda<Action<object, BinaryWriter>>(
                     Expression.Block(new[] { seg }, body), s, writer).Compile();
             }
@@ -105,7 +105,7 @@ namespace KerbinHighwaysConnected
                 var reader = Expression.Parameter(typeof(BinaryReader));
                 // This call node is reused, and every place it appears reads the next double, so
                 // the order of the assignments below is the stream's order.
-                var dbl = Expression.Call(reader, typeof(BinaryReader).GetMethod("ReadDouble"));
+                var readDouble = Expression.Call(reader, typeof(BinaryReader).GetMethod("ReadDouble"));
                 var bits = Expression.Variable(typeof(int));
                 var seg = Expression.Variable(segmentType);
                 var body = new List<Expression>
@@ -116,14 +116,14 @@ namespace KerbinHighwaysConnected
                 {
                     var pt = Expression.Variable(vector);
                     body.Add(Expression.Block(new[] { pt },
-                        Expression.Assign(Expression.Field(pt, parts[0]), dbl),
-                        Expression.Assign(Expression.Field(pt, parts[1]), dbl),
-                        Expression.Assign(Expression.Field(pt, parts[2]), dbl),
+                        Expression.Assign(Expression.Field(pt, parts[0]), readDouble),
+                        Expression.Assign(Expression.Field(pt, parts[1]), readDouble),
+                        Expression.Assign(Expression.Field(pt, parts[2]), readDouble),
                         Expression.Assign(Expression.Field(seg, v), pt)));
                 }
                 foreach (var f in bankHeight)
-                    body.Add(Expression.Assign(Expression.Field(seg, f), dbl));
-                body.Add(Expression.Assign(Expression.Field(seg, widthB), dbl));
+                    body.Add(Expression.Assign(Expression.Field(seg, f), readDouble));
+                body.Add(Expression.Assign(Expression.Field(seg, widthB), readDouble));
                 // Bit i of the byte sets flag i, the reverse of the mask built when writing.
                 body.Add(Expression.Assign(bits,
                     Expression.Convert(Expression.Call(reader, typeof(BinaryReader).GetMethod("ReadByte")), typeof(int))));
