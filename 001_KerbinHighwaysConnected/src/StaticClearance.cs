@@ -334,14 +334,14 @@ namespace KerbinHighwaysConnected
                 foreach (var filter in prefab.GetComponentsInChildren<MeshFilter>(true))
                 {
                     if (filter.sharedMesh == null) continue;
-                    var mesh = filter.sharedMesh.bounds;
+                    var meshBounds = filter.sharedMesh.bounds;
                     var matrix = toLocal * filter.transform.localToWorldMatrix;
                     for (int x = -1; x <= 1; x += 2)
                         for (int y = -1; y <= 1; y += 2)
                             for (int z = -1; z <= 1; z += 2)
                             {
-                                var corner = matrix.MultiplyPoint3x4(mesh.center
-                                    + Vector3.Scale(mesh.extents, new Vector3(x, y, z)));
+                                var corner = matrix.MultiplyPoint3x4(meshBounds.center
+                                    + Vector3.Scale(meshBounds.extents, new Vector3(x, y, z)));
                                 // The first corner replaces the zero box instead of being
                                 // encapsulated, so the origin is not pulled in unless some mesh
                                 // reaches it.
