@@ -135,14 +135,14 @@ namespace KerbinHighwaysConnected
             // skipped when popped.
             var open = new SortedSet<(double, int)>();
             var watch = Stopwatch.StartNew();
-            int first = Nearest(start, ref c), second = Nearest(end, ref c);
+            int origin = Nearest(start, ref c), goal = Nearest(end, ref c);
             // Fails with null when either end has no usable node nearby or both snap to the same
             // node.
-            if (first < 0 || second < 0 || first == second)
+            if (origin < 0 || goal < 0 || origin == goal)
             { result(null); yield break; }
-            c.destination = Node(second, ref c);
-            cost[first] = 0; previous[first] = -1;
-            open.Add((Remaining(Node(first, ref c), ref c), first));
+            c.destination = Node(goal, ref c);
+            cost[origin] = 0; previous[origin] = -1;
+            open.Add((Remaining(Node(origin, ref c), ref c), origin));
             while (open.Count > 0)
             {
                 var entry = open.Min; open.Remove(entry);
@@ -152,21 +152,21 @@ namespace KerbinHighwaysConnected
                 // Skips a stale entry whose estimate exceeds the node's current best cost plus
                 // heuristic; the 1e-3 slack absorbs rounding.
                 if (entry.Item1 > walked + Remaining(point, ref c) + 1e-3) continue;
-                // The path is walked back to first, whose previous is -1, dropping the goal node
+                // The path is walked back to origin, whose previous is -1, dropping the goal node
                 // within 5 m of end and any other node within 5 m of start so endpoints are not
                 // doubled, then reversed to run start to end.
-                if (node == second)
+                if (node == goal)
                 {
                     var route = new List<Vector3d> { end };
-                    for (int n = second; n >= 0; n = previous[n])
-                        if (Routes.Distance(Node(n, ref c), n == second ? end : start,
+                    for (int n = goal; n >= 0; n = previous[n])
+                        if (Routes.Distance(Node(n, ref c), n == goal ? end : start,
                                             c.radius) >= 5)
                             route.Add(Node(n, ref c));
                     route.Add(start); route.Reverse();
                     result(route); yield break;
                 }
                 int column = node % c.width, row = node / c.width;
-                double meters = Height(node, ref c);
+                double nodeHeight = Height(node, ref c);
                 for (int dr = -1; dr <= 1; dr++)
                     for (int dc = -1; dc <= 1; dc++)
                     {
@@ -183,10 +183,10 @@ namespace KerbinHighwaysConnected
                         // Cheap lower bound of the full cost below, since summed height changes
                         // can never be less than the direct difference; if it fails to improve,
                         // the sampling is skipped.
-                        double tentative = walked + distance + 15 * Math.Abs(terrain - meters);
+                        double tentative = walked + distance + 15 * Math.Abs(terrain - nodeHeight);
                         if (cost.TryGetValue(neighbour, out double old) && tentative >= old)
                             continue;
-                        double ascent = 0, previousHeight = meters, slope = 0;
+                        double ascent = 0, previousHeight = nodeHeight, slope = 0;
                         bool blocked = false;
                         // At least 8 sub-steps, one per 1100 m on longer edges; e.g. a 5236 m edge
                         // uses 8 sub-steps of about 654 m.
