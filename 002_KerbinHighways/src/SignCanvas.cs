@@ -202,9 +202,9 @@ namespace KerbinHighways
                 // Width is the larger of total advance and furthest ink edge, so an overhanging
                 // last glyph still counts. Line n needs n*110*scale + 144*scale of height. At
                 // scale 1 the second line needs 254.
-                float width = Math.Max(pen, inkRight), padding = line * 110 * scale + 144 * scale;
+                float width = Math.Max(pen, inkRight), neededHeight = line * 110 * scale + 144 * scale;
                 // A line that does not fit is not drawn at all rather than being clipped.
-                if (width > e.Width || padding > e.Height + .01f) { errors.Add("Text exceeds its fixed-size area. Shorten this text or enlarge its area."); continue; }
+                if (width > e.Width || neededHeight > e.Height + .01f) { errors.Add("Text exceeds its fixed-size area. Shorten this text or enlarge its area."); continue; }
                 // Any alignment other than Centre or Right is left-aligned.
                 float x = e.X + (e.Align == "Centre" ? (e.Width - width) / 2 : e.Align == "Right" ? e.Width - width : 0);
                 foreach (char c in text)
@@ -221,10 +221,10 @@ namespace KerbinHighways
                             // alpha is used, as coverage for the style colour.
                             byte alpha = font.Pixels[(font.Height - 1 - sy) * font.Width + sx].a;
                             if (alpha == 0) continue;
-                            Color32 c2 = Colour(e.Style); c2.a = alpha;
+                            Color32 colour = Colour(e.Style); colour.a = alpha;
                             // The pen stays fractional across glyphs and is truncated only when
                             // placing pixels.
-                            Pixel((int)x + px, e.Y + (int)(line * 110 * scale) + py, c2);
+                            Pixel((int)x + px, e.Y + (int)(line * 110 * scale) + py, colour);
                         }
                     x += g.Advance * scale;
                 }
@@ -259,8 +259,8 @@ namespace KerbinHighways
                     // Drawn in a centred square of side min(Width, Height). Each Paths entry is
                     // filled as one contour set, so its inner outlines become holes.
                     float side = Math.Min(e.Width, e.Height), x0 = e.X + (e.Width - side) / 2, y0 = e.Y + (e.Height - side) / 2;
-                    foreach (var contour in MotorwaySymbol.Paths)
-                        PolyContours(contour.Select(contour2 => contour2.Select(v => new Vector2(x0 + v.x * side / 1000, y0 + v.y * side / 1000))), symbolColour);
+                    foreach (var path in MotorwaySymbol.Paths)
+                        PolyContours(path.Select(contour => contour.Select(v => new Vector2(x0 + v.x * side / 1000, y0 + v.y * side / 1000))), symbolColour);
                     break;
                 case "Stop":
                     // A white octagon of radius 535 under a red one of radius 500 leaves a white
@@ -318,7 +318,7 @@ namespace KerbinHighways
         {
             string shape = e.Text;
             bool alwaysBlack = SignExpansion.Warnings.Contains(shape) || SignExpansion.Restrictions.Contains(shape);
-            bool dual = SignExpansion.Lanes.Contains(shape);
+            bool laneSymbol = SignExpansion.Lanes.Contains(shape);
             Func<float, float, Vector2> p = (float x, float y) => new Vector2(e.X + x * e.Width / 1000, e.Y + y * e.Height / 1000);
             float k = Math.Min(e.Width, e.Height) / 1000f;
             Color32 c = alwaysBlack ? Black : Colour(e.Style);
@@ -328,14 +328,14 @@ namespace KerbinHighways
             Action<float, float, float, Color32> disc = (x, y, r, col) => Circle(p(x, y).x, p(x, y).y, r * k, col);
             // Vehicle silhouette: a body polygon over the top 85% of the box, with two wheels of
             // radius 0.16 * h at its lower corners.
-            Action<float, float, float, float, Color32> bars = (x, y, w, h, col) =>
+            Action<float, float, float, float, Color32> vehicle = (x, y, w, h, col) =>
             {
                 poly(new float[] { x, y + h * .35f, x + w * .15f, y, x + w * .8f, y, x + w, y + h * .35f, x + w, y + h * .85f, x, y + h * .85f }, col);
                 disc(x + w * .18f, y + h * .85f, h * .16f, col); disc(x + w * .82f, y + h * .85f, h * .16f, col);
             };
-            if (dual)
+            if (laneSymbol)
             {
-                bool oncoming = shape == "Left lane ends" || shape == "Merging traffic from left";
+                bool leftHand = shape == "Left lane ends" || shape == "Merging traffic from left";
                 // Any other Lanes name gets the merging layout below.
                 if (shape == "Crawler lane" || shape == "Lane gained")
                 {
@@ -346,7 +346,7 @@ namespace KerbinHighways
                 {
                     // The two left-hand names mirror the layout so the joining lane comes from the
                     // right.
-                    float arrowX = oncoming ? 670 : 330, laneX = oncoming ? 330 : 670;
+                    float arrowX = leftHand ? 670 : 330, laneX = leftHand ? 330 : 670;
                     arrow(arrowX, 920, arrowX, 90, 70, c); line(laneX, 920, laneX, 600, 55, c); arrow(laneX, 600, arrowX, 280, 70, c);
                 }
                 return true;
@@ -362,9 +362,9 @@ namespace KerbinHighways
                 case "Road narrows left": case "Road narrows right": case "Road narrows both sides":
                     // A narrowed side bends its edge inward by 95 units; an unnarrowed side
                     // continues straight up.
-                    bool left = shape != "Road narrows right", rightCone = shape != "Road narrows left";
-                    line(350, 860, 350, 720, 65, c); line(350, 720, left ? 445 : 350, 560, 65, c);
-                    line(650, 860, 650, 720, 65, c); line(650, 720, rightCone ? 555 : 650, 560, 65, c);
+                    bool narrowsLeft = shape != "Road narrows right", narrowsRight = shape != "Road narrows left";
+                    line(350, 860, 350, 720, 65, c); line(350, 720, narrowsLeft ? 445 : 350, 560, 65, c);
+                    line(650, 860, 650, 720, 65, c); line(650, 720, narrowsRight ? 555 : 650, 560, 65, c);
                     return true;
                 case "Two-way traffic":
                     arrow(400, 845, 400, 470, 75, c); arrow(600, 470, 600, 845, 75, c);
@@ -374,7 +374,7 @@ namespace KerbinHighways
                     // The lamp colours are fixed, whatever the element style.
                     disc(500, 515, 48, Red); disc(500, 655, 48, new Color32(245, 180, 20, 255)); disc(500, 795, 48, new Color32(0, 130, 70, 255));
                     return true;
-                case "Queues ahead": bars(365, 475, 270, 90, c); bars(325, 635, 350, 95, c); bars(280, 795, 440, 100, c); return true;
+                case "Queues ahead": vehicle(365, 475, 270, 90, c); vehicle(325, 635, 350, 95, c); vehicle(280, 795, 440, 100, c); return true;
                 case "Crosswinds":
                     line(345, 870, 345, 540, 45, c); poly(new float[] { 345, 540, 700, 640, 700, 740, 345, 690 }, c);
                     line(420, 565, 420, 700, 28, White); line(540, 600, 540, 720, 28, White); line(650, 635, 650, 738, 28, White);
@@ -384,7 +384,7 @@ namespace KerbinHighways
                     return true;
                 case "No overtaking":
                     // Both cars have fixed colours, ignoring the style.
-                    bars(190, 340, 260, 320, Red); bars(550, 340, 260, 320, Black);
+                    vehicle(190, 340, 260, 320, Red); vehicle(550, 340, 260, 320, Black);
                     return true;
                 case "No left turn": case "No right turn":
                     line(500, 790, 500, 460, 85, c); arrow(500, 460, shape == "No left turn" ? 250 : 750, 460, 100, c);
@@ -398,7 +398,7 @@ namespace KerbinHighways
                     disc(500, 500, 390, Blue); line(220, 220, 780, 780, 65, Red);
                     if (shape == "No stopping") line(220, 780, 780, 220, 65, Red); return true;
                 case "No motor vehicles":
-                    bars(300, 230, 400, 240, c); disc(330, 680, 85, c); disc(670, 680, 85, c);
+                    vehicle(300, 230, 400, 240, c); disc(330, 680, 85, c); disc(670, 680, 85, c);
                     line(330, 680, 500, 550, 35, c); line(500, 550, 670, 680, 35, c); line(430, 570, 600, 570, 35, c);
                     return true;
                 case "Goods vehicles prohibited":
