@@ -57,7 +57,7 @@ namespace KerbinHighways
         }
 
         // one load from the config
-        internal static SignElement Load(ConfigNode n)
+        internal static SignElement Load(ConfigNode node)
         {
             var e = new SignElement();
 
@@ -65,7 +65,7 @@ namespace KerbinHighways
             // default in place, and keys with no matching field are ignored.
             foreach (var field in e.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
             {
-                var value = n.GetValue(field.Name);
+                var value = node.GetValue(field.Name);
                 if (value == null)
                     continue;
 
@@ -333,8 +333,8 @@ namespace KerbinHighways
                 return s.SignElements.Select(e => e.Copy()).ToList();
 
             // the information signs
-            if (SignExpansion.Elements(s, errors, out var sub))
-                return sub;
+            if (SignExpansion.Elements(s, errors, out var information))
+                return information;
 
             // the elements themselves
             List<SignElement> list = new List<SignElement>();
@@ -376,10 +376,10 @@ namespace KerbinHighways
                 else
                 {
                     bool right = s.Layout == "Right exit";
-                    // route is the centre x of the main arrow, and subtracting half its 152 width
+                    // arrowX is the centre x of the main arrow, and subtracting half its 152 width
                     // places it. A left exit therefore spans 774 to 926.
-                    int route = right ? 190 : 850;
-                    list.Insert(0, Arrow(route - 76, 360, 152, 820, -90));
+                    int arrowX = right ? 190 : 850;
+                    list.Insert(0, Arrow(arrowX - 76, 360, 152, 820, -90));
 
                     // This is inserted at index 0 after the main arrow, so on exit layouts the
                     // angled exit arrow comes first, then the main arrow, then the text.
@@ -445,12 +445,12 @@ namespace KerbinHighways
             {
                 list.Add(Text(s.Route, 65, 65, 890, .85f, "Route"));
                 string[] rows = (s.Destinations ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-                string[] dist = (s.Distance ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+                string[] distances = (s.Distance ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
                 // One error covers both columns and is raised when either has more than 12 lines.
                 // Each column is then cut to 12 on its own, so the columns can differ in length.
-                if (rows.Length > 12 || dist.Length > 12) errors.Add("Destination list: maximum 12 lines. Shorten this text or use a second board.");
+                if (rows.Length > 12 || distances.Length > 12) errors.Add("Destination list: maximum 12 lines. Shorten this text or use a second board.");
                 for (int i = 0; i < Math.Min(12, rows.Length); i++) list.Add(Text(rows[i], 65, 230 + i * 77, 690, .65f));
-                for (int i = 0; i < Math.Min(12, dist.Length); i++) list.Add(Text(dist[i], 780, 230 + i * 77, 180, .65f, "Text", "Right"));
+                for (int i = 0; i < Math.Min(12, distances.Length); i++) list.Add(Text(distances[i], 780, 230 + i * 77, 180, .65f, "Text", "Right"));
             }
             else if (s.Layout == "Junction plate")
             {
