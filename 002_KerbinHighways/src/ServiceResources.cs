@@ -89,8 +89,8 @@ namespace KerbinHighways
             PartResourceDefinition definition = PartResourceLibrary.Instance.GetDefinition(resourceName);
             // A negative request pushes the resource into the vessel; the returned value is
             // negative for what was stored, so it is negated to give the amount added.
-            double missing = vessel.RequestResource(vessel.rootPart, definition.id, -amount, true, false);
-            return Math.Max(0, -missing);
+            double obtained = vessel.RequestResource(vessel.rootPart, definition.id, -amount, true, false);
+            return Math.Max(0, -obtained);
         }
 
         /// <summary>

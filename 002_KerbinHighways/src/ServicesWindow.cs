@@ -59,7 +59,7 @@ namespace KerbinHighways
         /// <summary>
         /// The vessel the last scan ran for, so Update can tell when the player switches vessels.
         /// </summary>
-        Vessel weighedVessel;
+        Vessel scannedVessel;
         /// <summary>
         /// Buttons are disabled during this frame so the click that selected a station does not
         /// also press a button drawn under it.
@@ -202,7 +202,7 @@ namespace KerbinHighways
             var vessel = FlightGlobals.ActiveVessel;
             // Recorded before the guard, so an unusable vessel still matches in Update and is not
             // rescanned every frame.
-            weighedVessel = vessel;
+            scannedVessel = vessel;
             if (vessel == null || vessel.mainBody == null
                 || vessel.mainBody.bodyName != "Kerbin" || !vessel.loaded
                 || vessel.packed) return;
@@ -265,7 +265,7 @@ namespace KerbinHighways
         {
             if (!available) return;
             // Rescans when the active vessel changes or half a second has passed.
-            if (FlightGlobals.ActiveVessel != weighedVessel || Time.unscaledTime >= nextScan)
+            if (FlightGlobals.ActiveVessel != scannedVessel || Time.unscaledTime >= nextScan)
             {
                 nextScan = Time.unscaledTime + .5f; RefreshStations();
             }
@@ -385,22 +385,22 @@ namespace KerbinHighways
             GUILayout.Label(reason, GUILayout.MaxWidth(325f));
             // Capacities are read only for a loaded, unpacked vessel with a root part; otherwise
             // they stay 0 and the button is disabled.
-            bool resources = vessel != null && vessel.loaded && !vessel.packed
+            bool measurable = vessel != null && vessel.loaded && !vessel.packed
                 && vessel.rootPart != null;
-            double lf = resources && refuel ? ServiceResources.Capacity(vessel, "LiquidFuel") : 0;
-            double ox = resources && refuel ? ServiceResources.Capacity(vessel, "Oxidizer") : 0;
-            double ec = resources && !refuel ? ServiceResources.Capacity(vessel, "ElectricCharge") : 0;
+            double lf = measurable && refuel ? ServiceResources.Capacity(vessel, "LiquidFuel") : 0;
+            double ox = measurable && refuel ? ServiceResources.Capacity(vessel, "Oxidizer") : 0;
+            double ec = measurable && !refuel ? ServiceResources.Capacity(vessel, "ElectricCharge") : 0;
             GUILayout.Label(refuel ? "Tank space: LF " + ServiceResources.Format(lf)
                 + " / OX " + ServiceResources.Format(ox)
                 : "Battery space: " + ServiceResources.Format(ec) + " EC");
             double price = ServicePayments.Quote(refuel ? new[] { lf, ox } : new[] { ec }, Prices(refuel));
             // A zero price is always affordable; otherwise Funding must exist, its funds must pass
             // Valid and cover the whole fill price.
-            bool funds = price == 0 || Funding.Instance != null && ServicePayments.Valid(Funding.Instance.Funds) && Funding.Instance.Funds >= price;
-            GUILayout.Label(price > 0 ? "Fill price: " + ServiceResources.Format(price) + " Funds" + (funds ? "" : " · insufficient Funds") : "No charge.");
+            bool affordable = price == 0 || Funding.Instance != null && ServicePayments.Valid(Funding.Instance.Funds) && Funding.Instance.Funds >= price;
+            GUILayout.Label(price > 0 ? "Fill price: " + ServiceResources.Format(price) + " Funds" + (affordable ? "" : " · insufficient Funds") : "No charge.");
             // The button needs a ready station, enough funds, a frame other than the opening
             // click, and positive space: LF plus OX for fuel, EC for charging.
-            GUI.enabled = ready && funds && Time.frameCount != clickOpenedFrame
+            GUI.enabled = ready && affordable && Time.frameCount != clickOpenedFrame
                 && (refuel ? lf + ox > 0 : ec > 0);
             if (GUILayout.Button(refuel ? "Refuel LF + OX" : "Recharge EC")) Transfer(refuel);
             GUI.enabled = true;
