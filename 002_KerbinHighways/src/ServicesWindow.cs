@@ -242,7 +242,7 @@ namespace KerbinHighways
             if (instance == null || instance.gameObject == null
                 || Catalogue.Find(instance)?.ServiceAction != station.Action)
             { reason = "The service module is no longer available."; return false; }
-            return KerbinHighways.ServiceResources.CanServe(FlightGlobals.ActiveVessel,
+            return ServiceResources.CanServe(FlightGlobals.ActiveVessel,
                 instance.gameObject.transform, out reason);
         }
 
@@ -447,7 +447,7 @@ namespace KerbinHighways
                     ? new[] { "LiquidFuel", "Oxidizer" }
                     : new[] { "ElectricCharge" };
                 double[] capacities = names.Select(name =>
-                    KerbinHighways.ServiceResources.Capacity(vessel, name)).ToArray();
+                    ServiceResources.Capacity(vessel, name)).ToArray();
                 Funding funding = Funding.Instance;
                 double paid;
                 // Purchase gets per-resource capacities and prices, the current funds (NaN when
@@ -459,7 +459,7 @@ namespace KerbinHighways
                     funding == null ? (Action<double>)null :
                         amount => funding.AddFunds(amount,
                             TransactionReasons.None),
-                    (i, limit) => KerbinHighways.ServiceResources.Add(vessel, names[i], limit),
+                    (i, limit) => ServiceResources.Add(vessel, names[i], limit),
                     out paid);
                 if (refuel)
                 {
