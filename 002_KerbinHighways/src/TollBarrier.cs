@@ -48,8 +48,8 @@ namespace KerbinHighways
             // Lanes are 7 wide and centred at 5.5 plus 7 per lane, except that the innermost
             // starts near the centerline and the outermost reaches the half width. Example: with
             // three lanes and half 24, the spans are 0.22–9, 9–16 and 16–24.
-            var s = Span(lane, lanes, half);
-            Low = s.x; High = s.y; Z = side < 0 ? 74 : 66;
+            var span = Span(lane, lanes, half);
+            Low = span.x; High = span.y; Z = side < 0 ? 74 : 66;
             float width = High - Low;
             // An authored pivot named KH_TollBarrier_side_lane anywhere under the plaza, inactive
             // children included, takes precedence over building one.

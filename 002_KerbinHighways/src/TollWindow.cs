@@ -224,11 +224,11 @@ namespace KerbinHighways
                         // Barriers are refreshed even at plazas that do not require payment, which
                         // opens them.
                         b.Refresh(!required);
-                        string side = b.Side + ":" + b.Lane;
+                        string ticketKey = b.Side + ":" + b.Lane;
                         // Mirrors each permit into the saved state: a lane paid before saving is
                         // restored by Scan, and a cleared permit removes its ticket.
-                        if (b.Permit.Paid) state.TollTickets[side] = b.Permit.Vessel.ToString();
-                        else state.TollTickets.Remove(side);
+                        if (b.Permit.Paid) state.TollTickets[ticketKey] = b.Permit.Vessel.ToString();
+                        else state.TollTickets.Remove(ticketKey);
                     }
                     var barrier = Approach(g.Key);
                     if (barrier == null) continue;
@@ -293,8 +293,8 @@ namespace KerbinHighways
         {
             // Controls are disabled on the frame the window opened, so input from that same frame
             // cannot press them.
-            bool ownerReady = Time.frameCount != openedFrame;
-            GUI.enabled = ownerReady;
+            bool controlsEnabled = Time.frameCount != openedFrame;
+            GUI.enabled = controlsEnabled;
             if (GUILayout.Button("Close")) { visible = false; dismissed = true; blocker.Release(); }
             var state = HighwaysSave.State(KerbalKonstructs.API.getStaticInstanceByUUID(selected));
             if (state == null) return;
@@ -305,10 +305,10 @@ namespace KerbinHighways
             if (Funding.Instance != null) GUILayout.Label("Balance: " + Numbers.S(Funding.Instance.Funds) + " Funds");
             // The pay button works only when payment applies, the vessel is eligible and stopped
             // in a lane approach, and the lane has no permit yet.
-            GUI.enabled = ownerReady && required && barrier != null && Eligible(vessel)
+            GUI.enabled = controlsEnabled && required && barrier != null && Eligible(vessel)
                 && vessel.srfSpeed <= 1 && !barrier.Permit.Paid;
             if (GUILayout.Button("Pay " + Numbers.S(state.TollCost) + " Funds and open barrier")) Pay();
-            GUI.enabled = ownerReady;
+            GUI.enabled = controlsEnabled;
             edit = GUILayout.Toggle(edit, "Edit plaza settings");
             if (edit)
             {
