@@ -37,7 +37,7 @@ namespace KerbinHighways {
 		/// A malformed string makes Load throw before Key is updated, so the next call parses
 		/// again.
 		/// </summary>
-		internal static JointCurve Curve(RoadState state) { Cache c = curves.GetOrCreateValue(state); if (c.Key != state.JointGeometry) { JointCurve k = JointCurve.Load(state.JointGeometry); c.Key = state.JointGeometry; c.Curve = k; c.Definition = null; } return c.Curve; }
+		internal static JointCurve Curve(RoadState state) { Cache c = curves.GetOrCreateValue(state); if (c.Key != state.JointGeometry) { JointCurve parsed = JointCurve.Load(state.JointGeometry); c.Key = state.JointGeometry; c.Curve = parsed; c.Definition = null; } return c.Curve; }
 		internal static bool Is(RoadState state) { return state != null && !string.IsNullOrEmpty(state.JointGeometry); }
 		/// <summary>
 		/// Fingerprints group, variant, body-relative origin and all three frame axes as text.
@@ -49,40 +49,40 @@ namespace KerbinHighways {
 		internal static bool Current(JointPlan plan) { return plan != null && plan.Source?.gameObject != null && plan.Target?.gameObject != null && KerbalKonstructs.API.getStaticInstanceByUUID(plan.Source.UUID) == plan.Source && KerbalKonstructs.API.getStaticInstanceByUUID(plan.Target.UUID) == plan.Target && Stamp(plan.Source) == plan.SourceStamp && Stamp(plan.Target) == plan.TargetStamp; }
 
 		/// <summary>Prepares and validates a connector plan without creating a live object.</summary>
-		internal static JointPlan Plan(KerbalKonstructs.Core.StaticInstance source, Connector a, KerbalKonstructs.Core.StaticInstance target, Connector b, bool elevated) {
+		internal static JointPlan Plan(KerbalKonstructs.Core.StaticInstance source, Connector sourceEnd, KerbalKonstructs.Core.StaticInstance target, Connector targetEnd, bool elevated) {
 			// source == target is tested first, so two null arguments also throw here before any
 			// dereference.
 			if (source == target || source == null || target == null || source.gameObject == null || target.gameObject == null) throw new InvalidOperationException("Choose endpoints on two different loaded roads.");
 			if (source.CelestialBody != target.CelestialBody) throw new InvalidOperationException("Both roads must be on the same body.");
 			// Half-widths may differ by at most 1 mm: 5.0005 against 5.0 passes, 5.002 against 5.0
 			// fails.
-			if (a.Profile != b.Profile || Math.Abs(a.HalfWidth - b.HalfWidth) > .001) throw new InvalidOperationException("Connector endpoints need the same road profile and width.");
-			foreach (var s in new[] { Tuple.Create(source, a), Tuple.Create(target, b) }) {
+			if (sourceEnd.Profile != targetEnd.Profile || Math.Abs(sourceEnd.HalfWidth - targetEnd.HalfWidth) > .001) throw new InvalidOperationException("Connector endpoints need the same road profile and width.");
+			foreach (var pair in new[] { Tuple.Create(source, sourceEnd), Tuple.Create(target, targetEnd) }) {
 				// Each axis of the world scale must be within 0.00001 of 1, because connector
 				// positions below are added to the body-frame origin without scaling.
-				if (Math.Abs(s.Item1.gameObject.transform.lossyScale.x - 1f) > .00001 || Math.Abs(s.Item1.gameObject.transform.lossyScale.y - 1f) > .00001 || Math.Abs(s.Item1.gameObject.transform.lossyScale.z - 1f) > .00001) throw new InvalidOperationException("Generated connectors require road scale 1.");
+				if (Math.Abs(pair.Item1.gameObject.transform.lossyScale.x - 1f) > .00001 || Math.Abs(pair.Item1.gameObject.transform.lossyScale.y - 1f) > .00001 || Math.Abs(pair.Item1.gameObject.transform.lossyScale.z - 1f) > .00001) throw new InvalidOperationException("Generated connectors require road scale 1.");
 				// Only ends absent from Connections pass; a road with no saved state skips this
 				// check.
-				RoadState t = HighwaysSave.State(s.Item1); if (t != null && t.Connections.ContainsKey(s.Item2.Name)) throw new InvalidOperationException("The " + s.Item2.Name + " endpoint is already connected. Choose an exposed end.");
+				RoadState state = HighwaysSave.State(pair.Item1); if (state != null && state.Connections.ContainsKey(pair.Item2.Name)) throw new InvalidOperationException("The " + pair.Item2.Name + " endpoint is already connected. Choose an exposed end.");
 			}
 			// The new static is created from this template, so it must be a 250 m KinkFixer with a
 			// connector of the same profile whose half-width is within 1 mm.
-			RoadDefinition template = Catalogue.All.FirstOrDefault(d => d.Shape == "KinkFixer" && d.Length == 250 && d.Connectors.Any(c => c.Profile == a.Profile && Math.Abs(c.HalfWidth - a.HalfWidth) < .001)); if (template == null) throw new InvalidOperationException("Generated connectors support matching D3M, D3, D2, S2 and Slip road profiles. This profile has no road template.");
-			Vector3d so, to; RoadFrame sf, tf; Earthworks.BodyFrame(source.gameObject.transform, source.CelestialBody.transform, out so, out sf); Earthworks.BodyFrame(target.gameObject.transform, target.CelestialBody.transform, out to, out tf);
+			RoadDefinition template = Catalogue.All.FirstOrDefault(d => d.Shape == "KinkFixer" && d.Length == 250 && d.Connectors.Any(c => c.Profile == sourceEnd.Profile && Math.Abs(c.HalfWidth - sourceEnd.HalfWidth) < .001)); if (template == null) throw new InvalidOperationException("Generated connectors support matching D3M, D3, D2, S2 and Slip road profiles. This profile has no road template.");
+			Vector3d sourceOrigin, targetOrigin; RoadFrame sourceFrame, targetFrame; Earthworks.BodyFrame(source.gameObject.transform, source.CelestialBody.transform, out sourceOrigin, out sourceFrame); Earthworks.BodyFrame(target.gameObject.transform, target.CelestialBody.transform, out targetOrigin, out targetFrame);
 			// The curve's local frame sits at the source end. Its origin is the end's
 			// body-relative position and its forward axis is the end's outward direction, which is
 			// why the curve starts along Vector3d.forward.
-			Vector3d origin = so + sf.Rotate(a.Position); RoadFrame frame = new RoadFrame(sf.Rotate(a.Direction), sf.Rotate(a.Up));
+			Vector3d origin = sourceOrigin + sourceFrame.Rotate(sourceEnd.Position); RoadFrame frame = new RoadFrame(sourceFrame.Rotate(sourceEnd.Direction), sourceFrame.Rotate(sourceEnd.Up));
 			// The target end is expressed in that frame. Its direction is negated because
 			// connector directions point away from their own road (Effective stores Start as
 			// -StartDirection), while the curve must arrive travelling into the target.
 			// ValidateManual applies the 12% grade limit.
-			JointCurve curve = new JointCurve(frame.Inverse(to + tf.Rotate(b.Position) - origin), Vector3d.forward, frame.Inverse(-tf.Rotate(b.Direction)), frame.Inverse(tf.Rotate(b.Up))); curve.ValidateManual(a.HalfWidth, origin, frame, a.Profile);
-			return new JointPlan { Source = source, Target = target, SourceEnd = a, TargetEnd = b, Template = template, Curve = curve, Elevated = elevated, Origin = origin, Frame = frame, SourceStamp = Stamp(source), TargetStamp = Stamp(target) };
+			JointCurve curve = new JointCurve(frame.Inverse(targetOrigin + targetFrame.Rotate(targetEnd.Position) - origin), Vector3d.forward, frame.Inverse(-targetFrame.Rotate(targetEnd.Direction)), frame.Inverse(targetFrame.Rotate(targetEnd.Up))); curve.ValidateManual(sourceEnd.HalfWidth, origin, frame, sourceEnd.Profile);
+			return new JointPlan { Source = source, Target = target, SourceEnd = sourceEnd, TargetEnd = targetEnd, Template = template, Curve = curve, Elevated = elevated, Origin = origin, Frame = frame, SourceStamp = Stamp(source), TargetStamp = Stamp(target) };
 		}
 
 		/// <summary>Returns whether the road is loaded and attached under its body's surface hierarchy.</summary>
-		internal static bool HasLiveBodyHierarchy(KerbalKonstructs.Core.StaticInstance a) {return a!=null && a.gameObject!=null && a.CelestialBody!=null && KKAdapter.IsInSurfaceHierarchy(a.gameObject.transform,a.CelestialBody.transform);}
+		internal static bool HasLiveBodyHierarchy(KerbalKonstructs.Core.StaticInstance instance) {return instance!=null && instance.gameObject!=null && instance.CelestialBody!=null && KKAdapter.IsInSurfaceHierarchy(instance.gameObject.transform,instance.CelestialBody.transform);}
 
 		/// <summary>Augments the template with the saved connector curve, cached per road state and placement.</summary>
 		internal static RoadDefinition Effective(KerbalKonstructs.Core.StaticInstance instance, RoadDefinition template, RoadState state) { if (!HasLiveBodyHierarchy(instance)) return template; JointCurve curve = Curve(state); Cache c = curves.GetOrCreateValue(state); Vector3d o; RoadFrame f; Earthworks.BodyFrame(instance.gameObject.transform, instance.CelestialBody.transform, out o, out f); if (c.Definition != null && c.Template == template && c.Elevated == state.JointElevated && c.Origin == o && c.Frame.X == f.X && c.Frame.Y == f.Y && c.Frame.Z == f.Z) return c.Definition; RoadDefinition d = template.Copy(); d.Joint = curve; d.Shape = "Connector"; d.Length = curve.Length; d.Radius = 0; d.Angle = 0; d.Grade = 0; d.DisplayName = "Generated connector · " + curve.Length.ToString("F1") + " m"; d.Focus = curve.Vertex(curve.Length * .5); d.Elevated = state.JointElevated == "yes"; d.Connectors = new List<Connector> { new Connector { Name = "Start", Profile = template.Family, HalfWidth = template.HalfWidth, Position = Vector3.zero, Direction = (Vector3)(-curve.StartDirection), Up = Vector3.up }, new Connector { Name = "End", Profile = template.Family, HalfWidth = template.HalfWidth, Position = (Vector3)curve.End, Direction = (Vector3)curve.EndDirection, Up = (Vector3)curve.EndUp } }; d.EarthGuides = curve.Guides(d.HalfWidth, d.Elevated, o, f); c.Definition = d; c.Template = template; c.Elevated = state.JointElevated; c.Origin = o; c.Frame = f; return d; }
@@ -127,7 +127,7 @@ namespace KerbinHighways {
 				// Road modules are refreshed before the live definition is read. Both ends are
 				// then held to 2 mm: the connector origin mapped into source space against the
 				// source end, and the remapped target end against the live End connector.
-				foreach (var rm in created.gameObject.GetComponentsInChildren<RoadModule>(true)) { rm.StaticObjectUpdate(); } RoadDefinition live = Catalogue.Find(created); CollisionFrame.Mapping check = CollisionFrame.Between(created.gameObject.transform, plan.Source.gameObject.transform); if ((check.Point(Vector3d.zero) - plan.SourceEnd.Position).magnitude > .002 || (map.Point(plan.TargetEnd.Position) - live.Connectors[1].Position).magnitude > .002) throw new InvalidOperationException("Generated connector exceeded the 2 mm endpoint tolerance; placement undone.");
+				foreach (var module in created.gameObject.GetComponentsInChildren<RoadModule>(true)) { module.StaticObjectUpdate(); } RoadDefinition live = Catalogue.Find(created); CollisionFrame.Mapping check = CollisionFrame.Between(created.gameObject.transform, plan.Source.gameObject.transform); if ((check.Point(Vector3d.zero) - plan.SourceEnd.Position).magnitude > .002 || (map.Point(plan.TargetEnd.Position) - live.Connectors[1].Position).magnitude > .002) throw new InvalidOperationException("Generated connector exceeded the 2 mm endpoint tolerance; placement undone.");
 				// Placement, earthworks and links are recorded only after the tolerance check has
 				// passed.
 				state.Placement = KKAdapter.CapturePlacement(created);
