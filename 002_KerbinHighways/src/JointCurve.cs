@@ -67,7 +67,7 @@ m = StartDirection * distance; Vector3d e = EndDirection * distance; a = End * 1
 		/// products make right and up perpendicular to forward. The distance argument is arc
 		/// length, not the raw parameter.
 		/// </summary>
-		internal void Frame(double distance, out Vector3d p, out Vector3d forward, out Vector3d right, out Vector3d up) { double t = Parameter(distance), h = t*t*t*(10+t*(-15+6*t)); p = Point(t); forward = Derivative(t).normalized; Vector3d fixedUp = Vector3d.up*(1-h)+EndUp*h; right = Vector3d.Cross(fixedUp,forward).normalized; up = Vector3d.Cross(forward,right).normalized; }
+		internal void Frame(double distance, out Vector3d p, out Vector3d forward, out Vector3d right, out Vector3d up) { double t = Parameter(distance), h = t*t*t*(10+t*(-15+6*t)); p = Point(t); forward = Derivative(t).normalized; Vector3d referenceUp = Vector3d.up*(1-h)+EndUp*h; right = Vector3d.Cross(referenceUp,forward).normalized; up = Vector3d.Cross(forward,right).normalized; }
 		/// <summary>
 		/// Moves sideways along right and upward along up at the given arc distance, then narrows
 		/// the result to float.

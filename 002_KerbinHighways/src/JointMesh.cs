@@ -146,15 +146,15 @@ namespace KerbinHighways
             {
                 // Dashes are three metres long and repeat every twelve metres;
                 // each dash is split so very short joints stay smooth.
-                const double period = 12.0, source = 3.0;
+                const double period = 12.0, dashLength = 3.0;
                 // Dash geometry is rebuilt as a flat strip spanning the template's full width at
                 // its average height; the template triangles are not used.
                 double lateralMin = original.Min(v => v.x);
                 double lateralMax = original.Max(v => v.x);
-                double band = original.Average(v => Height(v));
+                double averageHeight = original.Average(v => Height(v));
                 for (double start = 0; start < curve.Length; start += period)
                 {
-                    double end = Math.Min(curve.Length, start + source);
+                    double end = Math.Min(curve.Length, start + dashLength);
                     // Slices are 0.5 m up to 900 m and 1.25 m beyond. A 3 m dash gives 6 or 3
                     // slices; a final dash cut short to 2 m gives 4 at the finer step.
                     int sampleCount = (int)Math.Ceiling((end - start) / (curve.Length <= 900 ? 0.5 : 1.25));
@@ -163,10 +163,10 @@ namespace KerbinHighways
                         int i0 = vertices.Count;
                         double a = start + (end - start) * s / sampleCount;
                         double b = start + (end - start) * (s + 1) / sampleCount;
-                        vertices.Add(curve.Vertex(a, lateralMin, band));
-                        vertices.Add(curve.Vertex(a, lateralMax, band));
-                        vertices.Add(curve.Vertex(b, lateralMin, band));
-                        vertices.Add(curve.Vertex(b, lateralMax, band));
+                        vertices.Add(curve.Vertex(a, lateralMin, averageHeight));
+                        vertices.Add(curve.Vertex(a, lateralMax, averageHeight));
+                        vertices.Add(curve.Vertex(b, lateralMin, averageHeight));
+                        vertices.Add(curve.Vertex(b, lateralMax, averageHeight));
                         // Here v is the distance along the curve in metres, not a scaled template
                         // coordinate.
                         coords.Add(new Vector2(0f, (float)a));
@@ -200,19 +200,19 @@ namespace KerbinHighways
                     // A triangle spanning 50 m of template on a 500 m curve covers 100 m of curve,
                     // so at 0.5 m steps it is cut into 200 slices; at least one slice is always
                     // used.
-                    int n = Math.Max(1, (int)Math.Ceiling((z1 - z0) / TemplateLength * curve.Length / (curve.Length <= 900 ? 0.5 : 1.25)));
-                    for (int s = 0; s < n; s++)
+                    int sliceCount = Math.Max(1, (int)Math.Ceiling((z1 - z0) / TemplateLength * curve.Length / (curve.Length <= 900 ? 0.5 : 1.25)));
+                    for (int s = 0; s < sliceCount; s++)
                     {
-                        var part = n == 1 ? poly :
-                            Clip(Clip(poly, (float)(z0 + (z1 - z0) * s / n), true),
-                                 (float)(z0 + (z1 - z0) * (s + 1) / n), false);
+                        var slice = sliceCount == 1 ? poly :
+                            Clip(Clip(poly, (float)(z0 + (z1 - z0) * s / sliceCount), true),
+                                 (float)(z0 + (z1 - z0) * (s + 1) / sliceCount), false);
                         // A slice can miss the triangle entirely, leaving fewer than three points.
-                        if (part.Count < 3) continue;
+                        if (slice.Count < 3) continue;
                         int first = vertices.Count;
-                        foreach (var v in part) emit(v.Point, v.UV);
+                        foreach (var v in slice) emit(v.Point, v.UV);
                         // Clipping a triangle by two parallel planes keeps it convex, so a fan
                         // from the first point covers it.
-                        for (int k = 1; k < part.Count - 1; k++)
+                        for (int k = 1; k < slice.Count - 1; k++)
                         {
                             // Fan triangles that became near-zero area after bending are dropped.
                             if (Vector3d.Cross((Vector3d)vertices[first + k] - vertices[first],
