@@ -122,8 +122,8 @@ namespace KerbinHighways
             // Same station and height recovery as JointMesh, but stations are not rescaled, and
             // Frame clamps them to the range 0 to Length.
             double station = SourceRadius * Math.Asin(Math.Max(-1.0, Math.Min(1.0, vertex.z / SourceRadius)));
-            double originalBand = SourceRadius * (Math.Cos(station / SourceRadius) - 1.0);
-            return Point(station, vertex.x, vertex.y - originalBand);
+            double sphereDrop = SourceRadius * (Math.Cos(station / SourceRadius) - 1.0);
+            return Point(station, vertex.x, vertex.y - sphereDrop);
         }
 
         internal Connector End(string family, double halfWidth)
@@ -193,7 +193,7 @@ namespace KerbinHighways
     public sealed class KinkFixerMesh : MonoBehaviour
     {
         private readonly List<Part> parts = new List<Part>();
-        private string definition;
+        private string definitionId;
 
         private sealed class Part
         {
@@ -206,7 +206,7 @@ namespace KerbinHighways
         {
             // A different definition id restores and discards the old copies before new ones are
             // made.
-            if (definition != id) { Release(); definition = id; }
+            if (definitionId != id) { Release(); definitionId = id; }
             if (parts.Count == 0)
             {
                 // Copies are made only once per definition; later calls only move vertices.
@@ -244,7 +244,7 @@ namespace KerbinHighways
                 if (part.Collider != null && part.Collider.sharedMesh == part.Owned) part.Collider.sharedMesh = part.Original;
                 if (part.Owned != null) Destroy(part.Owned);
             }
-            parts.Clear(); definition = null;
+            parts.Clear(); definitionId = null;
         }
 
         public void OnDestroy() { Release(); }

@@ -21,10 +21,10 @@ namespace KerbinHighways
    {
     // The frame is sampled at 600000·asin(z/600000), with the ratio clamped to [-1,1] so asin
     // stays defined, while the position itself goes through Deform.
-    double raw=600000*Math.Asin(Math.Max(-1,Math.Min(1,c.Position.z/600000)));Vector3d p,t,u,n;
-    profile.Frame(raw,out p,out t,out u,out n);
+    double station=600000*Math.Asin(Math.Max(-1,Math.Min(1,c.Position.z/600000)));Vector3d point,forward,right,up;
+    profile.Frame(station,out point,out forward,out right,out up);
     // A connector facing −z keeps facing backwards by taking the negated tangent.
-    copy.Connectors.Add(new Connector{Name=c.Name,Profile=c.Profile,HalfWidth=c.HalfWidth,Position=profile.Deform(c.Position),Direction=profile.Local(c.Direction.z<0?-t:t).normalized,Up=profile.Local(n).normalized});
+    copy.Connectors.Add(new Connector{Name=c.Name,Profile=c.Profile,HalfWidth=c.HalfWidth,Position=profile.Deform(c.Position),Direction=profile.Local(c.Direction.z<0?-forward:forward).normalized,Up=profile.Local(up).normalized});
    }
    // Banks are sampled at z clamped to zero or more.
    copy.EarthGuides=source.EarthGuides.Select(g=>new EarthGuide{A=profile.Deform(g.A),B=profile.Deform(g.B),WidthA=g.WidthA,WidthB=g.WidthB,BankA=profile.Bank(Math.Max(0,g.A.z)),BankB=profile.Bank(Math.Max(0,g.B.z)),RoundStart=g.RoundStart,RoundEnd=g.RoundEnd,CutOnly=g.CutOnly,Concrete=g.Concrete}).ToList();
@@ -42,11 +42,11 @@ namespace KerbinHighways
   string id;
   readonly List<Part> parts=new List<Part>();
   sealed class Part{public MeshFilter Filter;public MeshCollider Collider;public Mesh Original,Owned;}
-  internal void Apply(KinkProfile profile,string definition,GameObject model)
+  internal void Apply(KinkProfile profile,string definitionId,GameObject model)
   {
    // A new definition or a destroyed mesh filter drops all clones, so they are rebuilt from the
    // current model.
-   if(id!=definition||parts.Any(p=>p.Filter==null)){Release();id=definition;}
+   if(id!=definitionId||parts.Any(p=>p.Filter==null)){Release();id=definitionId;}
    if(parts.Count==0)
     foreach(var filter in (model??gameObject).GetComponentsInChildren<MeshFilter>(true))
     {
