@@ -91,8 +91,7 @@ namespace KerbinHighways
             if (!Busy && desired != targetTop) { fromTop = targetTop; targetTop = desired; elapsed = 0; Busy = true; }
             float offset = ElevatorStation.ArmOffset(state.ElevatorExtended);
             // Landing positions are rewritten only when they differ from the wanted offset.
-            bool changedOffset = landingEast.localPosition.x != offset || landingWest.localPosition.x != -offset;
-            if (changedOffset)
+            if (landingEast.localPosition.x != offset || landingWest.localPosition.x != -offset)
             {
                 landingEast.localPosition = new Vector3(offset, 0f, 0f);
                 landingWest.localPosition = new Vector3(-offset, 0f, 0f);
