@@ -64,7 +64,7 @@ namespace KerbinHighways
     // Vertices go from child space to root space, through Deform, and back, reading Original every
     // time.
     part.Owned.vertices=part.Original.vertices.Select(v=>
-      (Vector3)(toChild.Point(profile.Deform(toRoot.Point(v))))).ToArray();
+      (Vector3)toChild.Point(profile.Deform(toRoot.Point(v)))).ToArray();
     part.Owned.RecalculateNormals();part.Owned.RecalculateTangents();part.Owned.RecalculateBounds();
     part.Filter.sharedMesh=part.Owned;
     // Invalidate the cached PhysX triangle data, not only the moved bounds, then reassign the rebuilt collider.
