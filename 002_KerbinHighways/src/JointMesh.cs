@@ -204,8 +204,8 @@ namespace KerbinHighways
                     for (int s = 0; s < sliceCount; s++)
                     {
                         var slice = sliceCount == 1 ? poly :
-                            Clip(Clip(poly, (float)(z0 + (z1 - z0) * s / sliceCount), true),
-                                 (float)(z0 + (z1 - z0) * (s + 1) / sliceCount), false);
+                            Clip(Clip(poly, z0 + (z1 - z0) * s / sliceCount, true),
+                                 z0 + (z1 - z0) * (s + 1) / sliceCount, false);
                         // A slice can miss the triangle entirely, leaving fewer than three points.
                         if (slice.Count < 3) continue;
                         int first = vertices.Count;
