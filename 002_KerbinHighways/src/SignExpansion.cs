@@ -147,8 +147,7 @@ namespace KerbinHighways
                     // Entries are trimmed and blanks dropped, so Fuel, ,Food counts as two. An
                     // unknown name records an error and leaves its slot empty, so later symbols
                     // keep their places: Fuel,Toll,Food puts Fuel at x 65 and Food at 285.
-                    string[] values = (s.Facilities ?? "").Split(',');
-                    string[] used = values.Select(v => v.Trim()).Where(v => v.Length > 0).ToArray();
+                    string[] used = (s.Facilities ?? "").Split(',').Select(v => v.Trim()).Where(v => v.Length > 0).ToArray();
 
                     // Entries past the seventh are neither checked nor drawn.
                     if (used.Length > 7)
