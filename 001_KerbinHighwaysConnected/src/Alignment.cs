@@ -111,9 +111,9 @@ namespace KerbinHighwaysConnected
                     if (hit != null) throw new InvalidOperationException("Roundabout would overlap " + hit + ".");
                     for (var d = 0; d <= 52; d += 4)
                     {
-                        var direction2 = (piece.Pivot + direction * d).normalized;
-                        var terrain2 = terrain(direction2);
-                        if (!EarthworkLimits.Allows(terrain2, piece.Pivot.magnitude - radius - terrain2))
+                        var point = (piece.Pivot + direction * d).normalized;
+                        var height = terrain(point);
+                        if (!EarthworkLimits.Allows(height, piece.Pivot.magnitude - radius - height))
                             throw new InvalidOperationException("The roundabout needs flatter land near " + Coordinates(piece.Pivot) + ".");
                     }
                 }
@@ -126,17 +126,17 @@ namespace KerbinHighwaysConnected
             // Samples at most about 6 m apart and never fewer than 5 points; connectors without a
             // prefab length use the chord. A 100 m straight gives ceil(16.67) = 17 steps, 18
             // samples 5.88 m apart.
-            var straight = piece.Straight?.Length ?? (piece.End - piece.Start).magnitude;
-            var steps = Math.Max(4, (int)Math.Ceiling(straight / 6));
-            var previous2 = piece.Start;
+            var length = piece.Straight?.Length ?? (piece.End - piece.Start).magnitude;
+            var steps = Math.Max(4, (int)Math.Ceiling(length / 6));
+            var before = piece.Start;
             for (var i = 0; i <= steps; i++)
             {
                 var centre = highways.Sample(piece, i / (double)steps, out var tangent, out var grade);
                 // Clearance is tested on the segment from the previous sample, so the gaps between
                 // samples are covered too. The first test runs from the piece start to sample 0.
-                var clearanceHit = Clearance?.Hit(previous2, centre);
+                var clearanceHit = Clearance?.Hit(before, centre);
                 if (clearanceHit != null) throw new FitFailure("Road or earthworks would overlap " + clearanceHit + " near " + Coordinates(centre) + ".", centre);
-                previous2 = centre;
+                before = centre;
                 // The small excess over 0.075 keeps a grade of exactly 7.5% from being rejected by
                 // rounding.
                 if (grade > 0.075000001)
@@ -147,18 +147,18 @@ namespace KerbinHighwaysConnected
                 for (var station = -1; station <= 1; station++)
                 {
                     var point = centre + tangent * (station * (highways.HalfWidth + 2));
-                    var terrain2 = terrain(point.normalized);
-                    var overTerrain = point.magnitude - radius - terrain2;
+                    var height = terrain(point.normalized);
+                    var overTerrain = point.magnitude - radius - height;
                     if (piece.Straight?.Bridge == true)
                     {
                         // A bridge follows its deck, so cut and fill are not separate rejections; its
                         // deck must stay clear of the terrain and water.
-                        if (double.IsNaN(terrain2) || point.magnitude - radius < 0.05 || overTerrain < -0.02)
+                        if (double.IsNaN(height) || point.magnitude - radius < 0.05 || overTerrain < -0.02)
                             throw new FitFailure("Bridge deck intersects the terrain or water near " + Coordinates(point) + ".", point);
                     }
                     else
                     {
-                        if (!EarthworkLimits.Allows(terrain2, overTerrain))
+                        if (!EarthworkLimits.Allows(height, overTerrain))
                             throw new FitFailure("Water or excessive cut or fill near " + Coordinates(point) + ".", point);
                         // The deepest cut across the three stations at this sample, kept as a
                         // positive depth.
@@ -170,7 +170,7 @@ namespace KerbinHighwaysConnected
                 // Passes the distance since the previous sample, zero for the first, so
                 // EarthworkLimits.DeepRun can grow or reset the length of sustained deep cutting.
                 // Bridges leave runCut at 0 here.
-                survey.DeepRun = EarthworkLimits.DeepRun(survey.DeepRun, runCut, i == 0 ? 0 : straight / steps);
+                survey.DeepRun = EarthworkLimits.DeepRun(survey.DeepRun, runCut, i == 0 ? 0 : length / steps);
                 if (survey.DeepRun > 300)
                     throw new FitFailure("The route would need a sustained deep cutting near " + Coordinates(centre) + ".", centre);
                 // Keeps every fourth sample and always the last for the drawn line.
@@ -191,26 +191,26 @@ namespace KerbinHighwaysConnected
             if (highways.Bridges == null || highways.Bridges.Length == 0) return false;
             // The leg must be 40 m or more and under 1000 m, which is the size of the deck
             // composition table below.
-            var angle = Routes.Distance(start.normalized, end.normalized, radius);
-            if (angle < 40 || angle >= 1000) return false;
+            var length = Routes.Distance(start.normalized, end.normalized, radius);
+            if (length < 40 || length >= 1000) return false;
             var up = start.normalized;
             var along = (end - up * Vector3d.Dot(end, up)).normalized;
             var side = Vector3d.Cross(up, along);
             var height = start.magnitude - radius;
             var rise = end.magnitude - start.magnitude;
             // An average slope over 3.8% is not attempted.
-            if (Math.Abs(rise / angle) > 0.038) return false;
+            if (Math.Abs(rise / length) > 0.038) return false;
             // Moves the given number of metres over the sphere from the start along the leg's
             // heading and returns a unit direction.
             Vector3d Along(double metres) => up * Math.Cos(metres / radius) + along * Math.Sin(metres / radius);
-            var drop = double.PositiveInfinity;
-            var wet = 0.0;
-            // Samples roughly every 2 m at the centre and both road edges. drop becomes the first
-            // wet distance and wet the last, so water spans drop..wet.
-            var stations = (int)Math.Ceiling(angle / 2);
+            var firstWet = double.PositiveInfinity;
+            var lastWet = 0.0;
+            // Samples roughly every 2 m at the centre and both road edges. firstWet becomes the
+            // first wet distance and lastWet the last, so water spans firstWet..lastWet.
+            var stations = (int)Math.Ceiling(length / 2);
             for (var section = 0; section <= stations; section++)
             {
-                var metres = section * angle / stations;
+                var metres = section * length / stations;
                 var point = Along(metres) * radius;
                 for (var lane = -1; lane <= 1; lane++)
                 {
@@ -220,12 +220,12 @@ namespace KerbinHighwaysConnected
                     if (double.IsNaN(raw)) return false;
                     if (raw < 0.1)
                     {
-                        drop = Math.Min(drop, metres);
-                        wet = metres;
+                        firstWet = Math.Min(firstWet, metres);
+                        lastWet = metres;
                     }
                 }
             }
-            if (double.IsInfinity(drop)) return false;
+            if (double.IsInfinity(firstWet)) return false;
             // longDecks[m] holds a deck whose whole-metre length n fits m, with m equal to n or m
             // − n itself composable, so following the table always reaches exactly zero. With
             // decks of 20 m and 30 m: [20] = 20, [30] = 30, [40] = 20 (then 20), [50] = 20 (then
@@ -234,54 +234,54 @@ namespace KerbinHighwaysConnected
             for (var metres = 1; metres < longDecks.Length; metres++)
                 foreach (var deck in highways.Bridges)
                 {
-                    var sections = (int)Math.Round(deck.Length);
-                    if (sections >= 1 && Math.Abs(deck.Length - sections) <= 0.001 && metres >= sections
-                        && (metres == sections || longDecks[metres - sections] != null)) { longDecks[metres] = deck; break; }
+                    var wholeMetres = (int)Math.Round(deck.Length);
+                    if (wholeMetres >= 1 && Math.Abs(deck.Length - wholeMetres) <= 0.001 && metres >= wholeMetres
+                        && (metres == wholeMetres || longDecks[metres - wholeMetres] != null)) { longDecks[metres] = deck; break; }
                 }
             // The span must be at least 8 m longer than the water and leave 8 m for a connector at
-            // each end. over is where the deck starts: at least 8 m in, at least 4 m before the
+            // each end. deckStart is where the deck starts: at least 8 m in, at least 4 m before the
             // first water, and ending at least 4 m past the last water. With a 100 m leg and water
             // from 30 to 60: span 38, lowest = max(8, 26) = 26, highest = min(26, 54) = 26, so the
             // deck runs 26..64.
-            for (var span = (int)Math.Ceiling(wet - drop + 8); span < angle - 16; span++)
+            for (var span = (int)Math.Ceiling(lastWet - firstWet + 8); span < length - 16; span++)
             {
                 if (longDecks[span] == null) continue;
-                var lowest = Math.Max(8, wet + 4 - span);
-                var highest = Math.Min(drop - 4, angle - span - 8);
+                var lowest = Math.Max(8, lastWet + 4 - span);
+                var highest = Math.Min(firstWet - 4, length - span - 8);
                 if (lowest > highest) continue;
-                var over = (lowest + highest) / 2;
-                var midpoint = Along(over);
+                var deckStart = (lowest + highest) / 2;
+                var deckUp = Along(deckStart);
                 // A horizontal heading at the deck start, tilted by the leg's average slope, so
                 // the deck climbs evenly between the end heights.
-                var h = Vector3d.Cross(side, midpoint);
-                h = h.normalized + midpoint * (rise / angle);
-                var next = h.normalized;
+                var heading = Vector3d.Cross(side, deckUp);
+                heading = heading.normalized + deckUp * (rise / length);
+                var jointForward = heading.normalized;
                 // The deck start height is interpolated linearly from the start height to the end
                 // height.
-                var mid = midpoint * (radius + height + rise * over / angle);
+                var joint = deckUp * (radius + height + rise * deckStart / length);
                 // The Survey is threaded through a local copy, so a failed attempt leaves prior
                 // untouched.
-                var attempt = new List<Highways.Segment>(); var trace = new List<Vector3d>(); var dummy = prior;
+                var attempt = new List<Highways.Segment>(); var trace = new List<Vector3d>(); var survey = prior;
                 void Connect(Highways.Segment piece)
                 {
-                    dummy = Assess(piece, dummy); trace.AddRange(dummy.Line); attempt.Add(piece);
+                    survey = Assess(piece, survey); trace.AddRange(survey.Line); attempt.Add(piece);
                 }
                 try
                 {
-                    Connect(Connector(start, mid, forward, next));
+                    Connect(Connector(start, joint, forward, jointForward));
                     for (var remaining = span; remaining > 0;)
                     {
                         var deck = longDecks[remaining];
-                        var part = highways.StraightFrom(deck, mid, next);
+                        var part = highways.StraightFrom(deck, joint, jointForward);
                         Connect(part);
-                        mid = part.End;
-                        next = part.EndForward;
+                        joint = part.End;
+                        jointForward = part.EndForward;
                         // Subtracting the rounded length always lands on zero or on another filled
                         // table entry.
                         remaining -= (int)Math.Round(deck.Length);
                     }
-                    Connect(Connector(mid, end, next, endForward));
-                    segments = attempt; last = dummy; line = trace;
+                    Connect(Connector(joint, end, jointForward, endForward));
+                    segments = attempt; last = survey; line = trace;
                     return true;
                 }
                 catch (InvalidOperationException)
@@ -305,8 +305,8 @@ namespace KerbinHighwaysConnected
             var side = Vector3d.Cross(origin.normalized, heading).normalized;
             // Scan intermediate points up to the join cap, with a 240 m connector floor.
             var scanLimit = highways.MaxConnectorLength - 1;
-            var tangentLimit = Math.Max(240.0, scanLimit);
-            var maxStraight = (highways.Straights.FirstOrDefault()?.Length ?? 0) + tangentLimit + 60;
+            var connectorLimit = Math.Max(240.0, scanLimit);
+            var maxStraight = (highways.Straights.FirstOrDefault()?.Length ?? 0) + connectorLimit + 60;
             var scan = new List<int>();
             for (var i = start + 1; i <= stop; i++)
             {
@@ -337,7 +337,7 @@ namespace KerbinHighwaysConnected
                 {
                     var i = scan[scanned];
                     var chord = path[i] - piece.End;
-                    if (Vector3d.Dot(chord, piece.EndForward) < 12 || chord.magnitude > tangentLimit) continue;
+                    if (Vector3d.Dot(chord, piece.EndForward) < 12 || chord.magnitude > connectorLimit) continue;
                     try
                     {
                         var candidate = Connector(piece.End, path[i], piece.EndForward, tangent[i]);
@@ -371,9 +371,9 @@ namespace KerbinHighwaysConnected
             var found = TryStraight(path, tangent, start, stop, prior,
                 out first, out second, out next, out firstSurvey, out lastSurvey);
             // Metres per piece: 300 m covered by a straight and a join counts as 150 m.
-            var straightened = found ? (path[next] - path[start]).magnitude / (second == null ? 1 : 2) : 0.0;
+            var metresPerPiece = found ? (path[next] - path[start]).magnitude / (second == null ? 1 : 2) : 0.0;
             var limit = highways.MaxConnectorLength - 1;
-            if (straightened >= limit) return found;
+            if (metresPerPiece >= limit) return found;
             var span = 0.0;
             // reach is the farthest point whose path length from start stays within the connector
             // limit.
@@ -388,7 +388,7 @@ namespace KerbinHighwaysConnected
             {
                 // A single connector is taken only if its chord beats the per-piece coverage by
                 // more than 1 m. Adjacent points are left to the fallback in FitLeg.
-                if ((path[to] - path[start]).magnitude <= straightened + 1) continue;
+                if ((path[to] - path[start]).magnitude <= metresPerPiece + 1) continue;
                 try
                 {
                     var candidate = Connector(path[start], path[to], tangent[start], tangent[to]);
@@ -532,14 +532,14 @@ namespace KerbinHighwaysConnected
             var current = Profile.GradeOf(tangent[start], path[start]);
             for (var to = start + 1; to <= Math.Min(stop, start + 4); to++)
             {
-                var angle = Routes.Distance(path[start].normalized, path[to].normalized, radius);
-                if (angle < 1 || angle > highways.MaxConnectorLength - 1) continue;
+                var length = Routes.Distance(path[start].normalized, path[to].normalized, radius);
+                if (length < 1 || length > highways.MaxConnectorLength - 1) continue;
                 // rise is the chord's average grade. The unmodified heading is retried only for
                 // points beyond the adjacent one or at the leg's end, since FitLeg has just failed
                 // with it for the adjacent point.
-                var rise = (path[to].magnitude - path[start].magnitude) / angle;
-                var seats = new List<Vector3d>();
-                if (to > start + 1 || to == stop) seats.Add(tangent[to]);
+                var rise = (path[to].magnitude - path[start].magnitude) / length;
+                var headings = new List<Vector3d>();
+                if (to > start + 1 || to == stop) headings.Add(tangent[to]);
                 if (to < stop)
                 {
                     var outgoing = Profile.GradeOf(tangent[to], path[to]);
@@ -548,14 +548,14 @@ namespace KerbinHighwaysConnected
                     // Anything over 7.3% is dropped; with a current grade of 0.02 and rise of
                     // 0.05, the mirror gives 0.08 and is skipped.
                     foreach (var target in new[] { rise, (rise + outgoing) / 2, rise * 2 - current })
-                        if (Math.Abs(target) <= 0.073) seats.Add(Profile.WithGrade(tangent[to], path[to], target));
+                        if (Math.Abs(target) <= 0.073) headings.Add(Profile.WithGrade(tangent[to], path[to], target));
                 }
-                foreach (var seat in seats)
+                foreach (var heading in headings)
                 {
                     try
                     {
-                        var adjusted = Connector(path[start], path[to], tangent[start], seat);
-                        last = Assess(adjusted, prior); tangent[to] = seat;
+                        var adjusted = Connector(path[start], path[to], tangent[start], heading);
+                        last = Assess(adjusted, prior); tangent[to] = heading;
                         pieces = new List<Highways.Segment> { adjusted }; line = last.Line; next = to;
                         return true;
                     }
@@ -630,15 +630,15 @@ namespace KerbinHighwaysConnected
                 }
                 // A gap over 20 m (400 m² squared) rules the transition out.
                 if (match < 0 || best > 400) continue;
-                var route = tangent[match];
-                var seat = (candidate.EndForward - route).sqrMagnitude;
+                var pathForward = tangent[match];
+                var mismatch = (candidate.EndForward - pathForward).sqrMagnitude;
                 // The turn must improve the heading match by more than a small margin and end
                 // within about 26° of the path heading.
-                if (seat + 0.00004 >= (forward - route).sqrMagnitude || Vector3d.Dot(candidate.EndForward, route) < 0.9) continue;
+                if (mismatch + 0.00004 >= (forward - pathForward).sqrMagnitude || Vector3d.Dot(candidate.EndForward, pathForward) < 0.9) continue;
                 // Lower is better: the heading mismatch weighs most, then the gap, with a small
                 // bonus for length. A mismatch of 0.001, a 10 m gap and a 40 m part score 0.15 +
                 // 0.5 + 0.5 = 1.15.
-                candidates.Add((seat * 150 + best / 200 + 30 / (part.Length + 20), match, candidate));
+                candidates.Add((mismatch * 150 + best / 200 + 30 / (part.Length + 20), match, candidate));
             }
             foreach (var candidate in candidates.OrderBy(o => o.Score))
                 try { last = Assess(candidate.Piece, prior); nextAhead = candidate.Ahead; return candidate.Piece; }
@@ -713,24 +713,24 @@ namespace KerbinHighwaysConnected
             for (var trim = committed.Count; trim >= 2; trim--)
             {
                 var (tail, tailSurvey, tailAhead) = committed[trim - 1];
-                var left = tail.End;
-                var leftForward = tail.EndForward;
+                var tailEnd = tail.End;
+                var tailForward = tail.EndForward;
                 var stretch = tailAhead;
-                while (stretch < stop && (path[stretch + 1] - left).magnitude <= connectorLimit) stretch++;
+                while (stretch < stop && (path[stretch + 1] - tailEnd).magnitude <= connectorLimit) stretch++;
                 for (var end = stretch; end >= tailAhead; end--)
                 {
-                    var chord = path[end] - left;
-                    var clean = chord.magnitude <= 0.001 && (tangent[end] - leftForward).magnitude < 0.0001;
-                    var shortened = clean ? trim : trim + 1;
+                    var chord = path[end] - tailEnd;
+                    var clean = chord.magnitude <= 0.001 && (tangent[end] - tailForward).magnitude < 0.0001;
+                    var pieceCount = clean ? trim : trim + 1;
                     // The connector, when needed, counts as a piece. Ten pieces over 2000 m need a
                     // rate of 200 m each.
-                    if ((path[end] - path[start]).magnitude / shortened < metresPerPiece) continue;
+                    if ((path[end] - path[start]).magnitude / pieceCount < metresPerPiece) continue;
                     Highways.Segment closing = null;
                     var closingSurvey = tailSurvey;
                     if (!clean)
                     {
-                        if (Vector3d.Dot(chord, leftForward) < 12 || chord.magnitude > connectorLimit) continue;
-                        try { closing = Connector(left, path[end], leftForward, tangent[end]); closingSurvey = Assess(closing, tailSurvey); }
+                        if (Vector3d.Dot(chord, tailForward) < 12 || chord.magnitude > connectorLimit) continue;
+                        try { closing = Connector(tailEnd, path[end], tailForward, tangent[end]); closingSurvey = Assess(closing, tailSurvey); }
                         catch (InvalidOperationException) { continue; }
                     }
                     // With nine commitments, the ninth and any closing connector are dropped. The
@@ -740,21 +740,21 @@ namespace KerbinHighwaysConnected
                     if (trim > 8)
                     {
                         // Only eight commitments are returned; the run resumes from the end of the eighth.
-                        var unfinished = committed[7];
-                        next = unfinished.AheadEnd - 1;
-                        path[next] = unfinished.Piece.End;
-                        tangent[next] = unfinished.Piece.EndForward;
+                        var eighth = committed[7];
+                        next = eighth.AheadEnd - 1;
+                        path[next] = eighth.Piece.End;
+                        tangent[next] = eighth.Piece.EndForward;
                         pieces = committed.Take(8).Select(item => item.Piece).ToList();
                         line = committed.Take(8).SelectMany(item => item.Evidence.Line).ToList();
-                        last = unfinished.Evidence;
+                        last = eighth.Evidence;
                         return true;
                     }
-                    pieces = new List<Highways.Segment>(shortened);
+                    pieces = new List<Highways.Segment>(pieceCount);
                     line = new List<Vector3d>();
-                    for (var committed2 = 0; committed2 < trim; committed2++)
+                    for (var i = 0; i < trim; i++)
                     {
-                        pieces.Add(committed[committed2].Piece);
-                        line.AddRange(committed[committed2].Evidence.Line);
+                        pieces.Add(committed[i].Piece);
+                        line.AddRange(committed[i].Evidence.Line);
                     }
                     if (closing != null)
                     {
