@@ -171,7 +171,7 @@ namespace KerbinHighwaysConnected
                 // EarthworkLimits.DeepRun can grow or reset the length of sustained deep cutting.
                 // Bridges leave runCut at 0 here.
                 survey.DeepRun = EarthworkLimits.DeepRun(survey.DeepRun, runCut, i == 0 ? 0 : length / steps);
-                if (survey.DeepRun > 300)
+                if (survey.DeepRun > EarthworkLimits.DeepCutLength)
                     throw new FitFailure("The route would need a sustained deep cutting near " + Coordinates(centre) + ".", centre);
                 // Keeps every fourth sample and always the last for the drawn line.
                 if (i % 4 == 0 || i == steps) survey.Line.Add(centre);
