@@ -304,8 +304,7 @@ namespace KerbinHighwaysConnected
             if (Vector3d.Dot(heading, path[start + 1] - origin) <= 0) return false;
             var side = Vector3d.Cross(origin.normalized, heading).normalized;
             // Scan intermediate points up to the join cap, with a 240 m connector floor.
-            var scanLimit = highways.MaxConnectorLength - 1;
-            var connectorLimit = Math.Max(240.0, scanLimit);
+            var connectorLimit = Math.Max(240.0, highways.MaxConnectorLength - 1);
             var maxStraight = (highways.Straights.FirstOrDefault()?.Length ?? 0) + connectorLimit + 60;
             var scan = new List<int>();
             for (var i = start + 1; i <= stop; i++)
