@@ -52,23 +52,23 @@ internal static class Routes
     {
         // The target direction projected onto the tangent plane at site, which is treated as a
         // unit vector. It is zero when toward is parallel to site.
-        Vector3d normal = (toward - site * Vector3d.Dot(toward, site)).normalized;
+        Vector3d towardTarget = (toward - site * Vector3d.Dot(toward, site)).normalized;
         // Fallback chain for side: the given side, then the target direction, then crosses with
         // two fixed axes. A zero vector fails the .5 test because normalized vectors have squared
         // length 1.
         if (side.sqrMagnitude < .5)
-            side = normal;
+            side = towardTarget;
         if (side.sqrMagnitude < .5)
             side = (Vector3d.Cross(site, Vector3d.up)).normalized;
         if (side.sqrMagnitude < .5)
             side = (Vector3d.Cross(site, Vector3d.right)).normalized;
         // Flips side so the search fan opens toward the target rather than away from it.
-        if (Vector3d.Dot(side, normal) < 0.0)
+        if (Vector3d.Dot(side, towardTarget) < 0.0)
             side = -side;
         // Completes a tangent basis with side, so each offset angle below picks a heading around
         // the site.
         Vector3d bitangent = Vector3d.Cross(site, side);
-        List<Vector3d> points = new List<Vector3d>(), context = new List<Vector3d>();
+        List<Vector3d> points = new List<Vector3d>(), unproven = new List<Vector3d>();
         // Minimum spacing in metres between returned points. Shore sites also get a longer and
         // coarser search range.
         double separation = shore ? 400.0 : 175.0;
@@ -91,10 +91,10 @@ internal static class Routes
             // is projected instead.
             if (sideTangent.sqrMagnitude < .5)
                 sideTangent = (side - point * Vector3d.Dot(side, point)).normalized;
-            Vector3d vertical = Vector3d.Cross(point, sideTangent);
+            Vector3d across = Vector3d.Cross(point, sideTangent);
             foreach (double bearing in bearings)
             {
-                Vector3d exit = sideTangent * Math.Cos(bearing) + vertical * Math.Sin(bearing);
+                Vector3d exit = sideTangent * Math.Cos(bearing) + across * Math.Sin(bearing);
                 // A heading counts only when placed objects leave its whole 180 m clear. With no
                 // clearance object, every heading passes this test.
                 if (clearance?.Hit(point, At(point, exit, 180)) != null)
@@ -103,14 +103,14 @@ internal static class Routes
                 bool flat = true;
                 for (int metres = 45; metres <= 180; metres += 45)
                 {
-                    double z = elevation(At(point, exit, metres));
+                    double height = elevation(At(point, exit, metres));
                     // Negated comparison, so NaN heights fail here as well as heights under 0.1.
-                    if (!(z >= 0.1) || Math.Abs(z - previous) > 3.825)
+                    if (!(height >= 0.1) || Math.Abs(height - previous) > 3.825)
                     {
                         flat = false;
                         break;
                     }
-                    previous = z;
+                    previous = height;
                 }
                 if (flat)
                     return true;
@@ -132,16 +132,16 @@ internal static class Routes
             if (Proven(point))
             {
                 points.Add(point);
-                // Returns as soon as four proven points exist, and pending context points are then
+                // Returns as soon as four proven points exist, and pending unproven points are then
                 // dropped.
                 if (points.Count == 4) return points;
             }
-            else if (context.Count < 3 && !context.Exists(other => (other - point).magnitude * radius < separation))
-                context.Add(point);
+            else if (unproven.Count < 3 && !unproven.Exists(other => (other - point).magnitude * radius < separation))
+                unproven.Add(point);
         }
 
         // Unproven fallbacks are limited to three and spaced like the proven points.
-        points.AddRange(context);
+        points.AddRange(unproven);
         return points;
     }
 
@@ -246,7 +246,7 @@ internal static class Routes
     /// True only when every cross row at this column is below 0.1, so the full width is water. A
     /// NaN height makes the negated test return false.
     /// </summary>
-    private static bool FarmCorridor(int column, ref Board board)
+    private static bool IsWaterColumn(int column, ref Board board)
     {
         double angle = board.angle * column / board.columns;
         Vector3d center = board.start * Math.Cos(angle) + board.tangent * Math.Sin(angle);
@@ -300,7 +300,7 @@ internal static class Routes
             if (board.elevation(center) < -10)
             {
                 int clear = column;
-                while (clear < column + clearance && FarmCorridor(clear, ref board)) clear++;
+                while (clear < column + clearance && IsWaterColumn(clear, ref board)) clear++;
                 if (clear == column + clearance)
                 {
                     result(column * board.step);
@@ -354,7 +354,7 @@ internal static class Routes
         // bridge can start from it.
         int[] landing = new int[rowCount];
         double[,] shoreTotals = new double[rowCount, 3];
-        byte[,] cuts = crossing == null ? null : new byte[columnCount, rowCount];
+        byte[,] spans = crossing == null ? null : new byte[columnCount, rowCount];
         for (int row = 0; row < rowCount; row++)
         {
             // Only the middle row is reachable at column 0; every other cost starts infinite.
@@ -477,7 +477,7 @@ internal static class Routes
                             scratch[row, 1] = candidate;
                             parents[column, row, 1] = (sbyte)index;
                             // Stores the span so the trace-back knows how many columns to skip.
-                            cuts[column, row] = (byte)span;
+                            spans[column, row] = (byte)span;
                             improved = true;
                         }
                     }
@@ -531,18 +531,18 @@ internal static class Routes
 
         int[] path = new int[columnCount];
         int line = middle;
-        // Traces back from the end. A straight arrival with a stored cut jumps over the bridge and
+        // Traces back from the end. A straight arrival with a stored span jumps over the bridge and
         // marks the skipped columns -1; otherwise the move is undone by the direction's row shift.
         for (int column = columnCount - 1; column > 0;)
         {
             path[column] = line;
             int previousAxis = parents[column, line, axis];
-            int cut = axis == 1 && cuts != null ? cuts[column, line] : 0;
-            if (cut > 0)
+            int span = axis == 1 && spans != null ? spans[column, line] : 0;
+            if (span > 0)
             {
-                for (int skipped = 1; skipped < cut; skipped++)
+                for (int skipped = 1; skipped < span; skipped++)
                     path[column - skipped] = -1;
-                column -= cut;
+                column -= span;
             }
             else
             {
@@ -566,83 +566,83 @@ internal static class Routes
         int halfWidth, Action<List<Vector3d>> result, StaticClearance clearance, double spacing,
         bool allowBridges, Action<string> failed, double surveyGrade = 0.067)
     {
-        Corridor board = new Corridor
+        Corridor corridor = new Corridor
         {
             halfWidth = halfWidth,
             radius = radius,
             start = start,
             clearance = clearance
         };
-        double distance = Distance(board.start, end, board.radius);
-        board.angle = distance / board.radius;
+        double distance = Distance(corridor.start, end, corridor.radius);
+        corridor.angle = distance / corridor.radius;
         // Very short legs and nearly antipodal endpoints are rejected because the cross product
         // that defines the corridor plane degenerates.
-        if (distance < 5 || Math.PI - board.angle < .0000001)
+        if (distance < 5 || Math.PI - corridor.angle < .0000001)
             throw new ArgumentException("The access points cannot define a survey corridor.");
         // count is the number of column intervals, so there are count+1 sampled columns.
-        board.count = Math.Max(2, (int)Math.Ceiling(distance / spacing));
-        int width = board.halfWidth * 2 + 1;
-        board.step = distance / board.count;
-        board.cross = Vector3d.Cross(board.start, end).normalized;
-        board.tangent = Vector3d.Cross(board.cross, board.start);
+        corridor.count = Math.Max(2, (int)Math.Ceiling(distance / spacing));
+        int width = corridor.halfWidth * 2 + 1;
+        corridor.step = distance / corridor.count;
+        corridor.cross = Vector3d.Cross(corridor.start, end).normalized;
+        corridor.tangent = Vector3d.Cross(corridor.cross, corridor.start);
 
-        double[,] heights = new double[board.count + 1, width];
-        bool[,,] kessler = null;
+        double[,] heights = new double[corridor.count + 1, width];
+        bool[,,] blocked = null;
         // One flag per band of 16 rows. It is set when placed objects may lie near that band in
         // the current 16-column block, so detailed hit tests run only there.
-        bool[] stripmined = new bool[(width + 16 - 1) / 16];
+        bool[] nearObjects = new bool[(width + 16 - 1) / 16];
         Stopwatch elapsed = Stopwatch.StartNew();
         // Cross offsets are the same in every column, so their sine and cosine are computed once.
-        double[] crossRows = new double[width], alongRows = new double[width];
+        double[] cosines = new double[width], sines = new double[width];
         for (int row = 0; row < width; row++)
         {
-            double metres = (row - board.halfWidth) * board.step / board.radius;
-            crossRows[row] = Math.Cos(metres);
-            alongRows[row] = Math.Sin(metres);
+            double across = (row - corridor.halfWidth) * corridor.step / corridor.radius;
+            cosines[row] = Math.Cos(across);
+            sines[row] = Math.Sin(across);
         }
-        Vector3d previousCenter = board.start;
-        for (int column = 0; column <= board.count; column++)
+        Vector3d previousCenter = corridor.start;
+        for (int column = 0; column <= corridor.count; column++)
         {
-            double angle = board.angle * column / board.count;
-            Vector3d center = board.start * Math.Cos(angle) + board.tangent * Math.Sin(angle);
+            double angle = corridor.angle * column / corridor.count;
+            Vector3d center = corridor.start * Math.Cos(angle) + corridor.tangent * Math.Sin(angle);
             // Every 16 columns a coarse area query around the block centre refreshes the band
             // flags for the next 16 columns.
-            if (board.clearance != null && column % 16 == 0)
+            if (corridor.clearance != null && column % 16 == 0)
             {
-                int projectedEnd = Math.Min(board.count, column + 16 - 1);
-                int local = (column + projectedEnd) / 2;
-                for (int chunk = 0; chunk < stripmined.Length; chunk++)
+                int lastColumn = Math.Min(corridor.count, column + 16 - 1);
+                int middleColumn = (column + lastColumn) / 2;
+                for (int chunk = 0; chunk < nearObjects.Length; chunk++)
                 {
-                    int metre = chunk * 16;
-                    int last = Math.Min(width - 1, metre + 16 - 1);
-                    double lateral = (metre + last) * .5;
-                    double half = (Math.Max(projectedEnd - local, local - column + 1) + last - lateral + 1) * board.step + 2;
-                    stripmined[chunk] = board.clearance.MayHitArea(
-                        board.CorridorPoint(local, lateral).normalized * board.radius, half);
+                    int firstRow = chunk * 16;
+                    int lastRow = Math.Min(width - 1, firstRow + 16 - 1);
+                    double middleRow = (firstRow + lastRow) * .5;
+                    double half = (Math.Max(lastColumn - middleColumn, middleColumn - column + 1) + lastRow - middleRow + 1) * corridor.step + 2;
+                    nearObjects[chunk] = corridor.clearance.MayHitArea(
+                        corridor.CorridorPoint(middleColumn, middleRow).normalized * corridor.radius, half);
                 }
             }
             for (int row = 0; row < width; row++)
             {
-                Vector3d point = center * crossRows[row] + board.cross * alongRows[row];
+                Vector3d point = center * cosines[row] + corridor.cross * sines[row];
                 heights[column, row] = elevation(point);
                 // Tests each move into this cell from the three source rows of the previous
                 // column. The index previous lines up with the search's direction, because row + 1
                 // - previous is that direction's source.
-                if (stripmined[row / 16] && column > 0)
+                if (nearObjects[row / 16] && column > 0)
                 {
-                    Vector3d to = point.normalized * board.radius;
+                    Vector3d to = point.normalized * corridor.radius;
                     for (int previous = 0; previous < 3; previous++)
                     {
                         int previousRow = row + 1 - previous;
                         if (previousRow < 0 || previousRow >= width) continue;
-                        Vector3d before = previousCenter * crossRows[previousRow] + board.cross * alongRows[previousRow];
-                        Vector3d from = before.normalized * board.radius;
-                        if (board.clearance.HitSurface(from, to) == null) continue;
+                        Vector3d before = previousCenter * cosines[previousRow] + corridor.cross * sines[previousRow];
+                        Vector3d from = before.normalized * corridor.radius;
+                        if (corridor.clearance.HitSurface(from, to) == null) continue;
                         // Allocated only on the first hit, so a leg with no conflicts passes null
                         // to the search.
-                        if (kessler == null)
-                            kessler = new bool[board.count + 1, width, 3];
-                        kessler[column, row, previous] = true;
+                        if (blocked == null)
+                            blocked = new bool[corridor.count + 1, width, 3];
+                        blocked[column, row, previous] = true;
                     }
                 }
                 // The budget check sits inside the row loop because each sample calls elevation
@@ -656,28 +656,28 @@ internal static class Routes
             previousCenter = center;
         }
 
-        board.rows = null;
+        corridor.rows = null;
         // Forwards the search's yields. It reports through SetRows, so rows stays null on failure.
         // Bridges are allowed only by passing Clear as the crossing test.
-        foreach (object step in FindRowsWithDiagnostics(heights, board.step, board.halfWidth, kessler,
-            board.SetRows, allowBridges ? board.Clear : (Func<int, int, int, bool>)null, failed, surveyGrade))
+        foreach (object step in FindRowsWithDiagnostics(heights, corridor.step, corridor.halfWidth, blocked,
+            corridor.SetRows, allowBridges ? corridor.Clear : (Func<int, int, int, bool>)null, failed, surveyGrade))
             yield return step;
         elapsed.Restart();
-        if (board.rows == null)
+        if (corridor.rows == null)
         {
             result(null);
             yield break;
         }
-        List<Vector3d> vertices = new List<Vector3d>(board.count + 1);
+        List<Vector3d> vertices = new List<Vector3d>(corridor.count + 1);
         bool precisePath = true;
         // Checks the smoothed alignment segment by segment, skipping bridged columns. A single hit
         // makes the whole leg use raw grid rows.
-        if (board.clearance != null)
-        for (int column = 1; column <= board.count; column++)
+        if (corridor.clearance != null)
+        for (int column = 1; column <= corridor.count; column++)
         {
-            if (board.rows[column] >= 0 && board.rows[column - 1] >= 0 &&
-                board.clearance.Hit(board.CorridorPoint(column - 1, board.SmoothedRow(column - 1)),
-                board.CorridorPoint(column, board.SmoothedRow(column))) != null)
+            if (corridor.rows[column] >= 0 && corridor.rows[column - 1] >= 0 &&
+                corridor.clearance.Hit(corridor.CorridorPoint(column - 1, corridor.SmoothedRow(column - 1)),
+                corridor.CorridorPoint(column, corridor.SmoothedRow(column))) != null)
             {
                 precisePath = false;
                 break;
@@ -688,25 +688,25 @@ internal static class Routes
                 elapsed.Restart();
             }
         }
-        for (int column = 0; column <= board.count; column++)
+        for (int column = 0; column <= corridor.count; column++)
         {
             // Columns inside a bridge get no vertex, so the leg runs straight across.
-            if (board.rows[column] < 0) continue;
-            double row = precisePath ? board.SmoothedRow(column) : board.rows[column];
-            Vector3d point = board.CorridorPoint(column, row);
+            if (corridor.rows[column] < 0) continue;
+            double row = precisePath ? corridor.SmoothedRow(column) : corridor.rows[column];
+            Vector3d point = corridor.CorridorPoint(column, row);
             double height = elevation(point);
             // Smoothing can move a point off the sampled cells, so its ground is checked again.
             if (height < .1 || double.IsNaN(height))
             {
-                failed?.Invoke($"the refined alignment crosses water or missing terrain at {column * board.step / 1000:F2} km");
+                failed?.Invoke($"the refined alignment crosses water or missing terrain at {column * corridor.step / 1000:F2} km");
                 result(null);
                 yield break;
             }
             // The vertex sits at the sampled ground plus the cell's cut or fill, at least 0.1,
             // then 0.2 higher, scaled out from the planet centre.
-            double formation = EarthworkLimits.Formation(heights, column, board.rows[column]);
-            double cut = formation - heights[column, board.rows[column]];
-            vertices.Add(point * (board.radius + Math.Max(.1, height + cut) + .2));
+            double formation = EarthworkLimits.Formation(heights, column, corridor.rows[column]);
+            double cut = formation - heights[column, corridor.rows[column]];
+            vertices.Add(point * (corridor.radius + Math.Max(.1, height + cut) + .2));
             if (elapsed.ElapsedMilliseconds >= FrameBudget.Milliseconds)
             {
                 yield return null;
