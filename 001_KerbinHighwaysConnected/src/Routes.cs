@@ -59,9 +59,9 @@ internal static class Routes
         if (side.sqrMagnitude < .5)
             side = towardTarget;
         if (side.sqrMagnitude < .5)
-            side = (Vector3d.Cross(site, Vector3d.up)).normalized;
+            side = Vector3d.Cross(site, Vector3d.up).normalized;
         if (side.sqrMagnitude < .5)
-            side = (Vector3d.Cross(site, Vector3d.right)).normalized;
+            side = Vector3d.Cross(site, Vector3d.right).normalized;
         // Flips side so the search fan opens toward the target rather than away from it.
         if (Vector3d.Dot(side, towardTarget) < 0.0)
             side = -side;
