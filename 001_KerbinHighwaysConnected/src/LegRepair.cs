@@ -256,7 +256,7 @@ namespace KerbinHighwaysConnected
                     foreach (var pass in Passes)
                     {
                         var search = Routes.LegWithDiagnostics(points[start].normalized, points[finish].normalized, radius,
-                            Blocked, pass.Mesh, x => section = x, clearance, pass.Penalty, bridges, null, 0.067);
+                            Blocked, pass.Mesh, x => section = x, clearance, pass.Penalty, bridges, null, EarthworkLimits.SurveyGrade);
                         try
                         {
                             while (search.MoveNext())

@@ -328,7 +328,7 @@ internal static class Routes
     /// </summary>
     internal static System.Collections.IEnumerable FindRowsWithDiagnostics(double[,] heights, double step,
         int middle, bool[,,] blocked, Action<int[]> result, Func<int, int, int, bool> crossing,
-        Action<string> failed, double surveyGrade = 0.067)
+        Action<string> failed, double surveyGrade = EarthworkLimits.SurveyGrade)
     {
         int columnCount = heights.GetLength(0), rowCount = heights.GetLength(1);
         Stopwatch elapsed = Stopwatch.StartNew();
@@ -564,7 +564,7 @@ internal static class Routes
     /// </summary>
     internal static IEnumerator LegWithDiagnostics(Vector3d start, Vector3d end, double radius, Func<Vector3d, double> elevation,
         int halfWidth, Action<List<Vector3d>> result, StaticClearance clearance, double spacing,
-        bool allowBridges, Action<string> failed, double surveyGrade = 0.067)
+        bool allowBridges, Action<string> failed, double surveyGrade = EarthworkLimits.SurveyGrade)
     {
         Corridor corridor = new Corridor
         {
