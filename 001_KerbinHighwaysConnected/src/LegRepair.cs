@@ -49,10 +49,10 @@ namespace KerbinHighwaysConnected
         /// </summary>
         private static readonly double[] Spans = { 2500, 6000, 15000 };
         /// <summary>
-        /// Mesh and penalty values handed to Routes.LegWithDiagnostics, tried in order for each
+        /// Half-width and spacing values handed to Routes.LegWithDiagnostics, tried in order for each
         /// span until one yields a usable detour.
         /// </summary>
-        private static readonly (int Mesh, double Penalty)[] Passes = { (12, 60), (20, 60), (42, 155) };
+        private static readonly (int HalfWidth, double Spacing)[] Passes = { (12, 60), (20, 60), (42, 155) };
 
         /// <summary>
         /// Stands in for the agent when a sharp vertex was found, so the same forwarding loop runs
@@ -72,28 +72,28 @@ namespace KerbinHighwaysConnected
         {
             var up = at.normalized;
             Vector3d Flat(Vector3d v) => v - up * Vector3d.Dot(v, up);
-            var b = Flat(at - before);
-            var c = Flat(after - at);
+            var incoming = Flat(at - before);
+            var outgoing = Flat(after - at);
             // A segment shorter than one unit once flattened has no reliable direction, so it
             // counts as no turn.
-            if (b.magnitude < 1 || c.magnitude < 1)
+            if (incoming.magnitude < 1 || outgoing.magnitude < 1)
             {
                 return 0;
             }
             // The clamp keeps rounding error from pushing the dot product outside the domain of
             // Acos.
-            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, Vector3d.Dot(b.normalized, c.normalized)))) * 180 / Math.PI;
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, Vector3d.Dot(incoming.normalized, outgoing.normalized)))) * 180 / Math.PI;
         }
 
         /// <summary>A vertex a gentle road cannot round, between the given indices exclusive: first such from the start.</summary>
         internal static int SharpVertex(List<Vector3d> points, int first, int stop, double radius)
         {
-            // Reads points[a + 1] up to index stop, so stop must be a valid index.
-            for (var a = first + 1; a < stop; a++)
+            // Reads points[i + 1] up to index stop, so stop must be a valid index.
+            for (var i = first + 1; i < stop; i++)
             {
-                if (Turn(points[a - 1], points[a], points[a + 1], radius) > MaxVertexTurn)
+                if (Turn(points[i - 1], points[i], points[i + 1], radius) > MaxVertexTurn)
                 {
-                    return a;
+                    return i;
                 }
             }
             return -1;
@@ -213,13 +213,13 @@ namespace KerbinHighwaysConnected
                 var reached = first;
                 // The largest dot product with the failure direction marks the smallest angle,
                 // which makes it the nearest surveyed point on the sphere.
-                var crown = double.NegativeInfinity;
+                var bestDot = double.NegativeInfinity;
                 for (var i = first; i <= stop; i++)
                 {
-                    var height = Vector3d.Dot(points[i].normalized, centre);
-                    if (height > crown)
+                    var dot = Vector3d.Dot(points[i].normalized, centre);
+                    if (dot > bestDot)
                     {
-                        crown = height;
+                        bestDot = dot;
                         reached = i;
                     }
                 }
@@ -256,7 +256,7 @@ namespace KerbinHighwaysConnected
                     foreach (var pass in Passes)
                     {
                         var search = Routes.LegWithDiagnostics(points[start].normalized, points[finish].normalized, radius,
-                            Blocked, pass.Mesh, x => section = x, clearance, pass.Penalty, bridges, null, EarthworkLimits.SurveyGrade);
+                            Blocked, pass.HalfWidth, x => section = x, clearance, pass.Spacing, bridges, null, EarthworkLimits.SurveyGrade);
                         try
                         {
                             while (search.MoveNext())
@@ -307,16 +307,16 @@ namespace KerbinHighwaysConnected
                 }
 
                 // Only interior vertices are replaced.
-                var gap = finish - start - 1;
-                var fits = section.Count - 2;
+                var removed = finish - start - 1;
+                var inserted = section.Count - 2;
                 // Example: start 10, finish 15, a 7-point section: 4 points are removed, 5
                 // inserted, so stop and added each grow by 1.
-                points.RemoveRange(start + 1, gap);
-                points.InsertRange(start + 1, section.GetRange(1, fits));
-                stop += fits - gap;
-                added += fits - gap;
+                points.RemoveRange(start + 1, removed);
+                points.InsertRange(start + 1, section.GetRange(1, inserted));
+                stop += inserted - removed;
+                added += inserted - removed;
 
-                note?.Invoke("Rerouted " + (Routes.Distance(points[start].normalized, points[start + fits + 1].normalized, radius) / 1000.0).ToString("F1") + " km around " +
+                note?.Invoke("Rerouted " + (Routes.Distance(points[start].normalized, points[start + inserted + 1].normalized, radius) / 1000.0).ToString("F1") + " km around " +
                     Alignment.Coordinates(failed.Point) + " (" + failed.Message + ")");
 
                 // The array is indexed by absolute point index; entries before first stay zero.
