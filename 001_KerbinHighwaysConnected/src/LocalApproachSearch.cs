@@ -94,14 +94,14 @@ namespace KerbinHighwaysConnected
                 return radius * Math.Sqrt(nearest);
             }
 
-            var through = starts.Concat(ends).Select(Index).ToArray();
+            var cells = starts.Concat(ends).Select(Index).ToArray();
             // The window is the box around every start and end, padded by ceil(6500 / 90) = 73
             // cells on each side.
             var pad = (int)Math.Ceiling(Margin / Spacing);
-            var minX = through.Min(k => k.X) - pad;
-            var maxX = through.Max(k => k.X) + pad;
-            var minY = through.Min(k => k.Y) - pad;
-            var maxY = through.Max(k => k.Y) + pad;
+            var minX = cells.Min(k => k.X) - pad;
+            var maxX = cells.Max(k => k.X) + pad;
+            var minY = cells.Min(k => k.Y) - pad;
+            var maxY = cells.Max(k => k.Y) + pad;
 
             // The graded cost between two mesh points, returning double.PositiveInfinity where it cannot be built.
             double Step(Vector3d a, Vector3d b)
@@ -111,11 +111,11 @@ namespace KerbinHighwaysConnected
                     return double.PositiveInfinity;
                 }
                 var length = Routes.Distance(a, b, radius);
-                var lowA = CachedHeight(a);
-                var lowB = CachedHeight(b);
+                var heightA = CachedHeight(a);
+                var heightB = CachedHeight(b);
                 var middle = CachedHeight((a + b).normalized);
                 // The negated test also rejects NaN heights.
-                if (!(Math.Min(lowA, Math.Min(middle, lowB)) >= 0.1))
+                if (!(Math.Min(heightA, Math.Min(middle, heightB)) >= 0.1))
                 {
                     return double.PositiveInfinity;
                 }
@@ -126,12 +126,12 @@ namespace KerbinHighwaysConnected
                 // This is the grade of the steeper half of the step. Example: a 90 step with its
                 // middle 2 above one end gives 4 / 90 ≈ 0.044, which passes; a rise of 4 gives
                 // 0.089, which is refused.
-                var joined = 2 * Math.Max(Math.Abs(lowA - middle), Math.Abs(lowB - middle)) / length;
-                if (!(joined <= 0.0725))
+                var grade = 2 * Math.Max(Math.Abs(heightA - middle), Math.Abs(heightB - middle)) / length;
+                if (!(grade <= 0.0725))
                 {
                     return double.PositiveInfinity;
                 }
-                return length * (1 + EarthworkLimits.GradeCost(joined));
+                return length * (1 + EarthworkLimits.GradeCost(grade));
             }
 
             var near = new Dictionary<(int, int), List<Vector3d>>();
@@ -153,9 +153,9 @@ namespace KerbinHighwaysConnected
 
             // The set orders entries by priority first. An entry made stale by a cheaper later one
             // is skipped when its cost no longer matches best.
-            var ringDistance = new SortedSet<(double Priority, double Cost, int X, int Y, int Direction)> ();
+            var frontier = new SortedSet<(double Priority, double Cost, int X, int Y, int Direction)> ();
             var best = new Dictionary<(int X, int Y, int Direction), double>();
-            var last = new Dictionary<(int X, int Y, int Direction), (int X, int Y, int Direction)>();
+            var parents = new Dictionary<(int X, int Y, int Direction), (int X, int Y, int Direction)>();
             var entry = new Dictionary<(int X, int Y, int Direction), Vector3d>();
             foreach (var start in starts)
             {
@@ -179,48 +179,48 @@ namespace KerbinHighwaysConnected
                         }
                         entry[state] = start;
                         best[state] = cost;
-                        ringDistance.Add((cost + Remaining(node), cost, x, y, -1));
+                        frontier.Add((cost + Remaining(node), cost, x, y, -1));
                     }
                 }
             }
 
             var bestTotal = double.PositiveInfinity;
-            var touch = default((int X, int Y, int Direction));
+            var finishState = default((int X, int Y, int Direction));
             var end = default(Vector3d);
-            var graduated = new Dictionary<(int X, int Y, int Direction), double>();
-            var expanded = Stopwatch.StartNew();
-            while (ringDistance.Count > 0)
+            var edgeCosts = new Dictionary<(int X, int Y, int Direction), double>();
+            var elapsed = Stopwatch.StartNew();
+            while (frontier.Count > 0)
             {
-                if (expanded.ElapsedMilliseconds >= FrameBudget.Milliseconds)
+                if (elapsed.ElapsedMilliseconds >= FrameBudget.Milliseconds)
                 {
                     yield return null;
-                    expanded.Restart();
+                    elapsed.Restart();
                 }
 
-                var entrance = ringDistance.Min;
+                var current = frontier.Min;
                 // Once the cheapest open priority cannot beat the best finish found so far, no
                 // better path can follow.
-                if (entrance.Priority >= bestTotal)
+                if (current.Priority >= bestTotal)
                 {
                     break;
                 }
-                ringDistance.Remove(entrance);
-                var state = (entrance.X, entrance.Y, entrance.Direction);
-                if (entrance.Cost != best[state])
+                frontier.Remove(current);
+                var state = (current.X, current.Y, current.Direction);
+                if (current.Cost != best[state])
                 {
                     continue;
                 }
 
-                var stopped = Node(entrance.X, entrance.Y);
-                if (near.TryGetValue((entrance.X, entrance.Y), out var candidates))
+                var here = Node(current.X, current.Y);
+                if (near.TryGetValue((current.X, current.Y), out var candidates))
                 {
                     foreach (var finish in candidates)
                     {
-                        var total = entrance.Cost + Step(stopped, finish);
+                        var total = current.Cost + Step(here, finish);
                         if (total < bestTotal)
                         {
                             bestTotal = total;
-                            touch = state;
+                            finishState = state;
                             end = finish;
                         }
                     }
@@ -230,14 +230,14 @@ namespace KerbinHighwaysConnected
                 {
                     // Direction indices wrap around, so step 7 after step 0 counts as one turn of
                     // 45 degrees.
-                    var twist = entrance.Direction < 0 ? 0 : Math.Abs(step - entrance.Direction);
+                    var twist = current.Direction < 0 ? 0 : Math.Abs(step - current.Direction);
                     twist = Math.Min(twist, 8 - twist);
                     if (twist > 1)
                     {
                         continue; // 45 degrees either side, no backtracking
                     }
-                    var nx = entrance.X + Steps[step].X;
-                    var ny = entrance.Y + Steps[step].Y;
+                    var nx = current.X + Steps[step].X;
+                    var ny = current.Y + Steps[step].Y;
                     if (nx < minX || nx > maxX || ny < minY || ny > maxY)
                     {
                         continue;
@@ -245,19 +245,19 @@ namespace KerbinHighwaysConnected
                     var neighbour = Node(nx, ny);
 
                     // Each mesh edge is costed once, whichever way it is crossed; a diagonal step needs both cells beside it.
-                    var edge = step < 4 ? (entrance.X, entrance.Y, step) : (nx, ny, step - 4);
-                    if (!graduated.TryGetValue(edge, out var stepCost))
+                    var edge = step < 4 ? (current.X, current.Y, step) : (nx, ny, step - 4);
+                    if (!edgeCosts.TryGetValue(edge, out var stepCost))
                     {
                         // A diagonal step also needs both orthogonal corner nodes to stand at 0.1
                         // or higher.
                         var open = !(Steps[step].X != 0 && Steps[step].Y != 0) ||
-                            CachedHeight(Node(entrance.X, ny)) >= 0.1 && CachedHeight(Node(nx, entrance.Y)) >= 0.1;
-                        stepCost = open ? Step(stopped, neighbour) : double.PositiveInfinity;
-                        graduated.Add(edge, stepCost);
+                            CachedHeight(Node(current.X, ny)) >= 0.1 && CachedHeight(Node(nx, current.Y)) >= 0.1;
+                        stepCost = open ? Step(here, neighbour) : double.PositiveInfinity;
+                        edgeCosts.Add(edge, stepCost);
                     }
 
                     // Each 45-degree turn adds 0.24 of a cell, which is 21.6.
-                    var cost = entrance.Cost + stepCost + twist * Spacing * 0.24;
+                    var cost = current.Cost + stepCost + twist * Spacing * 0.24;
                     var next = (nx, ny, step);
                     if (cost >= bestTotal)
                     {
@@ -273,8 +273,8 @@ namespace KerbinHighwaysConnected
                         continue;
                     }
                     best[next] = cost;
-                    last[next] = state;
-                    ringDistance.Add((priority, cost, nx, ny, step));
+                    parents[next] = state;
+                    frontier.Add((priority, cost, nx, ny, step));
                 }
             }
 
@@ -289,18 +289,18 @@ namespace KerbinHighwaysConnected
             {
                 // Walks the parent links from the state that made the best finish back to a seed
                 // state, skipping points within 0.001 of the previous one.
-                var point = Node(touch.X, touch.Y);
+                var point = Node(finishState.X, finishState.Y);
                 if ((reached[reached.Count - 1] - point).magnitude * radius > 0.001)
                 {
                     reached.Add(point);
                 }
-                if (!last.TryGetValue(touch, out var parent))
+                if (!parents.TryGetValue(finishState, out var parent))
                 {
                     break;
                 }
-                touch = parent;
+                finishState = parent;
             }
-            var first = entry[touch];
+            var first = entry[finishState];
             if ((reached[reached.Count - 1] - first).magnitude * radius > 0.001)
             {
                 reached.Add(first);
