@@ -283,20 +283,20 @@ namespace KerbinHighwaysConnected
 
             for (int i = 0; i < n; i++)
             {
-                Vector3d n0 = points[i];
+                Vector3d point = points[i];
                 // Interior points take the bisector of the unit chords in and out, while the ends
                 // use their single chord.
-                Vector3d t0 = i == 0 ? points[1] - n0
-                    : i == n - 1 ? n0 - points[n - 2]
-                    : (n0 - points[i - 1]).normalized + (points[i + 1] - n0).normalized;
-                if (t0.sqrMagnitude < 1e-12)
+                Vector3d heading = i == 0 ? points[1] - point
+                    : i == n - 1 ? point - points[n - 2]
+                    : (point - points[i - 1]).normalized + (points[i + 1] - point).normalized;
+                if (heading.sqrMagnitude < 1e-12)
                 {
                     // If the chord directions cancel, as on a reversal, the heading falls back to
                     // the chord to the point two steps away.
-                    t0 = i < n - 1 ? points[Math.Min(n - 1, i + 2)] - n0 : n0 - points[Math.Max(0, i - 2)];
+                    heading = i < n - 1 ? points[Math.Min(n - 1, i + 2)] - point : point - points[Math.Max(0, i - 2)];
                 }
 
-                result[i] = WithGrade(t0, n0, g[i]);
+                result[i] = WithGrade(heading, point, g[i]);
             }
 
             return result;
