@@ -239,24 +239,24 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
             // Orients the roundabout's through direction to agree with travel from the previous
             // stop toward the next.
             if (Vector3d.Dot(forward, next - previous) < 0) forward = -forward;
-            var branchStart = highways.RoundaboutFrom(point * (kerbin.Radius + Terrain(point) + .2),
+            var roundabout = highways.RoundaboutFrom(point * (kerbin.Radius + Terrain(point) + .2),
                 forward, access);
             try {
-                alignment.Assess(branchStart, new Alignment.Survey());
-                var upper = access * (kerbin.Radius + Terrain(access) + .2);
+                alignment.Assess(roundabout, new Alignment.Survey());
+                var spurEnd = access * (kerbin.Radius + Terrain(access) + .2);
                 // Horizontal direction from the roundabout toward the access point, made tangent
                 // at the access point, used as the spur's end heading.
                 var outward = (access - point * Vector3d.Dot(access, point)).normalized;
                 outward = (outward - access * Vector3d.Dot(outward, access)).normalized;
-                var joint = alignment.Connector(branchStart.Branch, upper, branchStart.BranchForward,
+                var spur = alignment.Connector(roundabout.Branch, spurEnd, roundabout.BranchForward,
                     outward);
-                alignment.Assess(joint, new Alignment.Survey());
+                alignment.Assess(spur, new Alignment.Survey());
                 // FeedFrom and FeedPort let Build link this spur to the roundabout's branch port
                 // instead of to the piece before it.
-                joint.FeedFrom = branchStart;
-                joint.FeedPort = branchStart.BranchPort;
-                branch = joint;
-                return branchStart;
+                spur.FeedFrom = roundabout;
+                spur.FeedPort = roundabout.BranchPort;
+                branch = spur;
+                return roundabout;
             } catch (InvalidOperationException) { continue; }
         }
         throw new InvalidOperationException("Could not fit an S2 roundabout and access spur near " + site.Name + ".");

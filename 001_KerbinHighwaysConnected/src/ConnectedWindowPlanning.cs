@@ -35,19 +35,19 @@ sealed partial class ConnectedWindow {
         var junctions = new Dictionary<int, Highways.Segment>();
         // Indexed by site, so the first and last entries stay null. Spurs are appended after all
         // other pieces, which means Build always places each roundabout before the spur it feeds.
-        var branches = new Highways.Segment[ordered.Count];
-        var sparePieces = new List<Highways.Segment>();
+        var roundabouts = new Highways.Segment[ordered.Count];
+        var spurs = new List<Highways.Segment>();
         for (int i = 1; i < ordered.Count - 1; i++) {
-            branches[i] = SiteRoundabout(ordered[i], accessPoints[i], accessPoints[i - 1],
-                accessPoints[i + 1], out var spare);
-            sparePieces.Add(spare);
+            roundabouts[i] = SiteRoundabout(ordered[i], accessPoints[i], accessPoints[i - 1],
+                accessPoints[i + 1], out var spur);
+            spurs.Add(spur);
         }
         for (int leg = 1; leg < ordered.Count; leg++) {
             string names = $"{ordered[leg - 1].Name} to {ordered[leg].Name}";
             // A leg runs from the previous roundabout's exit, or from the access point, to the
             // next roundabout's entry, or to the access point.
-            var legStart = branches[leg - 1]?.End.normalized ?? accessPoints[leg - 1];
-            var legEnd = branches[leg]?.Start.normalized ?? accessPoints[leg];
+            var legStart = roundabouts[leg - 1]?.End.normalized ?? accessPoints[leg - 1];
+            var legEnd = roundabouts[leg]?.Start.normalized ?? accessPoints[leg];
             var separation = Routes.Distance(legStart, legEnd, kerbin.Radius);
             if (separation < 5) throw new InvalidOperationException(
                 $"{names} share an access point ({separation:F1} m apart). Select just one.");
@@ -56,40 +56,40 @@ sealed partial class ConnectedWindow {
                 names + " are on opposite sides of Kerbin. Add a launch site between them.");
             string label = $"{names} ({separation / 1000:F1} km)";
             status = "Sampling terrain from " + label;
-            List<Vector3d> leg_ = null;
+            List<Vector3d> legPath = null;
             // Legs shorter than 60 km first try every approach candidate. If that finds nothing,
             // SurveyLeg skips the 34 m direct search the approach search has already tried.
             bool expensiveDirectLeg = separation < 60000;
             if (expensiveDirectLeg) {
                 // Where a roundabout exists, its endpoint is the only candidate at that end.
-                List<Vector3d> startCandidates = branches[leg - 1] == null ? starts[leg - 1]
+                List<Vector3d> startCandidates = roundabouts[leg - 1] == null ? starts[leg - 1]
                     : new List<Vector3d> { legStart };
-                List<Vector3d> endCandidates = branches[leg] == null ? starts[leg]
+                List<Vector3d> endCandidates = roundabouts[leg] == null ? starts[leg]
                     : new List<Vector3d> { legEnd };
                 yield return SurveyApproaches(startCandidates, endCandidates, clearance, label,
-                    p => leg_ = p);
+                    p => legPath = p);
             }
-            if (leg_ == null) yield return SurveyLeg(legStart, legEnd, clearance, label,
-                route => leg_ = route, expensiveDirectLeg);
-            if (leg_ == null) throw new InvalidOperationException(
+            if (legPath == null) yield return SurveyLeg(legStart, legEnd, clearance, label,
+                route => legPath = route, expensiveDirectLeg);
+            if (legPath == null) throw new InvalidOperationException(
                 $"No route meeting grade, bridge and KK clearance limits from {label} in the surveyed corridors.");
             // The surveyed ends are replaced with the roundabout's exact endpoints so the road
             // meets them precisely.
-            if (branches[leg - 1] != null) leg_[0] = branches[leg - 1].End;
-            if (branches[leg] != null) leg_[leg_.Count - 1] = branches[leg].Start;
-            waypoints.AddRange(leg_);
+            if (roundabouts[leg - 1] != null) legPath[0] = roundabouts[leg - 1].End;
+            if (roundabouts[leg] != null) legPath[legPath.Count - 1] = roundabouts[leg].Start;
+            waypoints.AddRange(legPath);
             // stops records the last waypoint of each leg, and a roundabout is keyed by that same
             // index.
             stops.Add(waypoints.Count - 1);
-            if (branches[leg] != null) junctions.Add(waypoints.Count - 1, branches[leg]);
+            if (roundabouts[leg] != null) junctions.Add(waypoints.Count - 1, roundabouts[leg]);
         }
         status = "Smoothing the road's vertical profile.";
-        var groundheight = new double[waypoints.Count];
+        var groundHeights = new double[waypoints.Count];
         var clock = Stopwatch.StartNew();
         // Heights are sampled until the frame budget is spent, then the coroutine yields a frame
         // before continuing.
         for (int i = 0; i < waypoints.Count; i++) {
-            groundheight[i] = Terrain(waypoints[i].normalized);
+            groundHeights[i] = Terrain(waypoints[i].normalized);
             if (clock.ElapsedMilliseconds >= FrameBudget.Milliseconds) {
                 yield return null;
                 clock.Restart();
@@ -98,7 +98,7 @@ sealed partial class ConnectedWindow {
         // Each leg's vertical profile is shaped separately, from the waypoint after the previous
         // stop up to and including its own stop.
         for (int leg = 0, first = 0; leg < stops.Count; first = stops[leg] + 1, leg++)
-            Profile.Shape(waypoints, first, stops[leg], kerbin.Radius, groundheight);
+            Profile.Shape(waypoints, first, stops[leg], kerbin.Radius, groundHeights);
         yield return null;
 
         var pieces = new List<Highways.Segment>();
@@ -164,7 +164,7 @@ sealed partial class ConnectedWindow {
         if (crossing != null) throw new InvalidOperationException(
             "The planned road would cross itself near " + Alignment.Coordinates(crossing.Value) +
             ". Try a different site order.");
-        pieces.AddRange(sparePieces);
+        pieces.AddRange(spurs);
         // Nothing is published if the save changed during the survey.
         if (!highways.IsCurrent)
             throw new InvalidOperationException("The save changed while surveying.");
