@@ -469,7 +469,7 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
             .Select(p => new Vector2((float)Vector3d.Dot(p, east), (float)Vector3d.Dot(p, north))).ToArray();
         float minX = points.Min(p => p.x), maxX = points.Max(p => p.x);
         float minY = points.Min(p => p.y), maxY = points.Max(p => p.y);
-        float scale = (float)Math.Min((area.width - 20) / Math.Max(1, maxX - minX), (area.height - 20) / Math.Max(1, maxY - minY));
+        float scale = Math.Min((area.width - 20) / Math.Max(1, maxX - minX), (area.height - 20) / Math.Max(1, maxY - minY));
         Vector2 Map(Vector2 p) => area.center + new Vector2(p.x - (minX + maxX) / 2, (minY + maxY) / 2 - p.y) * scale;
         var color = GUI.color;
         var matrix = GUI.matrix;
