@@ -415,8 +415,8 @@ public sealed partial class ConnectedWindow : MonoBehaviour {
         GUI.enabled = true;
         // 40 ms per frame when ticked, otherwise 8 ms. The toggle stays enabled during a survey,
         // so the budget can change mid-run.
-        FrameBudget.Milliseconds = GUILayout.Toggle(FrameBudget.Milliseconds == 40,
-            "Fast survey (choppy frame rate while surveying)") ? 40 : 8;
+        FrameBudget.Milliseconds = GUILayout.Toggle(FrameBudget.Milliseconds == FrameBudget.Fast,
+            "Fast survey (choppy frame rate while surveying)") ? FrameBudget.Fast : FrameBudget.Smooth;
         GUI.enabled = !busy && !buildQueued;
         scroll = GUILayout.BeginScrollView(scroll, GUILayout.Height(205));
         foreach (var site in sites.Where(s => s.Name.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)) {
