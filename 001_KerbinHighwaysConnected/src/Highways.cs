@@ -204,7 +204,7 @@ namespace KerbinHighwaysConnected {internal sealed class Highways {
         var transform=instance.gameObject.transform;
         // BodyFrame fills its last two array slots as out arguments: the parent's origin and frame
         // relative to the body.
-        object[] frame={transform.parent,((Component)body).transform,null,null};call("Earthworks","BodyFrame",frame);object localFrame=frame[3];Vector3d origin=(Vector3d)frame[2];
+        object[] frame={transform.parent,body.transform,null,null};call("Earthworks","BodyFrame",frame);object localFrame=frame[3];Vector3d origin=(Vector3d)frame[2];
         transform.localPosition=(Vector3)(Vector3d)call(localFrame,"Inverse",anchor-origin);
         // An exactly zero local position is nudged 0.1 mm up, within the 1 mm shift check below.
         if(transform.localPosition==Vector3.zero)transform.localPosition=new Vector3(0f,.0001f,0f);
@@ -218,7 +218,7 @@ namespace KerbinHighwaysConnected {internal sealed class Highways {
         if(connector&&!collisionOnly)set(state,"JointGeometry",call(segment.Curve,"Save"));
         if(connector)set(state,"JointElevated","no");
         // Update applies the transform, then the instance's own body frame gives its true start.
-        instance.Update();object[] candidateFrame={transform,((Component)body).transform,null,null};call("Earthworks","BodyFrame",candidateFrame);Vector3d actual=(Vector3d)candidateFrame[2];
+        instance.Update();object[] candidateFrame={transform,body.transform,null,null};call("Earthworks","BodyFrame",candidateFrame);Vector3d actual=(Vector3d)candidateFrame[2];
         if((actual-anchor).magnitude>.001)throw new InvalidOperationException("KK shifted the road by more than 1 mm.");
         if(((Vector3d)call(candidateFrame[3],"Rotate",Vector3d.forward)-heading).magnitude>.0001)throw new InvalidOperationException("KK did not keep the planned road heading.");
         Vector3d local,planned;double tolerance;
@@ -238,7 +238,7 @@ namespace KerbinHighwaysConnected {internal sealed class Highways {
         // A connector's end direction is already in world space; other pieces rotate their local
         // direction.
         segment.PlacedEndForward=connector?endForward:((Vector3d)call(candidateFrame[3],"Rotate",endForward)).normalized;
-        if(!collisionOnly)foreach(var module in instance.gameObject.GetComponentsInChildren<KerbinHighways.RoadModule>(true))((StaticModule)module).StaticObjectUpdate();
+        if(!collisionOnly)foreach(var module in instance.gameObject.GetComponentsInChildren<KerbinHighways.RoadModule>(true))module.StaticObjectUpdate();
         var placement=call("Catalogue","Find",instance);
         set(state,"Placement",call("KKAdapter","CapturePlacement",instance));
         var changes=(IList)get(state,"Applied");
