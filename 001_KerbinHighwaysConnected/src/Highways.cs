@@ -158,7 +158,7 @@ namespace KerbinHighwaysConnected {internal sealed class Highways {
             var rolled=origin+Rotate(point(t));var up=rolled.normalized;var localForward=Rotate(derivative).normalized;double grade=Vector3d.Dot(localForward,up);
             // The dot with radial up is the sine of the slope, so this compares its tangent (rise
             // over run) with 7.5%.
-            if(Math.Abs(grade)/Math.Sqrt(Math.Max(1e-12,1-grade*grade))>.075)throw new InvalidOperationException("The connector would exceed a 7.5% gradient.");
+            if(Math.Abs(grade)/Math.Sqrt(Math.Max(1e-12,1-grade*grade))>EarthworkLimits.MaximumGrade)throw new InvalidOperationException("The connector would exceed a 7.5% gradient.");
             localFrame(length*t,out _,out _,out _,out Vector3d localUp);
             // Bank is measured as the angle between the curve's up and the radial up.
             if(Vector3d.Dot(Rotate(localUp),up)<Math.Cos(10*Math.PI/180))throw new InvalidOperationException("The connector would bank more than 10 degrees.");
