@@ -218,26 +218,26 @@ namespace KerbinHighwaysConnected {internal sealed class Highways {
         if(connector&&!collisionOnly)set(state,"JointGeometry",call(segment.Curve,"Save"));
         if(connector)set(state,"JointElevated","no");
         // Update applies the transform, then the instance's own body frame gives its true start.
-        instance.Update();object[] candidateFrame={transform,body.transform,null,null};call("Earthworks","BodyFrame",candidateFrame);Vector3d actual=(Vector3d)candidateFrame[2];
+        instance.Update();object[] placedFrame={transform,body.transform,null,null};call("Earthworks","BodyFrame",placedFrame);Vector3d actual=(Vector3d)placedFrame[2];
         if((actual-anchor).magnitude>.001)throw new InvalidOperationException("KK shifted the road by more than 1 mm.");
-        if(((Vector3d)call(candidateFrame[3],"Rotate",Vector3d.forward)-heading).magnitude>.0001)throw new InvalidOperationException("KK did not keep the planned road heading.");
+        if(((Vector3d)call(placedFrame[3],"Rotate",Vector3d.forward)-heading).magnitude>.0001)throw new InvalidOperationException("KK did not keep the planned road heading.");
         Vector3d local,planned;double tolerance;
         // Rebuilds the connector from the actual start and frame, so the saved geometry matches
         // the placed piece and its end can be checked at 1 mm.
-        if(connector){var repaired=Curve(segment,actual,candidateFrame[3]);
+        if(connector){var repaired=Curve(segment,actual,placedFrame[3]);
             local=(Vector3d)get(repaired,"End");
             set(state,"JointGeometry",call(repaired,"Save"));}
         else local=segment.Junction==null?segment.Straight.End:segment.LocalEnd;
-        planned=actual+(Vector3d)call(candidateFrame[3],"Rotate",local);tolerance=connector?.001:.01;
+        planned=actual+(Vector3d)call(placedFrame[3],"Rotate",local);tolerance=connector?.001:.01;
         if((planned-segment.End).magnitude>tolerance)throw new InvalidOperationException("The road piece missed its planned endpoint tolerance.");
         segment.PlacedStart=actual;
         // For a roundabout the placed start is the entrance marker, not the centre.
-        if(segment.Junction!=null){var placedJunction=actual+(Vector3d)call(candidateFrame[3],"Rotate",segment.LocalStart);if((placedJunction-segment.Start).magnitude>tolerance)throw new InvalidOperationException("The roundabout missed its planned entrance tolerance.");segment.PlacedStart=placedJunction;}
+        if(segment.Junction!=null){var placedJunction=actual+(Vector3d)call(placedFrame[3],"Rotate",segment.LocalStart);if((placedJunction-segment.Start).magnitude>tolerance)throw new InvalidOperationException("The roundabout missed its planned entrance tolerance.");segment.PlacedStart=placedJunction;}
         segment.PlacedEnd=planned;
         var endForward=segment.Junction==null?segment.Straight==null?segment.EndForward:segment.Straight.Forward:segment.LocalExit;
         // A connector's end direction is already in world space; other pieces rotate their local
         // direction.
-        segment.PlacedEndForward=connector?endForward:((Vector3d)call(candidateFrame[3],"Rotate",endForward)).normalized;
+        segment.PlacedEndForward=connector?endForward:((Vector3d)call(placedFrame[3],"Rotate",endForward)).normalized;
         if(!collisionOnly)foreach(var module in instance.gameObject.GetComponentsInChildren<KerbinHighways.RoadModule>(true))module.StaticObjectUpdate();
         var placement=call("Catalogue","Find",instance);
         set(state,"Placement",call("KKAdapter","CapturePlacement",instance));
