@@ -117,13 +117,13 @@ namespace KerbinHighwaysConnected
             Bind(highways);
             foreach (var target in Targets(highways))
                 Patch(harmony, target.Item1, target.Item2, target.Item3);
-            var extra = Hooks(highways);
+            var hooks = Hooks(highways);
             // Compact save is whole-or-none: if either hook is missing, neither is applied.
-            if (extra.Exists(e => e.Item1.StartsWith("compact save") && e.Item2 == null))
-                extra.RemoveAll(e => e.Item1.StartsWith("compact save"));
+            if (hooks.Exists(e => e.Item1.StartsWith("compact save") && e.Item2 == null))
+                hooks.RemoveAll(e => e.Item1.StartsWith("compact save"));
             // Hooks are patched one by one, so one failure is logged with its root message and the
             // rest still apply.
-            foreach (var (label, method, prefix, postfix) in extra)
+            foreach (var (label, method, prefix, postfix) in hooks)
             {
                 if (method == null) { Skipped.Add(label + " (method not found)"); continue; }
                 try
@@ -215,11 +215,11 @@ namespace KerbinHighwaysConnected
             var list = instructions.ToList();
             int construct = list.FindIndex(i => i.opcode == OpCodes.Newobj
                 && i.operand is ConstructorInfo c && c.DeclaringType == type && c.GetParameters().Length == 5);
-            int run = list.Count(i => i.operand is MethodInfo m && m.DeclaringType == type && m.Name == "Run");
+            int runCalls = list.Count(i => i.operand is MethodInfo m && m.DeclaringType == type && m.Name == "Run");
             // The pattern requires an ldc.r8 constant two instructions before the five-argument
             // constructor, one Run call and one construction of the type.
             int anchor = construct >= 2 ? construct - 2 : -1;
-            if (construct < 0 || run != 1 || list[anchor].opcode != OpCodes.Ldc_R8
+            if (construct < 0 || runCalls != 1 || list[anchor].opcode != OpCodes.Ldc_R8
                 || list.Count(i => i.opcode == OpCodes.Newobj && i.operand is ConstructorInfo c && c.DeclaringType == type) != 1)
             { matches = 0; return list; }
 
