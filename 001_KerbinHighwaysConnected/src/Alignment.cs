@@ -461,9 +461,9 @@ namespace KerbinHighwaysConnected
                 {
                     progress(attempt, i + 1, end);
                     if (TryFitCore(points, headings, i, end, plan.Survey, attempt == 2,
-                        out var pieces, out var next, out var survey, out var leg))
+                        out var pieces, out var next, out var survey, out var line))
                     {
-                        plan.Pieces.AddRange(pieces); plan.Line.AddRange(leg); plan.Survey = survey;
+                        plan.Pieces.AddRange(pieces); plan.Line.AddRange(line); plan.Survey = survey;
                         i = next;
                     }
                     else
@@ -482,15 +482,15 @@ namespace KerbinHighwaysConnected
                         catch (InvalidOperationException exception)
                         {
                             if (!TryBridge(points[i], points[i + 1], headings[i], headings[i + 1],
-                                plan.Survey, out pieces, out survey, out leg) &&
+                                plan.Survey, out pieces, out survey, out line) &&
                                 !TryRegraded(points, headings, i, end, plan.Survey,
-                                out pieces, out next, out survey, out leg))
+                                out pieces, out next, out survey, out line))
                             {
                                 failure = exception;
                                 valid = false;
                                 break;
                             }
-                            plan.Pieces.AddRange(pieces); plan.Line.AddRange(leg); plan.Survey = survey;
+                            plan.Pieces.AddRange(pieces); plan.Line.AddRange(line); plan.Survey = survey;
                         }
                         i = next;
                     }
@@ -515,7 +515,7 @@ namespace KerbinHighwaysConnected
                     if (best.Pieces.Count <= 1) break;
                 }
             }
-            if (best == null) throw failure ?? new InvalidOperationException("No road pieces fit the surveyed leg.");
+            if (best == null) throw failure ?? new InvalidOperationException("No road pieces fit the surveyed line.");
             result(best);
         }
 
