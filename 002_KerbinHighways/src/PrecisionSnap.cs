@@ -41,12 +41,12 @@ namespace KerbinHighways
   {
    // Multiplying by π/180 turns the saved degrees into radians. The product applies the z rotation
    // first, then x, then y.
-   const float toDeg=(float)(Math.PI/180.0);
-   float pitch=angles.x*toDeg,yaw=angles.y*toDeg,roll=angles.z*toDeg;
-   var yaw90=new Quaternion(0,(float)Math.Sin(yaw*0.5),0,(float)Math.Cos(yaw*0.5));
-   var pitch90=new Quaternion((float)Math.Sin(pitch*0.5),0,0,(float)Math.Cos(pitch*0.5));
-   var roll45=new Quaternion(0,0,(float)Math.Sin(roll*0.5),(float)Math.Cos(roll*0.5));
-   return yaw90*pitch90*roll45;
+   const float toRad=(float)(Math.PI/180.0);
+   float pitch=angles.x*toRad,yaw=angles.y*toRad,roll=angles.z*toRad;
+   var yawRotation=new Quaternion(0,(float)Math.Sin(yaw*0.5),0,(float)Math.Cos(yaw*0.5));
+   var pitchRotation=new Quaternion((float)Math.Sin(pitch*0.5),0,0,(float)Math.Cos(pitch*0.5));
+   var rollRotation=new Quaternion(0,0,(float)Math.Sin(roll*0.5),(float)Math.Cos(roll*0.5));
+   return yawRotation*pitchRotation*rollRotation;
   }
 internal static RoadFrame Match(RoadFrame target,Connector source,Connector end)
   {
@@ -144,18 +144,18 @@ internal static RoadFrame Match(RoadFrame target,Connector source,Connector end)
    }
    KKAdapter.RemoveEmptyGroup(oldGroup);
   }
-  static void MoveToMatchingAnchor(StaticInstance source,GroupCenter target,StaticInstance other)
+  static void MoveToMatchingAnchor(StaticInstance source,GroupCenter tempGroup,StaticInstance target)
   {
    // The temporary group takes the parent and local pose of the target's anchor, so the source and
    // target compare in the same frame. An anchor outside the body's surface hierarchy refuses the
    // snap.
-   var oldAnchor=KKAdapter.SurfaceParent(other.gameObject.transform);
-   if(oldAnchor!=null&&KKAdapter.IsInSurfaceHierarchy(oldAnchor,other.CelestialBody.transform))
-   {var parent=KKAdapter.SurfaceParent(oldAnchor);
+   var targetAnchor=KKAdapter.SurfaceParent(target.gameObject.transform);
+   if(targetAnchor!=null&&KKAdapter.IsInSurfaceHierarchy(targetAnchor,target.CelestialBody.transform))
+   {var parent=KKAdapter.SurfaceParent(targetAnchor);
     if(parent!=null)
-    {var anchor=target.gameObject.transform;anchor.SetParent(parent,false);
-     anchor.localPosition=oldAnchor.localPosition;anchor.localRotation=oldAnchor.localRotation;
-     KKAdapter.MoveToGroup(source,target);return;}}
+    {var anchor=tempGroup.gameObject.transform;anchor.SetParent(parent,false);
+     anchor.localPosition=targetAnchor.localPosition;anchor.localRotation=targetAnchor.localRotation;
+     KKAdapter.MoveToGroup(source,tempGroup);return;}}
    throw new InvalidOperationException("The snap target's KK anchor is unavailable. Reload the scene and try again.");
   }
  }
