@@ -54,7 +54,7 @@ namespace KerbinHighways
         /// The null-conditional calls make this return null when the StaticDatabase type or
         /// GetModelByName is not found, and callers treat null as an unavailable model.
         /// </summary>
-        internal static object GetModel(string name) { var db = typeof(API).Assembly.GetType("KerbalKonstructs.Core.StaticDatabase"); var m = db?.GetMethod("GetModelByName", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic); return m?.Invoke(null, new object[] { name }); }
+        internal static object GetModel(string name) { var db = typeof(API).Assembly.GetType("KerbalKonstructs.Core.StaticDatabase"); var method = db?.GetMethod("GetModelByName", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic); return method?.Invoke(null, new object[] { name }); }
         /// <summary>
         /// A field is tried before a property of the same name, both public and non-public; a null
         /// object or an unknown name yields null.
@@ -150,34 +150,34 @@ namespace KerbinHighways
             if (Create == null || Orientate == null || Activate == null || DestroyInstance == null || ModelField == null) throw new NotSupportedException("This KK version lacks the expected placement lifecycle.");
             var body = FlightGlobals.Bodies.FirstOrDefault(b => b.bodyName == "Kerbin"); if (body == null) throw new InvalidOperationException("Kerbin is unavailable. Place roads in a flight on Kerbin.");
             var model = GetModel(def.Model); if (model == null) throw new InvalidOperationException("KK could not load " + def.Model + ". Check KSP.log for model import errors."); RequirePrefab(model, def.Variant);
-            var i = (StaticInstance)Create.Invoke(null); GroupCenter newGroup = null;
+            var instance = (StaticInstance)Create.Invoke(null); GroupCenter newGroup = null;
             try
             {
                 // The radial is the unit surface vector scaled to the PQS radius, so the instance
                 // starts on the sea-level sphere at that latitude and longitude.
-                ConfigurePlacement(i, def, body, (Vector3)(body.GetRelSurfaceNVector(lat, lon).normalized * (float)body.pqsController.radius), lat, lon, offset, heading, model);
+                ConfigurePlacement(instance, def, body, (Vector3)(body.GetRelSurfaceNVector(lat, lon).normalized * (float)body.pqsController.radius), lat, lon, offset, heading, model);
                 // Resting the group on sea level keeps neighbouring road segments at one elevation.
-                double seaLevel = body.pqsController.GetSurfaceHeight(i.RadialPosition.normalized) - body.pqsController.radius;
+                double seaLevel = body.pqsController.GetSurfaceHeight(instance.RadialPosition.normalized) - body.pqsController.radius;
                 // seaLevel is the terrain height above the PQS radius at the spot. For example, a
                 // surface height of radius + 70 gives 70, which becomes the group's RadiusOffset
                 // from sea level under the instance's fresh KH name.
-                newGroup = FixedGroupDefinition(i, seaLevel, i.Group);
+                newGroup = FixedGroupDefinition(instance, seaLevel, instance.Group);
                 SpawnGroup.Invoke(newGroup, null);
-                Orientate.Invoke(i, null);
-                var attachedGroup = Member(i, "groupCenter") as GroupCenter;
+                Orientate.Invoke(instance, null);
+                var attachedGroup = Member(instance, "groupCenter") as GroupCenter;
                 // The instance must end up attached to a group with its own group name that is
                 // saved with the game, and KK's UUID lookup must return this same object;
                 // otherwise the catch below unwinds everything.
-                if (attachedGroup == null || attachedGroup.Group != i.Group || !attachedGroup.isInSavegame || KerbalKonstructs.API.getStaticInstanceByUUID(i.UUID) != i) throw new InvalidOperationException("KK did not register the requested save-local road group.");
-                Activate.Invoke(i, null); i.Update();
+                if (attachedGroup == null || attachedGroup.Group != instance.Group || !attachedGroup.isInSavegame || KerbalKonstructs.API.getStaticInstanceByUUID(instance.UUID) != instance) throw new InvalidOperationException("KK did not register the requested save-local road group.");
+                Activate.Invoke(instance, null); instance.Update();
                 RoadVisibility.Request();
-                return i;
+                return instance;
             }
             catch
             {
                 // A failed first placement cannot enter the save, and a pre-existing group is never removed.
-                var spawnedGroup = Member(i, "groupCenter") as GroupCenter;
-                DestroyInstance.Invoke(i, null);
+                var spawnedGroup = Member(instance, "groupCenter") as GroupCenter;
+                DestroyInstance.Invoke(instance, null);
                 // RemoveEmptyGroup only deletes KH-named, save-local groups with no children, so
                 // the group the instance was attached to goes only if this placement emptied it.
                 RemoveEmptyGroup(spawnedGroup);
@@ -245,13 +245,13 @@ namespace KerbinHighways
             // Returns false unless RoadVisibility.Owns accepts the pair, the group measures from
             // sea level and both game objects exist.
             if (!RoadVisibility.Owns(instance, center) || !center.SeaLevelAsReference || instance.gameObject == null || center.gameObject == null) return false;
-            var railChild = instance.gameObject.transform; var anchor = center.gameObject.transform;
+            var road = instance.gameObject.transform; var anchor = center.gameObject.transform;
             // The test is made on the squared distance between the road and its group anchor, so
             // no square root is taken.
-            if (!VisibilityRecovery.AnchorNeedsMove(((Vector3d)(railChild.position - anchor.position)).sqrMagnitude)) return false;
+            if (!VisibilityRecovery.AnchorNeedsMove(((Vector3d)(road.position - anchor.position)).sqrMagnitude)) return false;
             var city = Member(center, "pqsCity") as PQSCity; if (city == null || instance.CelestialBody?.pqsController == null) return false;
-            var rail = railChild.position; var rotation = railChild.rotation; var body = instance.CelestialBody;
-            var local = (Vector3d)body.transform.InverseTransformPoint(rail);
+            var position = road.position; var rotation = road.rotation; var body = instance.CelestialBody;
+            var local = (Vector3d)body.transform.InverseTransformPoint(position);
             // Positions within 1 m of the body centre, and NaN or infinite positions, are rejected
             // before they can become an anchor.
             if (local.sqrMagnitude < 1 || double.IsNaN(local.sqrMagnitude) || double.IsInfinity(local.sqrMagnitude)) return false;
@@ -260,16 +260,16 @@ namespace KerbinHighways
             center.RadialPosition = (Vector3)VisibilityRecovery.AnchorRadial(local, body.pqsController.radius); center.RadiusOffset = (float)VisibilityRecovery.AnchorAltitude(local, body.pqsController.radius);
             // Latitude and longitude are taken from the road's world position, so they agree with
             // the new radial.
-            center.RefLatitude = body.GetLatitude(rail); center.RefLongitude = body.GetLongitude(rail);
+            center.RefLatitude = body.GetLatitude(position); center.RefLongitude = body.GetLongitude(position);
             // The city is told to reposition onto the sphere at the new radial and offset, with
             // all surface-snapping flags cleared.
             city.repositionRadial = center.RadialPosition; city.repositionRadiusOffset = center.RadiusOffset; city.repositionToSphere = true; city.repositionToSphereSurface = false; city.repositionToSphereSurfaceAddHeight = false;
             // The finally block puts the road back at its saved world position and rotation even
             // if Orientate throws.
-            try { city.Orientate(true); } finally { railChild.SetPositionAndRotation(rail, rotation); }
+            try { city.Orientate(true); } finally { road.SetPositionAndRotation(position, rotation); }
             // Local position and angles are re-read after the parent moved, so the values KK saves
             // reproduce the same world placement.
-            instance.RelativePosition = railChild.localPosition; instance.Orientation = railChild.localEulerAngles;
+            instance.RelativePosition = road.localPosition; instance.Orientation = road.localEulerAngles;
             // Every RoadModule under the road is notified, including inactive ones, because true
             // is passed.
             foreach (var module in instance.gameObject.GetComponentsInChildren<RoadModule>(true)) module.AnchorChanged();
