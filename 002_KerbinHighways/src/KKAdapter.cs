@@ -29,11 +29,11 @@ namespace KerbinHighways
         /// </summary>
         static readonly MethodInfo Despawn = typeof(StaticInstance).GetMethod("Despawn", Flags);
         static readonly MethodInfo TrySpawn = typeof(StaticInstance).GetMethod("TrySpawn", Flags);
-        static readonly System.Reflection.ConstructorInfo Create = typeof(StaticInstance).GetConstructor(Flags, null, Type.EmptyTypes, null);
+        static readonly ConstructorInfo Create = typeof(StaticInstance).GetConstructor(Flags, null, Type.EmptyTypes, null);
         static readonly MethodInfo Orientate = typeof(StaticInstance).GetMethod("Orientate", Flags);
         static readonly MethodInfo Activate = typeof(StaticInstance).GetMethod("Activate", Flags);
         static readonly MethodInfo Deactivate = typeof(StaticInstance).GetMethod("Deactivate", Flags);
-        static readonly System.Reflection.MethodInfo DestroyInstance = typeof(StaticInstance).GetMethod("Destroy", Flags);
+        static readonly MethodInfo DestroyInstance = typeof(StaticInstance).GetMethod("Destroy", Flags);
         static readonly FieldInfo ModelField = typeof(StaticInstance).GetField("model", Flags);
         /// <summary>
         /// The enum type is taken from the heighReference property, and its "Terrain" member is
@@ -191,7 +191,7 @@ namespace KerbinHighways
         /// </summary>
         internal static void ConfigurePlacement(StaticInstance instance, RoadDefinition def, CelestialBody body, Vector3 radial, double lat, double lon, float offset, float heading, object model)
         {
-            instance.isInSavegame = true; instance.Group = "KH" + Guid.NewGuid().ToString("N"); instance.CelestialBody = body; instance.RadialPosition = radial; instance.RefLatitude = lat; instance.RefLongitude = lon; instance.RadiusOffset = offset; instance.RotationAngle = heading; instance.Orientation = Vector3.up; var terrainReference = TerrainReference; instance.IsRelativeToTerrain = terrainReference; instance.VariantName = def.Variant; instance.configPath = null; instance.configUrl = null; instance.VisibilityRange = (float)Math.Max(25000, def.Length + 5000); ModelField.SetValue(instance, model);
+            instance.isInSavegame = true; instance.Group = "KH" + Guid.NewGuid().ToString("N"); instance.CelestialBody = body; instance.RadialPosition = radial; instance.RefLatitude = lat; instance.RefLongitude = lon; instance.RadiusOffset = offset; instance.RotationAngle = heading; instance.Orientation = Vector3.up; instance.IsRelativeToTerrain = TerrainReference; instance.VariantName = def.Variant; instance.configPath = null; instance.configUrl = null; instance.VisibilityRange = (float)Math.Max(25000, def.Length + 5000); ModelField.SetValue(instance, model);
         }
         /// <summary>
         /// 34 characters are "KH" plus the 32 hex digits of a GUID in "N" format, parsed exactly. A
