@@ -136,17 +136,17 @@ namespace KerbinHighways
             return KKAdapter.CapturePlacement(instance);
         }
 
-        internal static RoadState State(StaticInstance i)
+        internal static RoadState State(StaticInstance instance)
         {
-            if (Current == null || i == null) return null;
+            if (Current == null || instance == null) return null;
             RoadState state;
             // Creates state on first use, but only for instances the catalogue recognises; for
             // unknown ones it returns null and stores nothing.
-            if (!Current.Roads.TryGetValue(i.UUID, out state))
+            if (!Current.Roads.TryGetValue(instance.UUID, out state))
             {
-                RoadDefinition d = Catalogue.Find(i); if (d == null) return null;
-                Current.Roads[i.UUID] = state = new RoadState { Uuid = i.UUID, Definition = d.Id };
-                if (d.HasEditableSign) SignDesign.Initialize(state, d);
+                RoadDefinition definition = Catalogue.Find(instance); if (definition == null) return null;
+                Current.Roads[instance.UUID] = state = new RoadState { Uuid = instance.UUID, Definition = definition.Id };
+                if (definition.HasEditableSign) SignDesign.Initialize(state, definition);
             }
             return state;
         }
