@@ -226,16 +226,16 @@ namespace KerbinHighways
             try
             {
                 Type harmony = LoadedType("HarmonyLib.Harmony");
-                Type method = LoadedType("HarmonyLib.HarmonyMethod");
+                Type harmonyMethod = LoadedType("HarmonyLib.HarmonyMethod");
                 // If Harmony or the camera method is missing, the guard is skipped without a
                 // warning.
-                if (harmony == null || method == null || CameraMethod == null) return;
+                if (harmony == null || harmonyMethod == null || CameraMethod == null) return;
                 System.Reflection.MethodInfo prefix = typeof(GuiInputBlocker).GetMethod("AllowWorldPointer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                object guard = Activator.CreateInstance(method, prefix);
+                object guard = Activator.CreateInstance(harmonyMethod, prefix);
                 object patcher = Activator.CreateInstance(harmony, "KerbinHighways.GUIInput");
                 // Chooses the Patch overload taking prefix, postfix, transpiler and finalizer, and
                 // fills only the prefix slot.
-                System.Reflection.MethodInfo patch = harmony.GetMethod("Patch", new[] { typeof(System.Reflection.MethodBase), method, method, method, method });
+                System.Reflection.MethodInfo patch = harmony.GetMethod("Patch", new[] { typeof(System.Reflection.MethodBase), harmonyMethod, harmonyMethod, harmonyMethod, harmonyMethod });
                 patch.Invoke(patcher, new object[] { CameraMethod, guard, null, null, null });
                 // The click handler is patched only when found, after the camera patch has already
                 // been applied.
