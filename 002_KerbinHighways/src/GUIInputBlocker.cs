@@ -93,7 +93,7 @@ namespace KerbinHighways
         {
             get
             {
-                return System.Linq.Enumerable.Any(active, g => Blocks(true, Contains(g.rect, Mouse),
+                return active.Any(g => Blocks(true, Contains(g.rect, Mouse),
                     g.captured, Held, Released));
             }
         }
@@ -172,7 +172,7 @@ namespace KerbinHighways
         /// </summary>
         private static Type LoadedType(string name)
         {
-            return System.Linq.Enumerable.Select(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetType(name, false))
+            return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false))
                        .FirstOrDefault(t => t != null);
         }
         /// <summary>
