@@ -293,7 +293,7 @@ namespace KerbinHighways
             // the body radius.
             if(cursor>=ids.Count){if(!requested&&Time.unscaledTime<nextSweep)return;ids.Clear();ids.AddRange(saved.Roads.Keys);cursor=0;repairs=0;var position=body.GetRelSurfacePosition(vessel.GetWorldPos3D()).normalized*body.Radius;distances.Clear();foreach(var id in ids)distances[id]=TerrainPriority.RoadDistance(saved.Roads[id].Applied,position);ids.Sort((a,b)=>distances[a].CompareTo(distances[b]));requested=false;nextSweep=Time.unscaledTime+0.5f;}
             // Example: a pack range of 2000 plus 1.5 × a group range of 10000 gives 17000.
-            var v=vessel.GetWorldPos3D();var range=vessel.vesselRanges.flying.pack+Convert.ToDouble(Range.GetValue(null))*1.5;if(!VisibilityRecovery.Usable(v.sqrMagnitude,range))return;
+            var vesselPosition=vessel.GetWorldPos3D();var range=vessel.vesselRanges.flying.pack+Convert.ToDouble(Range.GetValue(null))*1.5;if(!VisibilityRecovery.Usable(vesselPosition.sqrMagnitude,range))return;
             budget.Restart();int processed=0;
             // At most 128 IDs per frame, stopping early after 2 ms. The cursor resumes from there
             // next frame.
@@ -305,7 +305,7 @@ namespace KerbinHighways
                     var instance=API.getStaticInstanceByUUID(id);if(instance==null||instance.gameObject==null||instance.CelestialBody!=body)continue;
                     var group=Group?.GetValue(instance) as GroupCenter;if(!Owns(instance,group)||group.gameObject==null)continue;
                     if(KKAdapter.ReanchorPrivateGroup(instance,group))repairs++;
-                    var distance=((Vector3d)group.gameObject.transform.position-v).sqrMagnitude;
+                    var distance=((Vector3d)group.gameObject.transform.position-vesselPosition).sqrMagnitude;
                     // The group anchor is the pole base; vertical extent belongs on the authored model.
                     var definition=Catalogue.Find(instance);
                     // For an ElevatorPole, the vessel's local height is clamped to 0–Length.
