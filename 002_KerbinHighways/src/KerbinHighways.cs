@@ -250,7 +250,7 @@ namespace KerbinHighways
             // An inactive group is switched on only when the piece is wanted and the group's
             // parent is active; otherwise nothing changes.
             if(!group.gameObject.activeInHierarchy){if(!wanted||group.gameObject.transform.parent==null||!group.gameObject.transform.parent.gameObject.activeInHierarchy)return false;group.gameObject.SetActive(true);}
-            if(!(Active!=null&&Activate!=null)||Deactivate==null)throw new NotSupportedException("KK activation lifecycle is unavailable.");bool changed=false;
+            if(Active==null||Activate==null||Deactivate==null)throw new NotSupportedException("KK activation lifecycle is unavailable.");bool changed=false;
             if(wanted&&Spawned!=null&&MeshRoot!=null)
             {
                 // If the mesh is missing, EnsureModel can restore the saved scale and respawn by
@@ -259,7 +259,7 @@ namespace KerbinHighways
                 {
                     if(OriginalScale?.GetValue(instance) is Vector3 saved&&saved!=Vector3.zero)instance.gameObject.transform.localScale=saved;
                 }
-                ),new System.Action(()=>{Active.SetValue(instance,false);Activate.Invoke(instance,null);}));
+                ),()=>{Active.SetValue(instance,false);Activate.Invoke(instance,null);});
             }
             // Repair runs only when the group flag, the instance flag or the object's active state
             // disagrees with wanted.
