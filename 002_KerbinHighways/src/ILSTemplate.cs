@@ -48,46 +48,46 @@ namespace KerbinHighways
         /// 4 end-cap vertices, with every quad drawn as two triangles. For 40 vertices that gives 2
         /// sections, 3 rings, 10 quads and 60 triangle indices.
         /// </summary>
-        private static Data Swept(Data s)
+        private static Data Swept(Data source)
         {
-            int vc = s.Vertices.Length;
+            int vertexCount = source.Vertices.Length;
             // At least 40 vertices means at least two sections, so there is at least one interior
             // ring that could be dropped.
-            if (vc < 40 || (vc - 8) % 16 != 0 || s.Triangles.Length != (vc / 4) * 6) return null;
-            int sections = (vc - 8) / 16;
+            if (vertexCount < 40 || (vertexCount - 8) % 16 != 0 || source.Triangles.Length != (vertexCount / 4) * 6) return null;
+            int sections = (vertexCount - 8) / 16;
             // The first quad's six indices, taken relative to its first vertex, set the winding
             // that every other quad must repeat and that the rebuilt quads reuse.
-            int[] pat = new int[6];
-            for (int i = 0; i < 6; i++) pat[i] = s.Triangles[i];
-            if (!QuadPattern(pat)) return null;
+            int[] pattern = new int[6];
+            for (int i = 0; i < 6; i++) pattern[i] = source.Triangles[i];
+            if (!QuadPattern(pattern)) return null;
             // If any quad differs from q*4 plus the pattern, the mesh has some other layout and is
             // left alone.
-            for (int q = 0; q < vc / 4; q++) for (int i = 0; i < 6; i++) if (s.Triangles[q * 6 + i] != q * 4 + pat[i]) return null;
+            for (int q = 0; q < vertexCount / 4; q++) for (int i = 0; i < 6; i++) if (source.Triangles[q * 6 + i] != q * 4 + pattern[i]) return null;
             var edges = new Vector3[sections + 1][];
-            for (int s2 = 0; s2 < sections; s2++)
+            for (int section = 0; section < sections; section++)
             {
                 var a = new Vector3[4]; var b = new Vector3[4];
                 // In strip i of a section, offset 0 holds start corner i, offset 1 start corner
                 // i+1, offset 2 end corner i+1 and offset 3 end corner i. The check below confirms
                 // this, so a and b are the section's start and end rings.
-                for (int i = 0; i < 4; i++) { a[i] = s.Vertices[4 + s2 * 16 + i * 4]; b[i] = s.Vertices[4 + s2 * 16 + i * 4 + 3]; }
-                for (int i = 0; i < 4; i++) if (!Same(s.Vertices[4 + s2 * 16 + i * 4 + 1], a[(i + 1) % 4]) || !Same(s.Vertices[4 + s2 * 16 + i * 4 + 2], b[(i + 1) % 4])) return null;
+                for (int i = 0; i < 4; i++) { a[i] = source.Vertices[4 + section * 16 + i * 4]; b[i] = source.Vertices[4 + section * 16 + i * 4 + 3]; }
+                for (int i = 0; i < 4; i++) if (!Same(source.Vertices[4 + section * 16 + i * 4 + 1], a[(i + 1) % 4]) || !Same(source.Vertices[4 + section * 16 + i * 4 + 2], b[(i + 1) % 4])) return null;
                 // Each section must start on the ring where the previous one ended; otherwise the
                 // profile is not one continuous sweep and merging sections could not reproduce it.
-                if (s2 > 0) for (int i = 0; i < 4; i++) if (!Same(edges[s2][i], a[i])) return null;
-                edges[s2] = a; edges[s2 + 1] = b;
+                if (section > 0) for (int i = 0; i < 4; i++) if (!Same(edges[section][i], a[i])) return null;
+                edges[section] = a; edges[section + 1] = b;
             }
             int[] order = new int[] { 0, 3, 2, 1 };
             // The start cap lists ring 0 in corner order 0, 3, 2, 1, reversed from the end cap,
             // which lists the last ring in order 0, 1, 2, 3.
-            for (int i = 0; i < 4; i++) if (!Same(s.Vertices[i], edges[0][order[i]]) || !Same(s.Vertices[vc - 4 + i], edges[sections][i])) return null;
+            for (int i = 0; i < 4; i++) if (!Same(source.Vertices[i], edges[0][order[i]]) || !Same(source.Vertices[vertexCount - 4 + i], edges[sections][i])) return null;
             var keep = Stations(edges);
             // If Stations keeps every ring nothing would be saved, so null makes Reduce return the
             // source.
             if (keep.Count >= edges.Length) return null;
             var v = new List<int>(); var t = new List<int>();
             // Both caps are copied unchanged, with the same vertices and winding.
-            AddQuad(v, t, pat, 0, 1, 2, 3);
+            AddQuad(v, t, pattern, 0, 1, 2, 3);
             for (int k = 1; k < keep.Count; k++)
             {
                 for (int strip = 0; strip < 4; strip++)
@@ -97,11 +97,11 @@ namespace KerbinHighways
                     // With 2 sections and rings 0 and 2 kept, each strip spans both sections,
                     // giving 24 vertices and 6 quads instead of 40 and 10.
                     int a = 4 + keep[k - 1] * 16 + strip * 4, b = 4 + (keep[k] - 1) * 16 + strip * 4;
-                    AddQuad(v, t, pat, a, a + 1, b + 2, b + 3);
+                    AddQuad(v, t, pattern, a, a + 1, b + 2, b + 3);
                 }
             }
-            AddQuad(v, t, pat, vc - 4, vc - 3, vc - 2, vc - 1);
-            return Select(s, v, t);
+            AddQuad(v, t, pattern, vertexCount - 4, vertexCount - 3, vertexCount - 2, vertexCount - 1);
+            return Select(source, v, t);
         }
         /// <summary>
         /// Accepts six indices that together use each of 0 to 3 and form two triangles, neither of
@@ -125,21 +125,21 @@ namespace KerbinHighways
         /// two-ring path; otherwise the whole mesh is one path. For example, an 80-vertex cable has
         /// 10 rings and needs 432 triangle indices.
         /// </summary>
-        private static Data Tube(Data s, int sides, bool separate)
+        private static Data Tube(Data source, int sides, bool separate)
         {
-            if (s.Vertices.Length % sides != 0) return null;
-            int paths = separate ? s.Vertices.Length / (sides * 2) : 1, rings = separate ? 2 : s.Vertices.Length / sides;
-            if (rings < 2 || paths < 1 || s.Triangles.Length != paths * (rings - 1) * sides * 6) return null;
+            if (source.Vertices.Length % sides != 0) return null;
+            int paths = separate ? source.Vertices.Length / (sides * 2) : 1, rings = separate ? 2 : source.Vertices.Length / sides;
+            if (rings < 2 || paths < 1 || source.Triangles.Length != paths * (rings - 1) * sides * 6) return null;
             // pos records which corner (0, 1, sides, sides+1) of the first quad each of the first
             // six triangle indices uses, so the same winding can be replayed on the reduced rings.
             int[] rectangle = { 0, 1, sides, sides + 1 }, pos = new int[6];
-            for (int i = 0; i < 6; i++) { pos[i] = Array.IndexOf(rectangle, s.Triangles[i]); if (pos[i] < 0) return null; }
+            for (int i = 0; i < 6; i++) { pos[i] = Array.IndexOf(rectangle, source.Triangles[i]); if (pos[i] < 0) return null; }
             for (int p = 0; p < paths; p++) for (int ring = 0; ring < rings - 1; ring++) for (int side = 0; side < sides; side++)
             {
                 // The corner order matches rectangle: this side and the next on one ring, then the
                 // same two on the following ring, with the side after the last wrapping to 0.
                 int b = (p * rings + ring) * sides; int[] expected = { b + side, b + (side + 1) % sides, b + sides + side, b + sides + (side + 1) % sides };
-                for (int k = 0; k < 6; k++) if (s.Triangles[((p * (rings - 1) + ring) * sides + side) * 6 + k] != expected[pos[k]]) return null;
+                for (int k = 0; k < 6; k++) if (source.Triangles[((p * (rings - 1) + ring) * sides + side) * 6 + k] != expected[pos[k]]) return null;
             }
             // A step of 2 keeps sides 0, 2 and 4 of a 6-sided hanger, so kept is 3; the cable uses
             // step 1 and keeps all 8 sides.
@@ -148,15 +148,15 @@ namespace KerbinHighways
             for (int p = 0; p < paths; p++)
             {
                 var edges = new Vector3[rings][];
-                for (int r = 0; r < rings; r++) { edges[r] = new Vector3[sides]; Array.Copy(s.Vertices, (p * rings + r) * sides, edges[r], 0, sides); }
+                for (int r = 0; r < rings; r++) { edges[r] = new Vector3[sides]; Array.Copy(source.Vertices, (p * rings + r) * sides, edges[r], 0, sides); }
                 // For a two-ring hanger Stations has no interior ring to test, so both rings are
                 // always kept.
-                var k = Stations(edges);
+                var keep = Stations(edges);
                 int startV = v.Count;
                 // The output holds each kept ring's kept sides in order, so kept ring j starts at
                 // startV + j*kept.
-                foreach (int r in k) for (int side = 0; side < sides; side += step) v.Add((p * rings + r) * sides + side);
-                for (int j = 0; j < k.Count - 1; j++) for (int side = 0; side < kept; side++)
+                foreach (int r in keep) for (int side = 0; side < sides; side += step) v.Add((p * rings + r) * sides + side);
+                for (int j = 0; j < keep.Count - 1; j++) for (int side = 0; side < kept; side++)
                 {
                     // The next side wraps modulo kept, closing the reduced tube.
                     int b = startV + j * kept; int[] q = { b + side, b + (side + 1) % kept, b + kept + side, b + kept + (side + 1) % kept };
@@ -165,7 +165,7 @@ namespace KerbinHighways
             }
             // Returns null when no triangle indices were saved, such as a cable whose interior
             // rings all stray beyond the tolerance.
-            return t.Count < s.Triangles.Length ? Select(s, v, t) : null;
+            return t.Count < source.Triangles.Length ? Select(source, v, t) : null;
         }
         /// <summary>
         /// Chooses which rings of a sweep to keep. Each range is split at the ring whose corner
