@@ -1177,28 +1177,28 @@ namespace KerbinHighways
             // With targetEnd 0, the candidate nearest in world space is chosen by squared
             // distance. Otherwise the explicit connector is taken from all target connectors, for
             // example targetEnd 2 gives Connectors[1], which is why it is checked again below.
-            var target0 = targetEnd == 0
+            var targetConnector = targetEnd == 0
                 ? candidates.OrderBy(c => (target.gameObject.transform.TransformPoint(c.Position) - sourcePoint).sqrMagnitude).First()
                 : targetDefinition.Connectors[Mathf.Clamp(targetEnd - 1, 0, targetDefinition.Connectors.Count - 1)];
-            if (source.Profile != target0.Profile || Math.Abs(source.HalfWidth - target0.HalfWidth) > 0.02)
+            if (source.Profile != targetConnector.Profile || Math.Abs(source.HalfWidth - targetConnector.HalfWidth) > 0.02)
                 throw new InvalidOperationException("Connection widths do not match. Use a road transition piece.");
             // PrecisionSnap moves the selected piece; the target stays where it is.
-            PrecisionSnap.Apply(selected, sourceDefinition, source, target, targetDefinition, target0);
+            PrecisionSnap.Apply(selected, sourceDefinition, source, target, targetDefinition, targetConnector);
             // Old links are cleared on all of the selected piece's ends and on the chosen target
             // end, so neither end keeps a link to a third piece.
             HighwaysSave.Disconnect(selected.UUID);
             HighwaysSave.DisconnectEnd(selected.UUID, source.Name);
-            HighwaysSave.DisconnectEnd(target.UUID, target0.Name);
+            HighwaysSave.DisconnectEnd(target.UUID, targetConnector.Name);
             // Links are stored on both pieces as "uuid:connectorName", each pointing at the other.
-            HighwaysSave.State(selected).Connections[source.Name] = target.UUID + ":" + target0.Name;
-            HighwaysSave.State(target).Connections[target0.Name] = selected.UUID + ":" + source.Name;
+            HighwaysSave.State(selected).Connections[source.Name] = target.UUID + ":" + targetConnector.Name;
+            HighwaysSave.State(target).Connections[targetConnector.Name] = selected.UUID + ":" + source.Name;
             HighwaysSave.State(selected).Dirty = true;
             ClearPreview();
             waitingForTarget = false;
             // Only the moved piece is flagged for earthwork recalculation; collision is refreshed
             // because geometry changed.
             RoadCollision.RequestRefresh();
-            status = "Snapped " + source.Name + " to " + target0.Name + " in a shared precision frame. Recalculate earthworks if needed.";
+            status = "Snapped " + source.Name + " to " + targetConnector.Name + " in a shared precision frame. Recalculate earthworks if needed.";
         }
 
 
