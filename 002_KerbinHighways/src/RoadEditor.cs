@@ -1136,8 +1136,8 @@ namespace KerbinHighways
                 gameObj.transform.localScale = Vector3.one;
                 // Layer 2 is Unity's Ignore Raycast layer; together with the disabled colliders,
                 // the preview cannot be clicked or collided with.
-                foreach (var transformObj in gameObj.GetComponentsInChildren<Transform>(true)) transformObj.gameObject.layer = 2;
-                foreach (var coll in gameObj.GetComponentsInChildren<Collider>(true)) coll.enabled = false;
+                foreach (var child in gameObj.GetComponentsInChildren<Transform>(true)) child.gameObject.layer = 2;
+                foreach (var collider in gameObj.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
                 // JointMesh reshapes the template along the planned curve.
                 var mesh = gameObj.AddComponent<JointMesh>(); mesh.Apply(plan.Curve, plan.Curve.Save());
                 foreach (var renderer in gameObj.GetComponentsInChildren<MeshRenderer>(true))
