@@ -36,7 +36,7 @@ namespace KerbinHighwaysExample
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "KerbinHighways.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/', '\\'));
             string gameData = Path.Combine(root, "GameData");
-            Copy(Path.Combine(repo, "002_KerbinHighways", "GameData"), gameData);
+            Copy(Path.Combine(repo, "KerbinHighways", "GameData"), gameData);
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             Plugin(bin, "KerbinHighways.dll", gameData, "KerbinHighways");
             Plugin(bin, "KerbinHighwaysConnected.dll", gameData, "KerbinHighwaysConnected");
