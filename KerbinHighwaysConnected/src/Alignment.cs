@@ -515,7 +515,7 @@ namespace KerbinHighwaysConnected
                     if (best.Pieces.Count <= 1) break;
                 }
             }
-            if (best == null) throw failure ?? new InvalidOperationException("No road pieces fit the surveyed line.");
+            if (best == null) throw failure ?? new InvalidOperationException("No road pieces fit the surveyed leg.");
             result(best);
         }
 
