@@ -56,7 +56,7 @@ namespace KerbinHighways
             // Emits a constructor that pushes this and the decal argument and calls the base
             // constructor, so the adapter takes the decal exactly as the base does.
             ILGenerator constructorIl = constructor.GetILGenerator(); constructorIl.Emit(OpCodes.Ldarg_0); constructorIl.Emit(OpCodes.Ldarg_1); constructorIl.Emit(OpCodes.Call, baseConstructor); constructorIl.Emit(OpCodes.Ret);
-            MethodBuilder setup = builder.DefineMethod("OnSetup", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(void), Type.EmptyTypes);
+            MethodBuilder setup = builder.DefineMethod("OnSetup", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(void), Type.EmptyTypes);
             // The override's body is a bare return, so setup on the adapter does nothing; the
             // explicit override binds it to the base OnSetup slot.
             setup.GetILGenerator().Emit(OpCodes.Ret); builder.DefineMethodOverride(setup, onSetup);
